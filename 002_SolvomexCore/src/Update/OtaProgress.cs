@@ -1,0 +1,3 @@
+namespace Solvomex.Core.Update;
+
+public readonly record struct OtaProgress(OtaStage Stage, int Percent);

@@ -1,0 +1,6 @@
+namespace Solvomex.Core.Update;
+
+public sealed record OtaResult(string Code, string Message, string? Version = null)
+{
+    public bool Ok => Code == "ok";
+}
