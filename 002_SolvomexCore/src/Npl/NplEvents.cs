@@ -41,3 +41,6 @@ public sealed record NplDupEvent(uint JobId, int State, uint Token, int Fronts, 
 /// Reply to a firmware command: success flag, result code, message and version.
 /// </summary>
 public sealed record NplFwResult(bool Ok, string Code, string Message, string Version);
+
+/// A pending job as reported by QLIST.
+public sealed record NplQueueItem(uint Tag, int Pages, bool Usb);

@@ -15,14 +15,6 @@ public enum BoardJobPhase
     NotReady,
 }
 
-public enum GroupHealth
-{
-    Quiet,
-    Busy,
-    Hand,
-    Offline,
-}
-
 public enum JobState
 {
     Queued,
