@@ -10,7 +10,7 @@ using Solvomex.Core.Usb;
 
 namespace Solvomex.Core.Job;
 
-public sealed class NplPrintJob
+public sealed partial class NplPrintJob
 {
     public string JobName { get; init; } = "document";
     public IProgress<JobProgress>? Progress { get; init; }
@@ -164,7 +164,7 @@ public sealed class NplPrintJob
     }
 
     private static bool NeedsHand(PrinterCondition c) =>
-        c is PrinterCondition.PaperOut or (>= PrinterCondition.Jam and <= PrinterCondition.DocumentTrouble);
+        c is PrinterCondition.PaperOut or (>= PrinterCondition.Jam and <= PrinterCondition.ServiceError);
 
     // The job's own connection tells the printer's queue screen what is
     // waiting, between pages.

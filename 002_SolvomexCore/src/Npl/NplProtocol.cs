@@ -166,3 +166,34 @@ public static class NplAuth
     public const string PrintDomain = "SOLVOMEX-PRINT/2|";
     public const string FirmwareDomain = "SOLVOMEX-FW/2|";
 }
+
+/// <summary>The frame types under the names NplClient speaks them; the values are NplSpec's.</summary>
+public static class NplMsg
+{
+    public const byte HELLO = NplSpec.Hello, STATUS_REQ = NplSpec.Status, PING = NplSpec.Ping, AUTH = NplSpec.Auth,
+        JOB_REQ = NplSpec.JobReq, PAGE_BEGIN = NplSpec.PageBegin, PAGE_DATA = NplSpec.PageData,
+        PAGE_END = NplSpec.PageEnd, JOB_END = NplSpec.JobEnd, CANCEL = NplSpec.Cancel, INFO_QUEUE = NplSpec.Queue,
+        SET_REQ = NplSpec.Set, PASS_END = NplSpec.PassEnd, FLIP_GO = NplSpec.FlipGo, RESUME = NplSpec.Resume,
+        TRAY_OK = NplSpec.TrayOk, FIRMWARE_BEGIN = NplSpec.FwBegin, FIRMWARE_DATA = NplSpec.FwData,
+        RM_GET = NplSpec.RmGet, RM_SET = NplSpec.RmSet, RM_INVITE = NplSpec.RmInvite, RM_DEVICE = NplSpec.RmDevice;
+
+    public const byte HELLO_ACK = NplSpec.HelloOk, STATUS = NplSpec.StatusR, PONG = NplSpec.Pong,
+        AUTH_ACK = NplSpec.AuthOk, JOB_GO = NplSpec.JobOk, JOB_WAIT = NplSpec.JobWait, JOB_REFUSE = NplSpec.JobNo,
+        JOB_EVENT = NplSpec.JobEvent, JOB_DONE = NplSpec.JobDone, CANCEL_ACK = NplSpec.CancelOk,
+        PAGE_GO = NplSpec.PageGo, COPY_AGAIN = NplSpec.PageAgain, SET_ACK = NplSpec.SetDone, DUP = NplSpec.DupEvent,
+        FIRMWARE_READY = NplSpec.FwReady, FIRMWARE_RESULT = NplSpec.FwResult, RM_INFO = NplSpec.RmInfo,
+        RM_INVITE_OK = NplSpec.RmInviteOk, RM_DONE = NplSpec.RmDone;
+}
+
+/// <summary>The SET keys.</summary>
+public static class NplWhat
+{
+    public const byte Name = NplSpec.SetKeyName, Cal = NplSpec.SetKeyCal, CalOff = NplSpec.SetKeyCalClear;
+}
+
+/// <summary>The states a DUP event reports; Gate is the copy waiting at the flip gate.</summary>
+public static class NplDupState
+{
+    public const int None = NplSpec.DupNone, Fronts = NplSpec.DupFronts, FrontsIn = NplSpec.DupFrontsIn,
+        Gate = NplSpec.DupFlip, Backs = NplSpec.DupBacks;
+}

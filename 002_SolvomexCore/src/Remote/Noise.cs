@@ -4,6 +4,7 @@ using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Modes;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Math.EC.Rfc7748;
+using ChaCha20Poly1305 = Org.BouncyCastle.Crypto.Modes.ChaCha20Poly1305;
 
 namespace Solvomex.Core.Remote;
 
@@ -171,7 +172,7 @@ public static class Noise
             return ([.. _ePub, .. encP], Split());
         }
 
-        public (byte[] payload, Transport transport)? Read2(ReadOnlySpan<byte> m)
+        public (byte[] Payload, Transport Transport)? Read2(ReadOnlySpan<byte> m)
         {
             if (!_initiator || _e is null) throw new InvalidOperationException("Noise: message 2 before message 1");
             if (m.Length < KeyLength + 16) return null;

@@ -84,7 +84,7 @@ public static class RemoteBook
                 LastVerdict = w.Verdict.ToString(),
                 LastAnswer = DateTimeOffset.UtcNow,
                 PrinterNow = w.Now != 0 ? w.Now : all[i].PrinterNow,
-                Until = w.Verdict is RemoteVerdict.Yes or RemoteVerdict.Wait ? w.Until : all[i].Until,
+                Until = w.Verdict is RemoteVerdict.Ok or RemoteVerdict.Joined ? w.Until : all[i].Until,
                 // A printer that used to have a name keeps it when a later answer doesn't.
                 Name = w.PrinterName.Length > 0 ? w.PrinterName : all[i].Name,
                 Serial = w.Serial.Length > 0 ? w.Serial : all[i].Serial,
@@ -99,7 +99,7 @@ public static class RemoteBook
     // what the printer made of it.
     public static async Task<RemotePrinter> JoinAsync(RemoteWire.Invite inv, RemoteIdentity me, CancellationToken ct)
     {
-        using var l = await RemoteNplLink.ConnectAsync(new RemoteTarget(inv.PrinterId, inv.PrinterKey, me, RemoteIdentity.DeviceName(), RemoteKind.Local, inv.Code), ct)
+        using var l = await RemoteNplLink.ConnectAsync(new RemoteTarget(inv.PrinterId, inv.PrinterKey, me, RemoteIdentity.DeviceName(), RemoteKind.Windows, inv.Code), ct)
             .ConfigureAwait(false);
         var w = l.Welcome;
         var p = new RemotePrinter
@@ -121,7 +121,7 @@ public static class RemoteBook
 
     // The target address for a printer on this book - what Printer Setup saves.
     public static RemoteTarget Target(RemotePrinter p, RemoteIdentity me)
-        => new(p.Id, p.KeyBytes, me, RemoteIdentity.DeviceName(), RemoteKind.Local);
+        => new(p.Id, p.KeyBytes, me, RemoteIdentity.DeviceName(), RemoteKind.Windows);
 
     // ---- the file ------------------------------------------------------------------
 

@@ -9,7 +9,7 @@
  */
 using System.Net.WebSockets;
 using System.Security.Cryptography;
-using Noise;
+using static Solvomex.Core.Remote.Noise;
 using static Solvomex.Core.Remote.RemoteWire;
 
 namespace Solvomex.Core.Remote;
@@ -105,7 +105,7 @@ public sealed class RemoteStream : Stream
             ws.Abort();
             throw new IOException("The answer did not come from this printer");
         }
-        // A welcome that parses but is neither RemoteSession nor Seated is still the printer's
+        // A welcome that parses but is neither Ok nor Joined is still the printer's
         // answer, so it travels inside the exception for the caller to show.
         if (!w.Open) { ws.Abort(); throw new RemoteRefusedException(w); }
         return (new RemoteStream(ws, read.Value.Transport), w);

@@ -101,7 +101,7 @@ public static class RemoteWire
     public sealed record Welcome(RemoteVerdict Verdict, uint Until, uint Now, string PrinterName, string Serial)
     {
         /// <summary>Whether the printer let this channel anywhere — the one question most UI asks first.</summary>
-        public bool Open => Verdict is RemoteVerdict.RemoteSession or RemoteVerdict.Seated;
+        public bool Open => Verdict is RemoteVerdict.Ok or RemoteVerdict.Joined;
         /// <summary>The printer's answer as a moment, or its absence.</summary>
         public DateTimeOffset? UntilTime => Until == 0 ? null : DateTimeOffset.FromUnixTimeSeconds(Until);
     }

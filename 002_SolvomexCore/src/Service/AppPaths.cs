@@ -43,12 +43,12 @@ public static class AppPaths
     public static string SpoolFileUsb => Path.Combine(SpoolDir, SpoolFileNameUsb);
     public static string SpoolFileWifi => Path.Combine(SpoolDir, SpoolFileNameWifi);
     public static string LegacySpoolFile => Path.Combine(SpoolDir, LegacySpoolFileName);
-    public static string SpoolFile(Discovery.PrintRoute route) =>
-        route == Discovery.PrintRoute.Usb ? SpoolFileUsb : SpoolFileWifi;
+    public static string SpoolFile(Service.PrintRoute route) =>
+        route == Service.PrintRoute.Usb ? SpoolFileUsb : SpoolFileWifi;
     public static string PipePortName => @"\\.\pipe\" + PipeNameOne;
-    public static string PipeName(Discovery.PrintRoute route) =>
-        route == Discovery.PrintRoute.Usb ? PipeNameUsb : PipeNameWifi;
-    public static string PipePort(Discovery.PrintRoute route) => @"\\.\pipe\" + PipeName(route);
+    public static string PipeName(Service.PrintRoute route) =>
+        route == Service.PrintRoute.Usb ? PipeNameUsb : PipeNameWifi;
+    public static string PipePort(Service.PrintRoute route) => @"\\.\pipe\" + PipeName(route);
 
     /// <summary>
     /// Creates the spool, incoming, done and log directories.

@@ -52,7 +52,7 @@ public static class JobGroups
         // A job still waiting for its printer.
         if (active.Any(j => j.MessageKey == "job.waitprinter"))
             return ("state.offline", GroupHealth.Offline);
-        if (active.Any(j => j.State is JobState.PrinterProcessing or JobState.PrinterPaused or JobState.Printing))
+        if (active.Any(j => j.State is JobState.Sending or JobState.Held or JobState.Printing))
             return (active.Any(j => j.StateKey == "state.warmup") ? "state.warmup" : "state.printing", GroupHealth.Busy);
         // Handed over but not on the engine yet; the row never reads ready with work in it.
         if (active.Any(j => j.MessageKey == "job.inline")) return ("state.waiting", GroupHealth.Busy);

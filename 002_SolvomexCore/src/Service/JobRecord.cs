@@ -49,9 +49,9 @@ public sealed class JobRecord
     public JobPrintOptions Options { get; set; }
 
     [JsonIgnore]
-    public bool IsTerminal => State is JobState.Printed or JobState.Cancelled or JobState.Failed;
+    public bool IsTerminal => State is JobState.Printed or JobState.Canceled or JobState.Failed;
 
     /// <summary>Nothing left to do with it, and the file still there to do it with.</summary>
     [JsonIgnore]
-    public bool CanRetry => State is JobState.Failed or JobState.Cancelled && System.IO.File.Exists(File);
+    public bool CanRetry => State is JobState.Failed or JobState.Canceled && System.IO.File.Exists(File);
 }

@@ -39,6 +39,8 @@ public enum MachineFault
     Resuming,
     Warmup,
     NoModel,
+    Unknown,
+    Sleep,
 }
 
 public enum NoticeKind

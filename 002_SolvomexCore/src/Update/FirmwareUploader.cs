@@ -29,7 +29,7 @@ public sealed class FirmwareUploader
         bool uncertain,
         CancellationToken ct)
     {
-        Report(uncertain ? OtaStage.Installing : OtaStage.Rebooting, 100);
+        Report(uncertain ? OtaStage.Verifying : OtaStage.Restarting, 100);
         var window = Stopwatch.StartNew();
         var sawNew = false;
         DateTime? idleOld = null;
@@ -56,7 +56,7 @@ public sealed class FirmwareUploader
             if (info.Ota is > 0)
             {
                 idleOld = null;
-                Report(info.Ota == 3 ? OtaStage.Rebooting : OtaStage.Installing, 100);
+                Report(info.Ota == 3 ? OtaStage.Restarting : OtaStage.Verifying, 100);
                 continue;
             }
 
