@@ -65,6 +65,7 @@ public sealed record BoardInfo
     public bool UsbHold { get; init; }                  // uhold=
     public bool UsbOnEngine { get; init; }                    // ust=   the hold is on the engine right now
     public bool LastJobFailed { get; init; }            // jerr=
+    public bool TrayGate { get; init; }                 // tray=  a job waits at the tray gate for TRAY_OK
 
     public int Rssi { get; init; }                      // rssi=
     public int Channel { get; init; }                   // ch=
@@ -135,6 +136,7 @@ public sealed record BoardInfo
                 ? ust.GetInt32() != 0
                 : I32(r, "uhold") != 0 && U32(r, "jst") is not (2 or 4 or 5),
             LastJobFailed = I32(r, "jerr") != 0,
+            TrayGate = I32(r, "tray") != 0,
             Rssi = I32(r, "rssi"),
             Channel = I32(r, "ch"),
             LinkWeak = I32(r, "weak") != 0,

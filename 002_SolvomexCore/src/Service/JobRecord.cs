@@ -37,6 +37,10 @@ public sealed class JobRecord
     [JsonIgnore]
     public uint BoardId { get; set; }
 
+    /// <summary>A two-sided copy waits at the printer's flip gate for the stack to be turned.</summary>
+    [JsonIgnore]
+    public bool Flipping { get; set; }
+
     [JsonConverter(typeof(JsonStringEnumConverter))]
     public PrintRoute Route { get; set; }
     public bool AutoRoute { get; set; }

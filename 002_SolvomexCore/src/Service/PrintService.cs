@@ -148,32 +148,32 @@ public sealed partial class PrintService : IDisposable
 
     private static readonly Lazy<HttpClient> _health = new(() => LantebexNet.Client(TimeSpan.FromSeconds(8)));
 
-    public PrintService(AppConfig cfg, JobStore store, bool watchSpool = true, Func<string, string?>? documentNameOf = null)
+    public PrintService(AppConfig cfg, JobStore store, bool foreground = true, Func<string, string?>? documentName = null)
     {
         _cfg = cfg;
         _store = store;
         _resolver = new PrinterResolver(cfg);
         WaitForPrinter = TimeSpan.FromMinutes(Math.Max(0, cfg.WaitForPrinterMinutes));
         _store.Changed += r => JobChanged?.Invoke(r);
-        if (watchSpool)
+        if (foreground)
         {
             _watcherWifi = new SpoolWatcher(AppPaths.SpoolFileWifi, AppPaths.IncomingDir, null, "wifi-")
             {
-                DocumentNameProvider = NameOf(documentNameOf, "LANTEBEX SOLVOMEX - WIFI", "SOLVOMEX - WIFI"),
+                DocumentNameProvider = NameOf(documentName, "LANTEBEX SOLVOMEX - WIFI", "SOLVOMEX - WIFI"),
             };
             _watcherWifi.Claimed += (path, name) =>
                 Enqueue(path, name ?? Path.GetFileNameWithoutExtension(path), autoRoute: true);
             _watcherUsb = new SpoolWatcher(AppPaths.SpoolFileUsb, AppPaths.IncomingDir, null, "usb-")
             {
-                DocumentNameProvider = NameOf(documentNameOf, "LANTEBEX SOLVOMEX - USB", "SOLVOMEX - USB"),
+                DocumentNameProvider = NameOf(documentName, "LANTEBEX SOLVOMEX - USB", "SOLVOMEX - USB"),
             };
             _watcherUsb.Claimed += (path, name) =>
                 Enqueue(path, name ?? Path.GetFileNameWithoutExtension(path), autoRoute: true);
             if (OperatingSystem.IsWindows())
             {
-                _pipeOne = MakePipe("LANTEBEX_SOLVOMEX", "job-", NameOf(documentNameOf, "LANTEBEX SOLVOMEX"));
-                _pipeWifi = MakePipe("LANTEBEX_SOLVOMEX_WIFI", "wifi-", NameOf(documentNameOf, "LANTEBEX SOLVOMEX - WIFI"));
-                _pipeUsb = MakePipe("LANTEBEX_SOLVOMEX_USB", "usb-", NameOf(documentNameOf, "LANTEBEX SOLVOMEX - USB"));
+                _pipeOne = MakePipe("LANTEBEX_SOLVOMEX", "job-", NameOf(documentName, "LANTEBEX SOLVOMEX"));
+                _pipeWifi = MakePipe("LANTEBEX_SOLVOMEX_WIFI", "wifi-", NameOf(documentName, "LANTEBEX SOLVOMEX - WIFI"));
+                _pipeUsb = MakePipe("LANTEBEX_SOLVOMEX_USB", "usb-", NameOf(documentName, "LANTEBEX SOLVOMEX - USB"));
             }
         }
 
@@ -214,7 +214,7 @@ public sealed partial class PrintService : IDisposable
         }
 
         _worker = Task.Run(WorkerAsync);
-        if (watchSpool && OperatingSystem.IsWindows())
+        if (foreground && OperatingSystem.IsWindows())
             _usbWatch = new Timer(_ => WatchUsb(), null, TimeSpan.Zero, UsbWatchInterval);
     }
 
@@ -968,6 +968,7 @@ public sealed partial class PrintService : IDisposable
             cancelAsked = _cancelAsked.Remove(r.Id);
         }
         r.BoardId = 0;
+        r.Flipping = false;
         if (cancelAsked && !r.IsTerminal)
         {
             r.State = JobState.Canceled;
@@ -1264,6 +1265,8 @@ public sealed partial class PrintService : IDisposable
         }
         var id = r.Id;
         var options = r.Options ?? JobPrintOptions.Of(_cfg);
+        var open = connect;
+        connect = async c => Keep(r, await open(c).ConfigureAwait(false));
         return new NplPrintJob(connect, serial,
             new Halftone(_cfg.WhitePoint, 0, Math.Clamp(options.Darkness, -5, 5)), PlacementFor(printer))
         {
@@ -1302,6 +1305,7 @@ public sealed partial class PrintService : IDisposable
                     };
                 }
                 r.StateKey = p.StateKey ?? "";
+                r.Flipping = p.FlipSeconds > 0;
                 r.Message = p.Message ?? "";
                 if (p.BoardId != 0) r.BoardId = p.BoardId;
                 if (usb)
@@ -1718,6 +1722,7 @@ public sealed partial class PrintService : IDisposable
     {
         public JobRecord Job = null!;
         public NplPrintJob? Npl;
+        public INplLink? Link;
         public CancellationTokenSource? Cts;
     }
 
