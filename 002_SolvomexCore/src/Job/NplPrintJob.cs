@@ -25,9 +25,9 @@ public sealed partial class NplPrintJob
     public bool FullBleedFit { get; init; } = true;
     public double FullBleedMarginMm { get; init; } = 5d;
 
-    /// <summary>The pages the job wants sent, one-based, in the order that IS the
-    /// reverse delivery (last physical page first, pages 1..n).</summary>
-    public required IReadOnlyList<int> Pages { get; init; }
+    /// <summary>The document's pages to print, zero-based, in print order; null = all of them.
+    /// Each copy (<see cref="Copies"/>) repeats them.</summary>
+    public required IReadOnlyList<int>? Pages { get; init; }
     /// <summary>The source id (the PC's client number on the air) whose sheets ARE
     /// this job - queued sheets count. Zero for a self-test, which has no sheets.</summary>
     public uint SourceId { get; init; }
@@ -145,7 +145,7 @@ public sealed partial class NplPrintJob
         finally { _cancel.Cancel(); }
     }
 
-    private void Report(string phase, int page, int pages, long wire, string? msg = null)
+    private void Report(string phase, int page, int pages, long wire, string? msg = null, int flipSeconds = 0)
     {
         // The printer's reason for a hold beats the line's.
         var c = _hold is null
@@ -160,7 +160,7 @@ public sealed partial class NplPrintJob
         string? usb = _hold is null
             ? (c is { } cc ? UsbState.KeyFor(cc, "state.printing") : null)
             : UsbStateKey(_holdClass);
-        Progress?.Report(new JobProgress(phase, page, pages, wire, msg, _outSheets, usb, c, _id));
+        Progress?.Report(new JobProgress(phase, page, pages, wire, msg, _outSheets, usb, c, _id) { FlipSeconds = flipSeconds });
     }
 
     private static bool NeedsHand(PrinterCondition c) =>
