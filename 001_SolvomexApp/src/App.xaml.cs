@@ -170,7 +170,7 @@ public partial class App : System.Windows.Application
     public bool SelfActivating => DateTime.UtcNow < _selfActivateUntil;
 
     WindowPlace Place() =>
-        _window is { IsVisible: true } ? (_window.WindowState == System.Windows.WindowState.Minimized ? WindowPlace.Minimized : WindowPlace.Open) : WindowPlace.Away;
+        _window is { IsVisible: true } ? (_window.WindowState == System.Windows.WindowState.Minimized ? WindowPlace.Taskbar : WindowPlace.Shown) : WindowPlace.Tray;
 
     void WindowTick()
     {
@@ -179,7 +179,7 @@ public partial class App : System.Windows.Application
         bool active = _service.Store.All().Any(j => !j.IsTerminal);
         var over = _window is not null && _window.IsMouseOver && PointerOver();
         Apply(_winPolicy.Tick(now, Place(), active, _window?.OnStatusTab ?? false, over));
-        _window?.ShowAutoHide(Place() == WindowPlace.Open ? _winPolicy.SecondsLeft(now) : (int?)null);
+        _window?.ShowAutoHide(Place() == WindowPlace.Shown ? _winPolicy.SecondsLeft(now) : (int?)null);
     }
 
     /// <summary>True while the window is under the pointer because the pointer moved onto it; false when the window appeared under a pointer that stayed still.</summary>
@@ -194,9 +194,9 @@ public partial class App : System.Windows.Application
     {
         switch (a)
         {
-            case WindowAction.PopupUp: _popCursor = System.Windows.Forms.Cursor.Position; ShowWindowPassive(); RefreshNow(); break;
-            case WindowAction.PopupFault: _popCursor = System.Windows.Forms.Cursor.Position; ShowWindowForFault(); RefreshNow(); break;
-            case WindowAction.CloseToTray:
+            case WindowAction.ShowPassive: _popCursor = System.Windows.Forms.Cursor.Position; ShowWindowPassive(); RefreshNow(); break;
+            case WindowAction.ShowActive: _popCursor = System.Windows.Forms.Cursor.Position; ShowWindowForFault(); RefreshNow(); break;
+            case WindowAction.ReturnToTray:
                 _window?.ShowAutoHide(null);
                 _window?.Hide();
                 Log.Info("status window: closed to the tray (nothing touched it, printing done)"); break;
@@ -222,16 +222,16 @@ public partial class App : System.Windows.Application
         {
             _tray?.Update(_service!.State, _service.Current ?? _service.Waiting, _service.Usb);
             _window?.ShowJobs();
-            if (_cfg.ShowWindowOnPrint && r.State is JobState.Sending or JobState.SendingRemote && _raisedFor.Add(r.Id + ":start"))
+            if (_cfg.ShowWindowOnPrint && r.State is JobState.Sending && _raisedFor.Add(r.Id + ":start"))
                 Apply(_winPolicy.JobStarted(Place()));
 
-            var person = r.State is JobState.NeedsHandling or JobState.WaitingForPrinter;
-            if ((_cfg.ShowWindowOnError || _cfg.ShowWindowOnPrint) && person && _raisedFor.Add(r.Id + ":" + r.State)) Apply(_winPolicy.NeedsPerson(Place(), r.State == JobState.NeedsHandling));
+            var person = r.State == JobState.Failed || r.MessageKey is "job.waitprinter" or "job.waitusb" or "job.waitremote";
+            if ((_cfg.ShowWindowOnError || _cfg.ShowWindowOnPrint) && person && _raisedFor.Add(r.Id + ":" + r.State)) Apply(_winPolicy.NeedsPerson(Place(), r.State == JobState.Failed));
 
             // The printer needs a firmware release before this job - offer it with the window rather than leave the job quietly waiting.
             if (r.MessageKey == "job.fwneeded" && _raisedFor.Add(r.Id + ":fw")) ShowWindow();
 
-            if (r.IsTerminal && r.State != JobState.NeedsHandling)
+            if (r.IsTerminal && r.State != JobState.Failed)
                 _raisedFor.RemoveWhere(k => k.StartsWith(r.Id + ":", StringComparison.Ordinal));
 
             WindowTick();

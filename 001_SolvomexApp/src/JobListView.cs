@@ -119,8 +119,8 @@ internal sealed class JobListView
 
     private static Color HealthColor(GroupHealth h) => h switch
     {
-        GroupHealth.Printing => Palette.Good,
-        GroupHealth.Attention => Palette.Busy,
+        GroupHealth.Busy => Palette.Good,
+        GroupHealth.Hand => Palette.Busy,
         _ => Palette.Gray,
     };
 
@@ -176,7 +176,7 @@ internal sealed class JobListView
         // so the two never fight for width.
         if (g.StateKey.Length > 0)
         {
-            var attention = g.Health == GroupHealth.Attention;
+            var attention = g.Health == GroupHealth.Hand;
             panel.Children.Add(new TextBlock
             {
                 Text = Short(L10n.T(g.StateKey)),
@@ -239,7 +239,7 @@ internal sealed class JobListView
         var needsHand = NoticeCenter.NeedsHand(j.StateKey);
         var jobSub = needsHand
             ? Short(L10n.T(j.StateKey)) + (j.Pages > 0 ? "  ·  " + L10n.F("status.pages", j.PagesPrinted, j.Pages) : "")
-            : j.State is JobState.Sending or JobState.Submitted or JobState.Printing
+            : j.State is JobState.Sending or JobState.Held or JobState.Printing
                 && j.Pages > 0
                 ? L10n.F("status.pages", j.PagesPrinted, j.Pages)
                 : j.MessageKey.Length > 0 && j.MessageKey != "job.canceling"

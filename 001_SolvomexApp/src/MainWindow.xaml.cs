@@ -179,24 +179,24 @@ public partial class MainWindow : Window
     {
         var (c, geo) = n.Kind switch
         {
-            NoticeKind.Completed when !n.Partial =>
+            NoticeKind.Printed when !n.Partial =>
                 (Palette.Good, "M 5,12 L 10,17 L 19,7"),
             NoticeKind.RemoteJoined =>
                 (Palette.Purple, "M 12,5 L 12,19 M 5,12 L 19,12"),
-            NoticeKind.NeedsAction =>
+            NoticeKind.NeedsHand =>
                 (Palette.Busy, "M 12,6 L 12,13 M 12,17.5 L 12,18"),
             _ => (Palette.Bad, "M 12,6 L 12,13 M 12,17.5 L 12,18"),
         };
         var title = n.Kind switch
         {
-            NoticeKind.Completed => L10n.F(n.Partial ? "bell.partial" : "bell.printed", n.JobName),
+            NoticeKind.Printed => L10n.F(n.Partial ? "bell.partial" : "bell.printed", n.JobName),
             NoticeKind.Failed => L10n.F("bell.failed", n.JobName),
             NoticeKind.RemoteJoined => L10n.F("bell.remotejoined", n.JobName),
             _ => L10n.F("bell.hand", n.PrinterName),
         };
         var detail = n.Kind switch
         {
-            NoticeKind.NeedsAction => Short(L10n.T(n.Key)) + "  ·  " + n.JobName,
+            NoticeKind.NeedsHand => Short(L10n.T(n.Key)) + "  ·  " + n.JobName,
             NoticeKind.Failed => Short(L10n.T(n.Key)),
             NoticeKind.RemoteJoined => L10n.F("bell.remotejoined.for", n.Key),
             _ => "",
@@ -287,7 +287,7 @@ public partial class MainWindow : Window
         row.MouseLeftButtonUp += (_, _) =>
         {
             _app.Bell.MarkRead(n.Id);
-            if (n.State == NoticeState.Open && n.Kind != NoticeKind.Completed)
+            if (n.State == NoticeState.Open && n.Kind != NoticeKind.Printed)
             {
                 BellPopup.IsOpen = false;
                 var serial = n.Serial;

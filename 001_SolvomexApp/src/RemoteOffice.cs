@@ -1,3 +1,4 @@
+using System.IO;
 using Solvomex.Core.Discovery;
 using Solvomex.Core.Npl;
 using Solvomex.Core.Remote;

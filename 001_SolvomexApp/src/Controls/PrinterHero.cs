@@ -79,7 +79,6 @@ namespace Solvomex.App.Controls
                     Breathe(Halo, 0.6, 1.0, 1.4);
                     break;
                 case HeroMode.Printing:
-                    SheetOut();
                     Blink(Led, 0.6);
                     Breathe(Halo, 0.6, 1.0, 1.4);
                     break;
@@ -211,35 +210,6 @@ namespace Solvomex.App.Controls
             a.KeyFrames.Add(new LinearDoubleKeyFrame(0.2, KeyTime.FromTimeSpan(TimeSpan.FromSeconds(offset + 0.6))));
             a.KeyFrames.Add(new LinearDoubleKeyFrame(0.2, KeyTime.FromTimeSpan(TimeSpan.FromSeconds(span))));
             e.BeginAnimation(OpacityProperty, a);
-        }
-
-        // A looping print job: a sheet slides out of the mouth and fades, while the
-        // machine gives a small feed nudge.
-        private void SheetOut()
-        {
-            var period = TimeSpan.FromSeconds(2.6);
-            var pull = new DoubleAnimationUsingKeyFrames { Duration = period };
-            pull.RepeatBehavior = RepeatBehavior.Forever;
-            pull.KeyFrames.Add(new DiscreteDoubleKeyFrame(-34, KeyTime.FromTimeSpan(TimeSpan.Zero)));
-            pull.KeyFrames.Add(new EasingDoubleKeyFrame(0, KeyTime.FromTimeSpan(TimeSpan.FromSeconds(1.6)),
-                new SineEase { EasingMode = EasingMode.EaseIn }));
-            pull.KeyFrames.Add(new DiscreteDoubleKeyFrame(0, KeyTime.FromTimeSpan(period)));
-            OutShift.BeginAnimation(TranslateTransform.YProperty, pull);
-
-            var show = new DoubleAnimationUsingKeyFrames { Duration = period };
-            show.RepeatBehavior = RepeatBehavior.Forever;
-            show.KeyFrames.Add(new DiscreteDoubleKeyFrame(1, KeyTime.FromTimeSpan(TimeSpan.Zero)));
-            show.KeyFrames.Add(new LinearDoubleKeyFrame(1, KeyTime.FromTimeSpan(TimeSpan.FromSeconds(2.1))));
-            show.KeyFrames.Add(new LinearDoubleKeyFrame(0, KeyTime.FromTimeSpan(TimeSpan.FromSeconds(2.5))));
-            show.KeyFrames.Add(new DiscreteDoubleKeyFrame(0, KeyTime.FromTimeSpan(period)));
-            OutPaper.BeginAnimation(OpacityProperty, show);
-
-            var wipe = new DoubleAnimationUsingKeyFrames { Duration = period };
-            wipe.RepeatBehavior = RepeatBehavior.Forever;
-            wipe.KeyFrames.Add(new DiscreteDoubleKeyFrame(0, KeyTime.FromTimeSpan(TimeSpan.Zero)));
-            wipe.KeyFrames.Add(new EasingDoubleKeyFrame(5, KeyTime.FromTimeSpan(TimeSpan.FromSeconds(0.4)), Ease));  // feed in
-            wipe.KeyFrames.Add(new EasingDoubleKeyFrame(0, KeyTime.FromTimeSpan(TimeSpan.FromSeconds(1.2)), Ease));  // settle back
-            InShift.BeginAnimation(TranslateTransform.YProperty, wipe);
         }
     }
 }

@@ -11,13 +11,13 @@ namespace Solvomex.App.Controls
     /// </summary>
     public partial class StateBanner : UserControl
     {
-        public StateBanner() { InitializeComponent(); Set(Severity.Idle, "…", null); }
+        public StateBanner() { InitializeComponent(); Set(Severity.Info, "…", null); }
 
         public static Color AccentOf(Severity s) => s switch
         {
-            Severity.Ready => Color.FromRgb(46, 158, 68),
+            Severity.Ok => Color.FromRgb(46, 158, 68),
             Severity.Attention => Color.FromRgb(232, 138, 26),
-            Severity.Problem => Color.FromRgb(192, 57, 43),
+            Severity.Error => Color.FromRgb(192, 57, 43),
             _ => Color.FromRgb(43, 108, 176),
         };
 

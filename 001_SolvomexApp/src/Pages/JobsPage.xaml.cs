@@ -212,7 +212,7 @@ public partial class JobsPage : System.Windows.Controls.UserControl
 
     /// <summary>Our own job that hasn't finished.</summary>
     private JobRecord? LocalLive()
-        => _app.Service.Store.All().FirstOrDefault(j => Here(j) && j.State is JobState.Processing or JobState.Sending or JobState.Printing or JobState.Waiting);
+        => _app.Service.Store.All().FirstOrDefault(j => Here(j) && j.State is JobState.Rendering or JobState.Sending or JobState.Printing or JobState.Held);
 
     /// <summary>
     /// The Wi-Fi or remote board wins; the USB board is used only when no other board has been
@@ -243,7 +243,7 @@ public partial class JobsPage : System.Windows.Controls.UserControl
         return _app.Service.LastLook(serial)?.Why switch
         {
             RemoteRefusedException { Welcome.Verdict: RemoteVerdict.Expired } => "hero.cloud.expired",
-            RemoteRefusedException { Welcome.Verdict: RemoteVerdict.PrinterOff } => "hero.cloud.off",
+            RemoteRefusedException { Welcome.Verdict: RemoteVerdict.Off } => "hero.cloud.off",
             RemoteRefusedException => "hero.cloud.removed",
             RemoteOfflineException => RemoteText.LongGone(entry) ? "hero.cloud.gone" : "hero.cloud.offline",
             null => null,
@@ -271,7 +271,7 @@ public partial class JobsPage : System.Windows.Controls.UserControl
         }
 
         // Our USB job has not started and the machine is busy with another one: the machine's job leads.
-        var usbQueued = local is { Route: PrintRoute.Usb, PagesPrinted: 0 } && local.State != JobState.Waiting && b is { JobPhase: not 0 } && (local.BoardId == 0 || b.JobId != local.BoardId);
+        var usbQueued = local is { Route: PrintRoute.Usb, PagesPrinted: 0 } && local.State != JobState.Held && b is { JobPhase: not 0 } && (local.BoardId == 0 || b.JobId != local.BoardId);
 
         // usbQueued is true when our USB job has printed nothing, isn't Waiting, and the board
         // reports an active job that isn't linked to ours (BoardId 0 or a different JobId).
@@ -294,7 +294,7 @@ public partial class JobsPage : System.Windows.Controls.UserControl
             // A Waiting job names its state key's fault when it has one and shows "held"
             // otherwise; only "state.service" makes it an error. The sub line prefers the hint for
             // the key, then the job's own message.
-            if (local.State == JobState.Waiting)
+            if (local.State == JobState.Held)
                 return new Live(stateKey.Length > 0 ? Short(L10n.T(stateKey)!) : L10n.F("status.live.held", who)!, who, usbDoc, usbDone, usbTotal,
                     false, stateKey == "state.service" ? HeroMode.Error : HeroMode.Attention, local,
                     stateKey.Length > 0 ? Hint(stateKey) ?? local.Message : local.Message, Key: "L:" + local.Id);
@@ -315,23 +315,25 @@ public partial class JobsPage : System.Windows.Controls.UserControl
             // board's user is us, or the board names no user while our Wi-Fi job is Sending,
             // Printing or Waiting.
             var mine = local is { BoardId: not 0 } && b.JobId == local.BoardId || IsMe(b.JobUser)
-                || (b.JobUser.Length == 0 && local is { Route: PrintRoute.Wifi } && local.State is JobState.Sending or JobState.Printing or JobState.Waiting);
+                || (b.JobUser.Length == 0 && local is { Route: PrintRoute.Wifi } && local.State is JobState.Sending or JobState.Printing or JobState.Held);
             var whoJ = mine ? L10n.T("status.you")! : Who(b.JobUser, b.JobOwner);
             // JobPhase is numeric on the board; 0 was ruled out above, and unknown values fall to
             // the "not ready" title.
             var phase = (BoardJobPhase)b.JobPhase;
+            // The board has no phase for the flip gate; our own record knows when our job waits there.
+            var flip = mine && local is { Flipping: true };
             string title = phase switch
             {
-                BoardJobPhase.Processing or BoardJobPhase.Printing => L10n.F("status.live.printing", whoJ)!,
-                BoardJobPhase.Received => L10n.F("status.live.waiting", whoJ)!,
-                BoardJobPhase.Hold => L10n.F("status.live.held", whoJ)!,
-                BoardJobPhase.Flipping => L10n.F("status.live.flip", whoJ)!,
+                _ when flip => L10n.F("status.live.flip", whoJ)!,
+                BoardJobPhase.Receiving or BoardJobPhase.Printing => L10n.F("status.live.printing", whoJ)!,
+                BoardJobPhase.Waiting => L10n.F("status.live.waiting", whoJ)!,
+                BoardJobPhase.Held => L10n.F("status.live.held", whoJ)!,
                 _ => L10n.F("status.live.notready", whoJ)!,
             };
             // Processing and Printing count as printing, Hold and Flipping need attention, and
             // everything else is Waiting.
-            HeroMode mode = phase is BoardJobPhase.Processing or BoardJobPhase.Printing ? HeroMode.Printing
-                : phase is BoardJobPhase.Hold or BoardJobPhase.Flipping ? HeroMode.Attention : HeroMode.Waiting;
+            HeroMode mode = flip ? HeroMode.Attention : phase is BoardJobPhase.Receiving or BoardJobPhase.Printing ? HeroMode.Printing
+                : phase is BoardJobPhase.Held ? HeroMode.Attention : HeroMode.Waiting;
             // The board's job name wins; only for our job does the local name fill in a blank.
             string doc = b.JobName.Length > 0 ? b.JobName : mine && local is not null ? local.Name : "";
             // A job that came through the remote service while we are on the local network says so.
@@ -346,7 +348,7 @@ public partial class JobsPage : System.Windows.Controls.UserControl
             var origin = (MachineFault)b.MachineFault;
             // A flip always gets the flip hint; otherwise only our own job brings a hold message,
             // from the local record.
-            string? hold = phase == BoardJobPhase.Flipping ? Hint("state.flip") : mine ? local?.Message : null;
+            string? hold = flip ? Hint("state.flip") : mine ? local?.Message : null;
             // Our job is keyed by its local id, so the key stays the same whether the local record
             // or the board reports it; any other job gets a key built from serial, job id, owner
             // and user, so two board jobs get different keys.
@@ -357,7 +359,7 @@ public partial class JobsPage : System.Windows.Controls.UserControl
         }
 
         // From here on the board reports no active job, so only our local record is left to speak.
-        if (local is { State: JobState.Processing or JobState.Sending })
+        if (local is { State: JobState.Rendering or JobState.Sending })
         {
             var who = L10n.T("status.you")!;
             return new Live(L10n.F("status.live.printing", who)!, who, local.Name, (uint)Math.Max(0, local.PagesPrinted), (uint)Math.Max(0, local.Pages),
@@ -374,9 +376,9 @@ public partial class JobsPage : System.Windows.Controls.UserControl
 
         // Waiting is shown as held (Attention, no Engine); Printing as printing with Engine set.
         // The local message becomes the hold text.
-        if (local is { State: JobState.Printing or JobState.Waiting })
+        if (local is { State: JobState.Printing or JobState.Held })
         {
-            bool held = local.State == JobState.Waiting;
+            bool held = local.State == JobState.Held;
             var who = L10n.T("status.you")!;
             return new Live(L10n.F(held ? "status.live.held" : "status.live.printing", who)!, who, local.Name,
                 (uint)Math.Max(0, local.PagesPrinted), (uint)Math.Max(0, local.Pages), false,
@@ -472,9 +474,9 @@ public partial class JobsPage : System.Windows.Controls.UserControl
             var b2 = b is null ? null : MachineState.From(b);
             // When the USB printer needs a hand, this branch is skipped and UsbHero gives the
             // fault with its hint.
-            if (!usb.NeedsHand && b2 is { Severity: Severity.Error or Severity.Blocked } && b2.Fault != MachineFault.None)
+            if (!usb.NeedsHand && b2 is { Severity: Severity.Error or Severity.Attention } && b2.Fault != MachineFault.None)
             {
-                mode = b2.Severity == Severity.Blocked ? HeroMode.Attention : HeroMode.Error;
+                mode = b2.Severity == Severity.Attention ? HeroMode.Attention : HeroMode.Error;
                 title = Short(L10n.T(b2.Key)!);
                 // The sub line names the held job, for example "job of you — report.pdf".
                 var who = job is null ? "" : L10n.F("status.job.of", job.Who)! + (job.Doc.Length > 0 ? " — " + job.Doc : "");
@@ -510,10 +512,10 @@ public partial class JobsPage : System.Windows.Controls.UserControl
             (mode, title, sub) = (HeroMode.Offline, L10n.T(st.Key)!, usb.OtherPrinter ? L10n.F("hint.offline.otherusb", OtherLabel(usb))! : Hint(st.Key) ?? "");
 
         // A fault on the machine gets the last word over any job.
-        else if (st.Severity is Severity.Error or Severity.Blocked && st.Fault != MachineFault.None)
+        else if (st.Severity is Severity.Error or Severity.Attention && st.Fault != MachineFault.None)
         {
             // Blocked means the user can clear it (Attention); Error is shown as an error.
-            mode = st.Severity == Severity.Blocked ? HeroMode.Attention : HeroMode.Error;
+            mode = st.Severity == Severity.Attention ? HeroMode.Attention : HeroMode.Error;
             title = Short(L10n.T(st.Key)!);
             var who = job is null ? "" : L10n.F("status.job.of", job.Who)! + (job.Doc.Length > 0 ? " — " + job.Doc : "");
             sub = string.Join("\n", new[] { Hint(st.Key) ?? "", who }.Where(x => x.Length > 0));
@@ -527,7 +529,7 @@ public partial class JobsPage : System.Windows.Controls.UserControl
             if (job.Mode == HeroMode.Attention && string.IsNullOrEmpty(job.Hold) && Hint("state.held") is { } heldHint)
                 sub = sub.Length > 0 ? sub + "\n" + heldHint : heldHint;
         }
-        else if (st.Severity == Severity.Ready)
+        else if (st.Severity == Severity.Ok)
         {
             // Ready states the route: remote when the board came that way and USB isn't ready, USB
             // when it is ready, Wi-Fi otherwise, with USB trouble or another USB printer in the
@@ -544,9 +546,9 @@ public partial class JobsPage : System.Windows.Controls.UserControl
             // Any severity not handled above maps to Waiting.
             mode = st.Severity switch
             {
-                Severity.Printing => HeroMode.Printing,
+                Severity.Busy => HeroMode.Printing,
                 Severity.Error => HeroMode.Error,
-                Severity.Blocked => HeroMode.Attention,
+                Severity.Attention => HeroMode.Attention,
                 _ => HeroMode.Waiting,
             };
             title = Short(L10n.T(st.Key)!);
@@ -565,21 +567,21 @@ public partial class JobsPage : System.Windows.Controls.UserControl
         // offline.
         bool sent = _app.Config.HasPrinter && st.Key != "state.offline";
         var phase = (BoardJobPhase)(b1?.JobPhase ?? 0);
-        bool mineHere = local1 is { Route: PrintRoute.Wifi, State: JobState.Processing or JobState.Sending };
+        bool mineHere = local1 is { Route: PrintRoute.Wifi, State: JobState.Rendering or JobState.Sending };
         // The pattern binds before && and || last: busy when the board prints a job that didn't
         // come over USB, or when our own Wi-Fi job is Processing or Sending.
-        bool wifiBusy = sent && (phase is BoardJobPhase.Processing or BoardJobPhase.Printing && b1?.JobVia != "usb" || mineHere);
+        bool wifiBusy = sent && (phase is BoardJobPhase.Receiving or BoardJobPhase.Printing && b1?.JobVia != "usb" || mineHere);
         bool usbBusy = usb.Connected && (local1 is { Route: PrintRoute.Usb } || b1 is { JobPhase: not 0, JobVia: "usb" });
         bool cloud = Cloud();
         // Through the remote service the board's phase is ignored and only our own Wi-Fi job marks
         // the link busy.
         if (cloud)
-            wifiBusy = sent && local1 is { Route: PrintRoute.Wifi, State: JobState.Processing or JobState.Sending or JobState.Printing };
+            wifiBusy = sent && local1 is { Route: PrintRoute.Wifi, State: JobState.Rendering or JobState.Sending or JobState.Printing };
         // A job that reached the machine through the remote service while we talk to it locally
         // lights the remote link instead.
         bool remoteJob = !cloud && sent && b1 is { ViaRemote: false, JobRemote: true, JobPhase: not 0 };
         if (remoteJob)
-            wifiBusy = phase is BoardJobPhase.Processing or BoardJobPhase.Printing;
+            wifiBusy = phase is BoardJobPhase.Receiving or BoardJobPhase.Printing;
         // The Wi-Fi tooltip shows route, SSID, signal and IP only when there is a board; the third
         // tooltip exists only for a remote job.
         Art.SetLinks(sent, wifiBusy, usb.Connected, usbBusy, cloud, remoteJob);
@@ -763,11 +765,11 @@ public partial class JobsPage : System.Windows.Controls.UserControl
         {
             var link = _app.Service.Link(cfg.PrinterSerial);
             // No board means no server; a board but no link record counts as reachable.
-            var grade = b is null ? HealthGrade.NoServer : (link?.Grade ?? HealthGrade.Reachable);
+            var grade = b is null ? HealthGrade.Down : (link?.Grade ?? HealthGrade.Unknown);
             // A busy link reads as printing; a reachable link adds no suffix; any other grade adds
             // the grade's text.
-            var via = b is not null && link?.Busy == true ? L10n.T("state.printing")! : (grade == HealthGrade.Reachable ? "" : RemoteText.Grade(grade)!);
-            FactsRight.Children.Add(Fact(L10n.T("fact.link")!, "LANTEBEX Cloud" + (via.Length > 0 ? "  ·  " + via : ""), grade == HealthGrade.Reachable || via == L10n.T("state.printing") ? green : RemoteText.GradeColor(grade), right: true));
+            var via = b is not null && link?.Busy == true ? L10n.T("state.printing")! : (grade == HealthGrade.Unknown ? "" : RemoteText.Grade(grade)!);
+            FactsRight.Children.Add(Fact(L10n.T("fact.link")!, "LANTEBEX Cloud" + (via.Length > 0 ? "  ·  " + via : ""), grade == HealthGrade.Unknown || via == L10n.T("state.printing") ? green : RemoteText.GradeColor(grade), right: true));
             // Lease time left shows only when the service holds a remote entry for this serial.
             if (_app.Service.RemoteEntry(cfg.PrinterSerial) is { } lent)
             {
@@ -793,11 +795,11 @@ public partial class JobsPage : System.Windows.Controls.UserControl
     private (HeroMode mode, string title, string hold) UsbHero(UsbState usb, string? readySubKey)
     {
         if (usb.Ready) return (HeroMode.Ready, L10n.T("hero.ready.usb")!, readySubKey is null ? "" : L10n.T(readySubKey)!);
-        if (usb.Condition == PrinterCondition.Error)
+        if (usb.Condition == PrinterCondition.ServiceError)
             return (HeroMode.Error, Short(L10n.T(usb.Key)!), "");
         return usb.NeedsHand
             ? (usb.Condition == PrinterCondition.Jam ? HeroMode.Error : HeroMode.Attention, Short(L10n.T(usb.Key)!), Hint(usb.Key) ?? "")
-            : (!usb.Printing && usb.Condition != PrinterCondition.Busy ? HeroMode.Waiting : HeroMode.Printing, Short(L10n.T(usb.Key)!), "");
+            : (!usb.Printing && usb.Condition != PrinterCondition.Warming ? HeroMode.Waiting : HeroMode.Printing, Short(L10n.T(usb.Key)!), "");
     }
 
     /// <summary>
@@ -870,7 +872,7 @@ public partial class JobsPage : System.Windows.Controls.UserControl
         int more = b is null ? 0 : Math.Max(0, b.QueueTotal - b.Queue.Count);
 
         // Our jobs the machine has not listed yet.
-        foreach (var j in mine.Where(j => (j.State is JobState.Received or JobState.Processing || j.Route == PrintRoute.Usb && j.State is JobState.Sending or JobState.Printing) && !matched.Contains(j.Id)).OrderBy(j => j.Created))
+        foreach (var j in mine.Where(j => (j.State is JobState.Queued or JobState.Rendering || j.Route == PrintRoute.Usb && j.State is JobState.Sending or JobState.Printing) && !matched.Contains(j.Id)).OrderBy(j => j.Created))
         {
             // A USB job that is Sending or Printing while the machine doesn't list it shows as
             // waiting.

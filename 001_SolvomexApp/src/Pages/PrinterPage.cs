@@ -342,10 +342,10 @@ public partial class PrinterPage : UserControl
         }
         else if (link is { Busy: true } && look?.Info != null)
         {
-            grade = HealthGrade.Busy;
+            grade = HealthGrade.Good;
             stateText = L10n.T("state.printing");
         }
-        else if (link != null && link.Grade != HealthGrade.Off && link.Ms is { } rt && look?.Info != null)
+        else if (link != null && link.Grade != HealthGrade.Unknown && link.Ms is { } rt && look?.Info != null)
         {
             grade = link.Grade;
             stateText = RemoteText.Grade(grade) + " · " + RemoteText.Ms(rt) + " ms";
@@ -362,7 +362,7 @@ public partial class PrinterPage : UserControl
                 _ => "check.short.server",
             });
         }
-        else { grade = HealthGrade.Off; stateText = "–"; }
+        else { grade = HealthGrade.Unknown; stateText = "–"; }
         AddRow(WifiRows, L10n.T("spec.cloud.state"), stateText, leadColor: RemoteText.GradeColor(grade));
         if (check != null)
         {
@@ -1185,12 +1185,12 @@ public partial class PrinterPage : UserControl
             fw.StatusFor(_app.Config.PrinterSerial) == FirmwareUpdater.Phase.Done,
             fw.StatusFor(_app.Config.PrinterSerial) == FirmwareUpdater.Phase.Copied,
             fw.StatusFor(_app.Config.PrinterSerial) == FirmwareUpdater.Phase.Failed,
-            fw.Offered, manifest != null, offer == FirmwareOfferKind.Published, fw.Drive != null);
+            fw.Offered, manifest != null, offer == FirmwareOfferKind.UpToDate, fw.Drive != null);
         switch (line)
         {
-            case Solvomex.Core.Update.FirmwareLineKind.Busy:
+            case Solvomex.Core.Update.FirmwareLineKind.Progress:
             {
-                string via = fw.Via switch { Solvomex.Core.Update.FirmwareVia.Usb => " · " + L10n.T("fw.via.usb"), Solvomex.Core.Update.FirmwareVia.Wifi => " · " + L10n.T("fw.via.wifi"), _ => "" };
+                string via = fw.Via switch { Solvomex.Core.Update.FirmwareVia.Cable => " · " + L10n.T("fw.via.usb"), Solvomex.Core.Update.FirmwareVia.Network => " · " + L10n.T("fw.via.wifi"), _ => "" };
                 text = fw.StatusFor(_app.Config.PrinterSerial) switch
                 {
                     FirmwareUpdater.Phase.Downloading => L10n.F("fw.downloading", fw.Percent),
@@ -1204,11 +1204,11 @@ public partial class PrinterPage : UserControl
                 if (fw.CanCancel) action = CancelButton(fw);
                 break;
             }
-            case Solvomex.Core.Update.FirmwareLineKind.PrinterBusy:
+            case Solvomex.Core.Update.FirmwareLineKind.OtherUpdating:
                 text = L10n.State(MachineState.From(_fwInfo));
                 color = Palette.Info;
                 break;
-            case Solvomex.Core.Update.FirmwareLineKind.Checking:
+            case Solvomex.Core.Update.FirmwareLineKind.CheckingRelease:
                 text = L10n.T("fw.checking.release");
                 color = Palette.Info;
                 break;
@@ -1227,15 +1227,15 @@ public partial class PrinterPage : UserControl
                 keepTip = true;
                 action = OfferButton(fw, offer, manifest); // a failed copy offers to redo it
                 break;
-            case Solvomex.Core.Update.FirmwareLineKind.OfferUpdate:
+            case Solvomex.Core.Update.FirmwareLineKind.Offered:
                 text = installed + " → " + manifest!.Version;
                 tip = L10n.F("fw.update.tip", manifest.Version);
                 color = Palette.Deep;
-                if (fw.Drive == null && offer == FirmwareOfferKind.CopyLocal) { text += "  ·  " + L10n.T("fw.cable.once"); keepTip = true; }
-                if (fw.Drive == null && offer == FirmwareOfferKind.CopyOnly) { text += "  ·  " + L10n.T("fw.cable.only"); keepTip = true; }
+                if (fw.Drive == null && offer == FirmwareOfferKind.CableOnce) { text += "  ·  " + L10n.T("fw.cable.once"); keepTip = true; }
+                if (fw.Drive == null && offer == FirmwareOfferKind.CableOnly) { text += "  ·  " + L10n.T("fw.cable.only"); keepTip = true; }
                 action = OfferButton(fw, offer, manifest);
                 break;
-            case Solvomex.Core.Update.FirmwareLineKind.Current:
+            case Solvomex.Core.Update.FirmwareLineKind.UpToDate:
                 text = installed + "  ✓";
                 tip = L10n.T("fw.latest.tip");
                 break;
@@ -1251,7 +1251,7 @@ public partial class PrinterPage : UserControl
         if (fw.CheckFailed && Solvomex.Core.Update.FirmwareLine.CheckFailedApplies(line))
         {
             // The retry's failure says so, without taking the last good answer away.
-            text = line == Solvomex.Core.Update.FirmwareLineKind.OfferUpdate && manifest != null ? installed + " → " + manifest.Version : installed;
+            text = line == Solvomex.Core.Update.FirmwareLineKind.Offered && manifest != null ? installed + " → " + manifest.Version : installed;
             text = text.Length > 0 ? text + "  ·  " + L10n.T("fw.check.failed") : L10n.T("fw.check.failed");
             color = Palette.Bad;
             keepTip = true;
@@ -1299,9 +1299,9 @@ public partial class PrinterPage : UserControl
         }
 
         if (m == null) return null;
-        if (f.Drive != null && offer != FirmwareOfferKind.ReapplySecretDrive) return Small(L10n.T("fw.drive.copy"), () => AskCopy(f, m));
-        if (offer == FirmwareOfferKind.ReapplySecretDrive) return Small(L10n.T("fw.update"), () => AskUpdate(f, m));
-        if (offer is FirmwareOfferKind.CopyLocal or FirmwareOfferKind.CopyOnly)
+        if (f.Drive != null && offer != FirmwareOfferKind.Network) return Small(L10n.T("fw.drive.copy"), () => AskCopy(f, m));
+        if (offer == FirmwareOfferKind.Network) return Small(L10n.T("fw.update"), () => AskUpdate(f, m));
+        if (offer is FirmwareOfferKind.CableOnce or FirmwareOfferKind.CableOnly)
             return Small(L10n.T("fw.how"), () => ShowSteps(offer, m));
         return null;
     }

@@ -123,12 +123,12 @@ internal static class Winspool
             {
                 int first = Marshal.GetLastWin32Error();
                 if (first != 122)
-                    return QueueMigration.ReadFailure(first) == QueueMigration.DefaultRead.Absent;
+                    return QueueMigration.ReadFailure(first) == QueueMigration.DefaultRead.None;
             }
             if (size <= 0) return false;
             char[] buf = new char[size];
             if (!GetDefaultPrinter(buf, ref size))
-                return QueueMigration.ReadFailure(Marshal.GetLastWin32Error()) == QueueMigration.DefaultRead.Absent;
+                return QueueMigration.ReadFailure(Marshal.GetLastWin32Error()) == QueueMigration.DefaultRead.None;
             string n = new string(buf).TrimEnd('\0');
             name = n.Length == 0 ? null : n;
             return true;

@@ -220,15 +220,15 @@ public sealed partial class FirmwareUpdater
     /// <summary>What apply should do about this printer right now - the refusal
     /// lives in <see cref="FirmwareOffer"/>, the one every view and the force read.</summary>
     public FirmwareOfferKind Offer => !_app.Config.HasPrinter
-        ? FirmwareOfferKind.NotOffered
+        ? FirmwareOfferKind.Unknown
         : FirmwareOffer.Decide(Manifest, Network, Cable,
             _app.Config.FirmwareRolledBack.GetValueOrDefault(_app.Config.PrinterSerial.ToUpperInvariant()),
             // "no release here" is the file's confirmed absence; a version that
             // should have one and does not is unknown, not downloadable
             _empty.Contains(Channel));
 
-    /// <summary>An update, a change or a reinstall is offered for the printer.</summary>
-    public bool Offered => Offer is FirmwareOfferKind.Update or FirmwareOfferKind.Change or FirmwareOfferKind.Reinstall;
+    /// <summary>A newer release is offered for the printer, over the network or by cable.</summary>
+    public bool Offered => Offer is FirmwareOfferKind.Network or FirmwareOfferKind.CableOnce or FirmwareOfferKind.CableOnly;
 
     /// <summary>The printer is required to update before it prints again.</summary>
     public bool Forced => Required() == true;
@@ -270,7 +270,7 @@ public sealed partial class FirmwareUpdater
         bool? required = Required();
         // the answer not in yet - get the release's file in the background
         if (required is null && !Busy && !_prefetching
-            && Manifest is { } fetch && Offer == FirmwareOfferKind.Update
+            && Manifest is { } fetch && Offer == FirmwareOfferKind.Network
             && _file?.Manifest != fetch
             && _prefetchFailed != fetch.Version
             && (Network ?? Cable) is not null)      // the release is questioned over the printer's network
@@ -401,9 +401,9 @@ public sealed partial class FirmwareUpdater
                     if (!live) return;
                     SetPhase(p.Stage switch
                     {
-                        OtaStage.Prepare => Phase.Checking,
-                        OtaStage.Upload => Phase.Uploading,
-                        OtaStage.Verify => Phase.Verifying,
+                        OtaStage.Checking => Phase.Checking,
+                        OtaStage.Uploading => Phase.Uploading,
+                        OtaStage.Verifying => Phase.Verifying,
                         _ => Phase.Restarting,
                     }, p.Percent);
                 }),
