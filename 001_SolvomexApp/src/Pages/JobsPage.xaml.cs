@@ -253,7 +253,7 @@ public partial class JobsPage : System.Windows.Controls.UserControl
 
     /// <summary>
     /// Order of preference: our USB job unless it is queued behind another, then the job the board
-    /// reports, then our local job in Processing/Sending, flipping, or Printing/Waiting. Null means
+    /// reports, then our local job in Rendering/Sending, flipping, or Printing/Held. Null means
     /// nothing is live, and RenderHero then falls back to the machine's state.
     /// </summary>
     private Live? LiveJob()
@@ -273,7 +273,7 @@ public partial class JobsPage : System.Windows.Controls.UserControl
         // Our USB job has not started and the machine is busy with another one: the machine's job leads.
         var usbQueued = local is { Route: PrintRoute.Usb, PagesPrinted: 0 } && local.State != JobState.Held && b is { JobPhase: not 0 } && (local.BoardId == 0 || b.JobId != local.BoardId);
 
-        // usbQueued is true when our USB job has printed nothing, isn't Waiting, and the board
+        // usbQueued is true when our USB job has printed nothing, isn't Held, and the board
         // reports an active job that isn't linked to ours (BoardId 0 or a different JobId).
         // Example: our job has BoardId 7 and the board reports JobId 9; then the board's job
         // leads.
@@ -286,12 +286,12 @@ public partial class JobsPage : System.Windows.Controls.UserControl
             // wrap to a value near 4 billion.
             var usbDone = (uint)Math.Max(0, local.PagesPrinted);
             var usbTotal = (uint)Math.Max(0, local.Pages);
-            // A flip comes before the Waiting check, so a duplex job waiting for the stack to be
+            // A flip comes before the Held check, so a duplex job waiting for the stack to be
             // turned shows the flip text and hint.
             if (local.Flipping)
                 return new Live(L10n.F("status.live.flip", who)!, who, usbDoc, usbDone, usbTotal,
                     false, HeroMode.Attention, local, Hint("state.flip"), Key: "L:" + local.Id);
-            // A Waiting job names its state key's fault when it has one and shows "held"
+            // A Held job names its state key's fault when it has one and shows "held"
             // otherwise; only "state.service" makes it an error. The sub line prefers the hint for
             // the key, then the job's own message.
             if (local.State == JobState.Held)
@@ -302,7 +302,7 @@ public partial class JobsPage : System.Windows.Controls.UserControl
             if (stateKey.Length > 0)
                 return new Live(Short(L10n.T(stateKey)!), who, usbDoc, usbDone, usbTotal,
                     false, HeroMode.Waiting, local, Hint(stateKey), Key: "L:" + local.Id);
-            // Engine is true only in the Printing state, so Processing or Sending never reads as
+            // Engine is true only in the Printing state, so Rendering or Sending never reads as
             // the engine running.
             return new Live(L10n.F("status.live.printing", who)!, who, usbDoc, usbDone, usbTotal,
                 false, HeroMode.Printing, local, null, Key: "L:" + local.Id, Engine: local.State == JobState.Printing);
@@ -313,7 +313,7 @@ public partial class JobsPage : System.Windows.Controls.UserControl
         {
             // && binds tighter than ||: ours if our BoardId equals the board's JobId, or the
             // board's user is us, or the board names no user while our Wi-Fi job is Sending,
-            // Printing or Waiting.
+            // Printing or Held.
             var mine = local is { BoardId: not 0 } && b.JobId == local.BoardId || IsMe(b.JobUser)
                 || (b.JobUser.Length == 0 && local is { Route: PrintRoute.Wifi } && local.State is JobState.Sending or JobState.Printing or JobState.Held);
             var whoJ = mine ? L10n.T("status.you")! : Who(b.JobUser, b.JobOwner);
@@ -330,7 +330,7 @@ public partial class JobsPage : System.Windows.Controls.UserControl
                 BoardJobPhase.Held => L10n.F("status.live.held", whoJ)!,
                 _ => L10n.F("status.live.notready", whoJ)!,
             };
-            // Processing and Printing count as printing, Hold and Flipping need attention, and
+            // Receiving and Printing count as printing, Held and a flip need attention, and
             // everything else is Waiting.
             HeroMode mode = flip ? HeroMode.Attention : phase is BoardJobPhase.Receiving or BoardJobPhase.Printing ? HeroMode.Printing
                 : phase is BoardJobPhase.Held ? HeroMode.Attention : HeroMode.Waiting;
@@ -374,7 +374,7 @@ public partial class JobsPage : System.Windows.Controls.UserControl
                 false, HeroMode.Attention, local, Hint("state.flip"), Key: "L:" + local.Id);
         }
 
-        // Waiting is shown as held (Attention, no Engine); Printing as printing with Engine set.
+        // Held is shown as held (Attention, no Engine); Printing as printing with Engine set.
         // The local message becomes the hold text.
         if (local is { State: JobState.Printing or JobState.Held })
         {
@@ -514,7 +514,7 @@ public partial class JobsPage : System.Windows.Controls.UserControl
         // A fault on the machine gets the last word over any job.
         else if (st.Severity is Severity.Error or Severity.Attention && st.Fault != MachineFault.None)
         {
-            // Blocked means the user can clear it (Attention); Error is shown as an error.
+            // Attention means the user can clear it; Error is shown as an error.
             mode = st.Severity == Severity.Attention ? HeroMode.Attention : HeroMode.Error;
             title = Short(L10n.T(st.Key)!);
             var who = job is null ? "" : L10n.F("status.job.of", job.Who)! + (job.Doc.Length > 0 ? " — " + job.Doc : "");
@@ -569,7 +569,7 @@ public partial class JobsPage : System.Windows.Controls.UserControl
         var phase = (BoardJobPhase)(b1?.JobPhase ?? 0);
         bool mineHere = local1 is { Route: PrintRoute.Wifi, State: JobState.Rendering or JobState.Sending };
         // The pattern binds before && and || last: busy when the board prints a job that didn't
-        // come over USB, or when our own Wi-Fi job is Processing or Sending.
+        // come over USB, or when our own Wi-Fi job is Rendering or Sending.
         bool wifiBusy = sent && (phase is BoardJobPhase.Receiving or BoardJobPhase.Printing && b1?.JobVia != "usb" || mineHere);
         bool usbBusy = usb.Connected && (local1 is { Route: PrintRoute.Usb } || b1 is { JobPhase: not 0, JobVia: "usb" });
         bool cloud = Cloud();
