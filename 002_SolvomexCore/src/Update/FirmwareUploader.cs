@@ -1,7 +1,5 @@
 using System.Diagnostics;
-using System.Net.Sockets;
 using Solvomex.Core.Discovery;
-using Solvomex.Core.Npl;
 using Solvomex.Core.Service;
 
 namespace Solvomex.Core.Update;
@@ -21,60 +19,8 @@ public sealed class FirmwareUploader
     public TimeSpan RebootWindow { get; init; } = TimeSpan.FromSeconds(120);
     public TimeSpan NotTakenGrace { get; init; } = TimeSpan.FromSeconds(6);
 
-    /// <summary>Bytes of the file per FIRMWARE_DATA frame.</summary>
-    public const int Chunk = 4096;
-
-    /// <summary>
-    /// Sends the file to the printer over a link from <paramref name="connect"/> (HELLO, serial check,
-    /// FIRMWARE_BEGIN, the data, FIRMWARE_RESULT), then watches it restart on the new version through
-    /// <paramref name="probe"/>. A refusal comes back with the printer's code (<see cref="OtaCode"/>).
-    /// </summary>
-    public async Task<OtaResult> UpdateAsync(Func<CancellationToken, Task<INplLink>> connect,
-        Func<CancellationToken, Task<BoardInfo?>> probe, string serial, FirmwareFile file)
-    {
-        var ct = CancellationToken.None;
-        Report(OtaStage.Checking, 0);
-        BoardInfo? before;
-        try { before = await probe(ct).ConfigureAwait(false); }
-        catch (Exception e) when (e is not OperationCanceledException) { before = null; }
-        // The printer's uptime at this moment tells a restart from a printer that stayed up.
-        var since = Stopwatch.StartNew();
-        string old;
-        NplFwResult? res = null;
-        try
-        {
-            using var link = await connect(ct).ConfigureAwait(false);
-            var c = link.Client;
-            var hello = await c.HelloAsync("SOLVOMEX-Windows-firmware", ct).ConfigureAwait(false);
-            if (!SameSerial(hello.Serial, serial))
-                return Fail(OtaCode.Unreachable, $"the link answers as printer {hello.Serial}, not {serial}");
-            old = before?.Firmware is { Length: > 0 } f ? f : hello.Firmware;
-            var bytes = file.Bytes.ToArray();
-            if (await c.FirmwareBeginAsync(bytes.Length, ct).ConfigureAwait(false) is { } no)
-                return Fail(no.Code, no.Message);
-            for (int off = 0; off < bytes.Length && res is null;)
-            {
-                int n = Math.Min(Chunk, bytes.Length - off);
-                c.FirmwareData(bytes, off, n);
-                off += n;
-                Report(OtaStage.Uploading, (int)(100L * off / bytes.Length));
-                res = c.TakeEarlyFwResult();
-            }
-            Report(OtaStage.Verifying, 100);
-            res ??= await c.FirmwareResultAsync(AnswerTimeout, ct).ConfigureAwait(false);
-            if (res is { Ok: false }) return Fail(res.Code, res.Message);
-        }
-        catch (Exception e) when (e is IOException or SocketException or TimeoutException)
-        {
-            return Fail(OtaCode.Connection, e.Message);
-        }
-        // No answer after the data: the printer may have taken the file all the same.
-        return await WatchAsync(probe, serial, old, file.Manifest.Version, before?.UptimeSeconds ?? 0, since, res is null, ct)
-            .ConfigureAwait(false);
-    }
-
     private async Task<OtaResult> WatchAsync(
-        Func<CancellationToken, Task<BoardInfo?>> probe,
+        Func<CancellationToken, Task<BoardInfo>> probe,
         string serial,
         string oldVersion,
         string newVersion,
