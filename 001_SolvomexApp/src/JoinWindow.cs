@@ -45,7 +45,7 @@ public sealed class JoinWindow : Window
         _link.BorderThickness = new Thickness(1.2);
         _link.BorderBrush = Palette.Brush(Palette.Purple);
         _link.Template = PrintFileWindow.RoundedBox(withFocus: true);
-        _link.TextChanged += (_, _) => { if (!_busy && !_done) Show("", Palette.Muted); };
+        _link.TextChanged += (_, _) => { if (!_busy && !_done) Say("", Palette.Muted); };
         _paste = PrintFileWindow.Btn(L10n.T("remote.join.paste"), primary: false, () => { if (Clipboard.ContainsText()) _link.Text = Clipboard.GetText().Trim(); });
         _paste.Margin = new Thickness(0, 8, 0, 0);
         _paste.HorizontalAlignment = HorizontalAlignment.Left;
@@ -56,7 +56,7 @@ public sealed class JoinWindow : Window
         _join.Margin = new Thickness(10, 0, 0, 0);
         panel.Children.Add(PrintFileWindow.Buttons(PrintFileWindow.Btn(L10n.T("remote.cancel"), primary: false, Close), _join));
         Content = panel;
-        Show("", Palette.Muted);
+        Say("", Palette.Muted);
         PreviewKeyDown += (_, e) =>
         {
             if (e.Key == Key.Escape) { Close(); e.Handled = true; }
@@ -74,7 +74,7 @@ public sealed class JoinWindow : Window
         w.ShowDialog();
     }
 
-    private void Show(string text, Color color)
+    private void Say(string text, Color color)
     {
         _state.Text = text;
         _state.Foreground = Palette.Brush(color);
@@ -89,9 +89,9 @@ public sealed class JoinWindow : Window
         if (_busy) return;
         if (_done) { Close(); return; }
         var invite = RemoteWire.ParseInvite(_link.Text);
-        if (invite is null) { Show(L10n.T("remote.join.bad"), Palette.Bad); return; }
+        if (invite is null) { Say(L10n.T("remote.join.bad"), Palette.Bad); return; }
         _busy = true;
-        Show(L10n.T("remote.join.asking"), Palette.Muted);
+        Say(L10n.T("remote.join.asking"), Palette.Muted);
         string text;
         Color color = Palette.Bad;
         try
@@ -113,7 +113,7 @@ public sealed class JoinWindow : Window
             text = L10n.T("remote.join.nonet");
         }
         finally { _busy = false; }
-        Show(text, color);
+        Say(text, color);
     }
 
     /// <summary>What the printer's "no" means to the person who asked.</summary>

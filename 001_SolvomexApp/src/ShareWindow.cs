@@ -80,7 +80,7 @@ public sealed class ShareWindow : Window
         _make.Margin = new Thickness(10, 0, 0, 0);
         panel.Children.Add(PrintFileWindow.Buttons(_withdraw, _make));
         Content = panel;
-        Show("", Palette.Muted);
+        Say("", Palette.Muted);
         PreviewKeyDown += (_, e) => { if (e.Key == Key.Escape) { Close(); e.Handled = true; } };
         Closed += (_, _) => _cts.Cancel();
     }
@@ -93,7 +93,7 @@ public sealed class ShareWindow : Window
         w.ShowDialog();
     }
 
-    private void Show(string text, Color color)
+    private void Say(string text, Color color)
     {
         _state.Text = text;
         _state.Foreground = Palette.Brush(color);
@@ -113,7 +113,7 @@ public sealed class ShareWindow : Window
     {
         if (_busy) return;
         _busy = true;
-        Show(L10n.T("remote.share.asking"), Palette.Muted);
+        Say(L10n.T("remote.share.asking"), Palette.Muted);
         string text = "";
         Color color = Palette.Bad;
         try
@@ -137,7 +137,7 @@ public sealed class ShareWindow : Window
             _link.Text = invite.WebLink;
             _valid.Text = L10n.F("remote.share.valid", RemoteText.Span(TimeSpan.FromSeconds(ok.LifeS)));
             _made.Visibility = Visibility.Visible;
-            Then("remote.share.copy", () => { Clipboard.SetText(_link.Text); Show(L10n.T("remote.share.copied"), Palette.Good); });
+            Then("remote.share.copy", () => { Clipboard.SetText(_link.Text); Say(L10n.T("remote.share.copied"), Palette.Good); });
         }
         catch (RemoteRefusedException e) { text = JoinWindow.Refusal(e.Welcome.Verdict); }
         catch (OperationCanceledException) { }
@@ -149,7 +149,7 @@ public sealed class ShareWindow : Window
         finally
         {
             _busy = false;
-            Show(text, color);
+            Say(text, color);
         }
     }
 
@@ -157,7 +157,7 @@ public sealed class ShareWindow : Window
     {
         if (_busy) return;
         _busy = true;
-        Show("", Palette.Muted);
+        Say("", Palette.Muted);
         string text = "";
         try
         {
@@ -174,7 +174,7 @@ public sealed class ShareWindow : Window
         finally
         {
             _busy = false;
-            if (IsLoaded) Show(text, Palette.Bad);
+            if (IsLoaded) Say(text, Palette.Bad);
         }
     }
 }
