@@ -137,7 +137,12 @@ public sealed class ShareWindow : Window
             _link.Text = invite.WebLink;
             _valid.Text = L10n.F("remote.share.valid", RemoteText.Span(TimeSpan.FromSeconds(ok.LifeS)));
             _made.Visibility = Visibility.Visible;
-            Then("remote.share.copy", () => { Clipboard.SetText(_link.Text); Say(L10n.T("remote.share.copied"), Palette.Good); });
+            Then("remote.share.copy", () =>
+            {
+                Clipboard.SetText(_link.Text);
+                Say(L10n.T("remote.share.copied"), Palette.Good);
+                Then("remote.join.done", Close);
+            });
         }
         catch (RemoteRefusedException e) { text = JoinWindow.Refusal(e.Welcome.Verdict); }
         catch (OperationCanceledException) { }
