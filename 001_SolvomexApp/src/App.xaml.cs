@@ -43,6 +43,7 @@ public partial class App : System.Windows.Application
     PrintService? _service;
     TrayIcon? _tray;
     MainWindow? _window;
+    DuplexWindow? _flip;
     readonly System.Collections.Generic.List<System.Threading.EventWaitHandle> _handles = [];
     readonly System.Collections.Generic.List<System.Threading.RegisteredWaitHandle> _waits = [];
     System.Windows.Threading.DispatcherTimer? _stateTimer;
@@ -230,6 +231,17 @@ public partial class App : System.Windows.Application
 
             // The printer needs a firmware release before this job - offer it with the window rather than leave the job quietly waiting.
             if (r.MessageKey == "job.fwneeded" && _raisedFor.Add(r.Id + ":fw")) ShowWindow();
+
+            // A manual-duplex job waits for its stack to be turned: the prompt stays up until the job goes on.
+            var flipping = r.Flipping && !r.IsTerminal;
+            if (flipping && _flip is null)
+            {
+                _flip = new DuplexWindow(this, r);
+                _flip.Closed += (_, _) => _flip = null;
+                if (_window is { IsVisible: true }) _flip.Owner = _window; else _flip.WindowStartupLocation = WindowStartupLocation.CenterScreen;
+                _flip.Show();
+            }
+            else if (!flipping && _flip?.JobId == r.Id) _flip.Dismiss();
 
             if (r.IsTerminal && r.State != JobState.NeedsHandling)
                 _raisedFor.RemoveWhere(k => k.StartsWith(r.Id + ":", StringComparison.Ordinal));

@@ -49,7 +49,7 @@ internal static class Program
 
         // ── Driver ─────────────────────────────────────────────────────────
         var tray = args.Contains("--tray");
-        var invite = args.FirstOrDefault(a => a.StartsWith("mtcprinter:",
+        var invite = args.FirstOrDefault(a => a.StartsWith(Setup.PrinterSetup.InviteScheme + ":",
                                              StringComparison.OrdinalIgnoreCase));
 
         // The first start after an update waits until setup has finished.
