@@ -71,7 +71,7 @@ public sealed class SelfUpdater
         if (LastCheck is null || DateTime.Now - LastCheck.Value > StaleOnOpen) _ = CheckAsync();
     }
 
-    /// <summary>From the overlay's button: the failed download or install again, else a new check.</summary>
+    /// <summary>From the overlay's button, after a download that failed: the release again, else a new check.</summary>
     public void Retry()
     {
         if (Status == Phase.Error && Manifest is not null) { Set(Phase.Pending); _ = InstallWhenIdleAsync(); }
@@ -103,7 +103,7 @@ public sealed class SelfUpdater
             LastCheck = DateTime.Now;
             Log.Warn($"selfupdate: check failed: {e.Message}");
             Error = e.Message;
-            Set(Phase.Failed);
+            Set(Phase.Error);
         }
     }
 
@@ -124,18 +124,28 @@ public sealed class SelfUpdater
                 // A job that came in meanwhile prints first; the file waits.
                 if (!_app.Service.IsIdle) { Set(Phase.Pending); _idle.Start(); return; }
             }
-            Set(Phase.Installing);
-            Log.Info($"selfupdate: running the installer of {m.Version}");
-            using var p = Process.Start(new ProcessStartInfo(_file, InstallerArgs) { UseShellExecute = true })!;
+        }
+        catch (Exception e)
+        {
+            Log.Warn($"selfupdate: download of {m.Version} failed: {e.Message}");
+            Error = e.Message;
+            Set(Phase.Error);
+            return;
+        }
+        Set(Phase.Installing);
+        Log.Info($"selfupdate: running the installer of {m.Version}");
+        try
+        {
+            using var p = Process.Start(new ProcessStartInfo(_file!, InstallerArgs) { UseShellExecute = true })!;
             await p.WaitForExitAsync();
             // A finished installer closes this program and starts the new one; one that stopped short leaves it here.
             if (p.ExitCode != 0) throw new InvalidOperationException($"the installer stopped (code {p.ExitCode})");
         }
-        catch (Exception e)
+        catch (Exception e)      // also a refused elevation
         {
-            Log.Warn($"selfupdate: {m.Version}: {e.Message}");
+            Log.Warn($"selfupdate: install of {m.Version} failed: {e.Message}");
             Error = e.Message;
-            Set(Phase.Error);
+            Set(Phase.Failed);
         }
     }
 
