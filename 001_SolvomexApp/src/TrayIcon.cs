@@ -95,7 +95,7 @@ internal sealed class TrayIcon : IDisposable
     private void Toggle()
     {
         if (_app.InDialog) return;
-        if (_app.MainWindowOrNull is { IsVisible: true, WindowState: not System.Windows.WindowState.Minimized } w) w.Close();   // hides (MainWindow.Closing)
+        if (_app.WindowVisible && _app.MainWindowOrNull is { WindowState: not System.Windows.WindowState.Minimized } w) w.Close();   // hides (MainWindow.Closing)
         else _app.ShowWindow();
     }
 
