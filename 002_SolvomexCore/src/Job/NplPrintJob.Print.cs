@@ -13,6 +13,7 @@ using Solvomex.Core.Discovery;
 using Solvomex.Core.Npl;
 using Solvomex.Core.Render;
 using Solvomex.Core.Service;
+using Solvomex.Core.Usb;
 
 namespace Solvomex.Core.Job;
 
@@ -54,8 +55,10 @@ public sealed partial class NplPrintJob
                     ticket = w.Ticket;
                     if (asks++ % Math.Max(1, StatusEveryAsks) == 0)
                     {
-                        ahead = BoardInfo.Parse(await q.StatusAsync(token).ConfigureAwait(false)).JobUser;
+                        var board = BoardInfo.Parse(await q.StatusAsync(token).ConfigureAwait(false));
                         LastAnsweredUtc = DateTime.UtcNow;
+                        ahead = board.JobUser;
+                        _lineCondition = PrinterConditions.Of(board);
                     }
                     Report("queued", 0, _pages, 0, $"{w.Position} job(s) ahead at the printer"
                         + (ahead.Length > 0 ? $", now printing for {ahead}" : ""));

@@ -1,0 +1,129 @@
+// A stand-in for the printer's remote-printing list (RM_GET/RM_SET/RM_INVITE/RM_DEVICE), for tests:
+// an in-memory list of the devices allowed to print from outside, their blocklist and the open
+// invite. There is no relay here: devices join through Add, which plays the relay's part.
+using System.Security.Cryptography;
+using Solvomex.Core.Npl;
+
+namespace PrinterStandIn;
+
+public sealed class RemoteList
+{
+    private readonly object _gate = new();
+    private readonly List<RmDevice> _devices = new();
+    private readonly List<byte[]> _blocked = new();
+    private readonly string _serial;
+    private RmInviteOk? _invite;
+
+    public const int MaxDevices = 8;
+    public bool On { get; private set; }
+    /// <summary>The link to the relay as RM_INFO reports it (NplSpec.Rmw*); none here.</summary>
+    public byte Link { get; set; } = NplSpec.RmwNone;
+    public uint Joins { get; private set; }
+    public string Id => On ? "RM-" + _serial : "";
+    public RmInviteOk? Invite { get { lock (_gate) return _invite; } }
+    public IReadOnlyList<RmDevice> Devices { get { lock (_gate) return _devices.ToList(); } }
+
+    public RemoteList(string serial) => _serial = serial;
+
+    private static uint Now => (uint)DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+
+    /// <summary>A device joins (what the relay would do after an invite); the invite is used up.</summary>
+    public void Add(byte[] fp, string name, byte kind = 1, byte dur = NplSpec.Dur1H)
+    {
+        lock (_gate)
+        {
+            _devices.RemoveAll(d => d.Fp.AsSpan().SequenceEqual(fp));
+            _devices.Add(new RmDevice(fp, name, kind, Until(dur), Now, Now));
+            _invite = null;
+            Joins++;
+        }
+    }
+
+    private static uint Until(byte dur) => dur switch
+    {
+        NplSpec.Dur15M => Now + 15 * 60,
+        NplSpec.Dur1H => Now + 3600,
+        NplSpec.Dur1Month => Now + 30 * 86400,
+        _ => 0,   // forever
+    };
+
+    /// <summary>RM_INFO: state, devices, blocked count, log, joins, then health, seen and blocked lists.</summary>
+    public byte[] Info()
+    {
+        lock (_gate)
+        {
+            var w = new NplWriter(NplSpec.RmInfo).U8(On ? (byte)1 : (byte)0).U8(Link).U32(Now).Str(Id)
+                .U8((byte)_devices.Count);
+            foreach (var d in _devices) w.Bytes(d.Fp).Str(d.Name).U8(d.Kind).U32(d.Until).U32(d.Added).U32(d.Last);
+            w.U8((byte)_blocked.Count).U8(0).U32(Joins).U8(0);
+            // Health with nothing measured (no relay), nobody seen, then the blocklist.
+            w.U8(1).U16(0xFFFF).U16(0xFFFF).U16(0xFFFF).U32(0).U16(0).U32(0).U8(0).Str("").Str("");
+            w.U8(0).U8((byte)_blocked.Count);
+            foreach (var b in _blocked) w.Bytes(b);
+            return w.ToArray();
+        }
+    }
+
+    public byte[] Set(byte op)
+    {
+        lock (_gate)
+        {
+            switch (op)
+            {
+                case NplSpec.RmOff: On = false; _invite = null; break;
+                case NplSpec.RmOn: On = true; break;
+                case NplSpec.RmWipe: On = false; _invite = null; _devices.Clear(); _blocked.Clear(); break;
+                default: return Done(NplSpec.RmSet, NplSpec.RmcBad, $"no such switch {op}");
+            }
+            return Done(NplSpec.RmSet, NplSpec.RmcOk, "");
+        }
+    }
+
+    public byte[] OpenInvite(byte dur)
+    {
+        lock (_gate)
+        {
+            if (dur == NplSpec.DurCancel) { _invite = null; return Done(NplSpec.RmInvite, NplSpec.RmcOk, ""); }
+            if (!On) return Done(NplSpec.RmInvite, NplSpec.RmcOff, "remote printing is off");
+            if (dur > NplSpec.DurForever) return Done(NplSpec.RmInvite, NplSpec.RmcBad, $"no such duration {dur}");
+            if (_devices.Count >= MaxDevices) return Done(NplSpec.RmInvite, NplSpec.RmcFull, "the device list is full");
+            _invite = new RmInviteOk(Id, RandomNumberGenerator.GetBytes(32), RandomNumberGenerator.GetBytes(16), 600);
+            return new NplWriter(NplSpec.RmInviteOk).Str(_invite.Id).Bytes(_invite.Key).Bytes(_invite.Code)
+                .U16((ushort)_invite.LifeS).ToArray();
+        }
+    }
+
+    public byte[] Device(byte op, byte[] fp, byte dur)
+    {
+        lock (_gate)
+        {
+            bool Same(byte[] x) => x.AsSpan().SequenceEqual(fp);
+            if (op == NplSpec.RmUnblockOld)
+            {
+                _blocked.RemoveAll(b => !_devices.Any(d => d.Fp.AsSpan().SequenceEqual(b)));
+                return Done(NplSpec.RmDevice, NplSpec.RmcOk, "");
+            }
+            var i = _devices.FindIndex(d => Same(d.Fp));
+            if (op == NplSpec.RmUnblock)
+                return _blocked.RemoveAll(Same) > 0
+                    ? Done(NplSpec.RmDevice, NplSpec.RmcOk, "")
+                    : Done(NplSpec.RmDevice, NplSpec.RmcNoDevice, "that device is not blocked");
+            if (i < 0) return Done(NplSpec.RmDevice, NplSpec.RmcNoDevice, "no such device");
+            switch (op)
+            {
+                case NplSpec.RmExtend:
+                    if (dur is < NplSpec.Dur15M or > NplSpec.DurForever)
+                        return Done(NplSpec.RmDevice, NplSpec.RmcNoTime, $"no such duration {dur}");
+                    _devices[i] = _devices[i] with { Until = Until(dur) };
+                    break;
+                case NplSpec.RmRemove: _devices.RemoveAt(i); break;
+                case NplSpec.RmBlock: if (!_blocked.Any(Same)) _blocked.Add(fp); break;
+                default: return Done(NplSpec.RmDevice, NplSpec.RmcBad, $"no such operation {op}");
+            }
+            return Done(NplSpec.RmDevice, NplSpec.RmcOk, "");
+        }
+    }
+
+    private static byte[] Done(byte of, byte code, string message) =>
+        new NplWriter(NplSpec.RmDone).U8(of).U8(code).Str(message).ToArray();
+}
