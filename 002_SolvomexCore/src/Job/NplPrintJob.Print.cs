@@ -64,7 +64,7 @@ public sealed partial class NplPrintJob
                         + (ahead.Length > 0 ? $", now printing for {ahead}" : ""));
                     if (q.Proto3 && QueueDue() is { } frame) q.Connection.Send(frame);
                     if (!link.KeepWhileQueued) Drop(ref link);
-                    await Task.Delay(Math.Max(50, w.RetryMs), token).ConfigureAwait(false);
+                    await Task.Delay(w.RetryMs, token).ConfigureAwait(false);
                 }
                 catch (Exception e) when (ticket != 0 && IsLinkLoss(e, token)
                                           && DateTime.UtcNow - LastAnsweredUtc < QueueLinkTolerance)
@@ -224,9 +224,11 @@ public sealed partial class NplPrintJob
             Report(_allSent ? "printing" : "sent", _sent, _pages, _wire);
     }
 
+    // An ERR with a code is the printer's answer, not a lost link.
     private static bool IsLinkLoss(Exception e, CancellationToken token) =>
-        e is IOException or SocketException or InvalidDataException or JsonException or TimeoutException
-        || e is OperationCanceledException && !token.IsCancellationRequested;
+        e is NplClosedException { Code: not 0 } ? false
+        : e is IOException or SocketException or InvalidDataException or JsonException or TimeoutException
+          || e is OperationCanceledException && !token.IsCancellationRequested;
 
     // The link went away or fell silent: nothing out yet means the printer was not reached.
     private JobResult Lost(string why) =>
