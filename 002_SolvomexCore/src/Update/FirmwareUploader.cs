@@ -1,5 +1,7 @@
 using System.Diagnostics;
+using System.Net.Sockets;
 using Solvomex.Core.Discovery;
+using Solvomex.Core.Npl;
 using Solvomex.Core.Service;
 
 namespace Solvomex.Core.Update;
@@ -19,8 +21,93 @@ public sealed class FirmwareUploader
     public TimeSpan RebootWindow { get; init; } = TimeSpan.FromSeconds(120);
     public TimeSpan NotTakenGrace { get; init; } = TimeSpan.FromSeconds(6);
 
+    /// <summary>Bytes per FIRMWARE_DATA frame.</summary>
+    private const int Chunk = 4096;
+
+    /// <summary>
+    /// Sends <paramref name="file"/> to the printer <paramref name="serial"/> and watches it
+    /// come back: "ok" once it runs the manifest's version, else the printer's refusal code or
+    /// one of OtaCode's.
+    /// </summary>
+    public async Task<OtaResult> UpdateAsync(
+        Func<CancellationToken, Task<INplLink>> connect,
+        Func<CancellationToken, Task<BoardInfo?>> probe,
+        string serial,
+        FirmwareFile file,
+        CancellationToken ct = default)
+    {
+        Report(OtaStage.Checking, 0);
+        INplLink link;
+        try
+        {
+            link = await connect(ct).ConfigureAwait(false);
+        }
+        catch (Exception e) when ((e is IOException or SocketException or OperationCanceledException) && !ct.IsCancellationRequested)
+        {
+            return Fail(OtaCode.Unreachable, e.Message);
+        }
+
+        var image = file.Bytes.ToArray();
+        string oldVersion;
+        uint uptime0;
+        var since = Stopwatch.StartNew();
+        NplFwResult? answer = null;
+        using (link)
+        {
+            var client = link.Client;
+            try
+            {
+                var hello = await client.HelloAsync("SOLVOMEX-Windows-firmware", ct).ConfigureAwait(false);
+                if (!SameSerial(hello.Serial, serial))
+                    return Fail(OtaCode.Unreachable, "the printer there is " + hello.Serial + ", not " + serial);
+                var info = BoardInfo.Parse(await client.StatusAsync(ct).ConfigureAwait(false));
+                if (!info.CanOta)
+                    return Fail(info.CableOnly ? OtaCode.Cable : OtaCode.NotCapable,
+                        $"printer {serial} takes no firmware over the air");
+                oldVersion = info.Firmware.Length > 0 ? info.Firmware : hello.Firmware;
+                uptime0 = info.UptimeSeconds;
+
+                // A result instead of READY is the printer turning the file away.
+                if (await client.FirmwareBeginAsync(image.Length, ct).ConfigureAwait(false) is { } refused)
+                    return Fail(refused.Code, refused.Message);
+
+                for (var off = 0; off < image.Length && answer is null; off += Chunk)
+                {
+                    ct.ThrowIfCancellationRequested();
+                    var n = Math.Min(Chunk, image.Length - off);
+                    client.FirmwareData(image, off, n);
+                    Report(OtaStage.Uploading, (int)((off + n) * 100L / image.Length));
+                    answer = client.TakeEarlyFwResult();
+                }
+            }
+            catch (Exception e) when (e is IOException or InvalidDataException or System.Text.Json.JsonException)
+            {
+                return Fail(e is IOException ? OtaCode.Connection : OtaCode.Protocol, NplClosedException.Describe(e));
+            }
+
+            if (answer is null)
+            {
+                Report(OtaStage.Verifying, 100);
+                try
+                {
+                    answer = await client.FirmwareResultAsync(AnswerTimeout, ct).ConfigureAwait(false);
+                }
+                catch (IOException e)
+                {
+                    // The printer may have taken the file and restarted before its answer came.
+                    Log.Info("firmware update: the answer was lost (" + e.Message + ") - watching the printer");
+                }
+            }
+        }
+
+        if (answer is { Ok: false })
+            return Fail(answer.Code, answer.Message);
+        return await WatchAsync(probe, serial, oldVersion, file.Manifest.Version, uptime0, since,
+            answer is null, ct).ConfigureAwait(false);
+    }
+
     private async Task<OtaResult> WatchAsync(
-        Func<CancellationToken, Task<BoardInfo>> probe,
+        Func<CancellationToken, Task<BoardInfo?>> probe,
         string serial,
         string oldVersion,
         string newVersion,
