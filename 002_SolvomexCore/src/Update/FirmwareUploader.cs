@@ -12,7 +12,7 @@ namespace Solvomex.Core.Update;
 public sealed class FirmwareUploader
 {
     /// <summary>Seconds a printer must be up on the new firmware to count as updated.</summary>
-    public const uint ConfirmedUptime = 15;
+    public uint ConfirmedUptime { get; init; } = 15;
 
     public IProgress<OtaProgress>? Progress { get; init; }
 
