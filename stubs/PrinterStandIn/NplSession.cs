@@ -1,6 +1,7 @@
 // A stand-in for the printer's end of one NPL connection, for tests: frames (NplConnection) are read
 // in order and each is answered from the printer's state in one switch (HandleAsync); add a frame
-// type by adding a case. HELLO comes first; everything but HELLO, STATUS and PING needs AUTH.
+// type by adding a case. HELLO comes first; everything but HELLO, STATUS, PING
+// and the firmware frames (FW_BEGIN carries its own proof, FirmwareInstall.cs) needs AUTH.
 // A broken rule gets ERR and the connection is closed, as the printer does.
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -10,7 +11,7 @@ using Solvomex.Core.Raster;
 
 namespace PrinterStandIn;
 
-internal sealed class NplSession
+internal sealed partial class NplSession
 {
     private readonly StandInPrinter _p;
     private readonly NplConnection _c;
@@ -57,7 +58,7 @@ internal sealed class NplSession
     {
         var r = f.Reader();
         if (_proto == 0 && f.Type != NplSpec.Hello) return Fail(NplSpec.EProto, "HELLO first");
-        if (!_authed && f.Type is not (NplSpec.Hello or NplSpec.Auth or NplSpec.Status or NplSpec.Ping))
+        if (!_authed && f.Type is not (NplSpec.Hello or NplSpec.Auth or NplSpec.Status or NplSpec.Ping or NplSpec.FwBegin or NplSpec.FwData))
             return Fail(NplSpec.EAuth, "AUTH first");
         switch (f.Type)
         {
@@ -140,6 +141,10 @@ internal sealed class NplSession
             case NplSpec.RmDevice when _proto >= 4:
                 _c.Send(_p.Remote.Device(r.U8(), r.Bytes(8), r.U8()));
                 return true;
+            case NplSpec.FwBegin:
+                return FirmwareBegin(r);
+            case NplSpec.FwData:
+                return FirmwareData(f.Payload);
             default:
                 return Fail(NplSpec.EProto, $"frame type {f.Type} is not handled by this printer (protocol {_proto})");
         }

@@ -32,10 +32,10 @@ public sealed class StandInJob
     internal DateTime? SheetDue;
 }
 
-public sealed class StandInPrinter : IDisposable
+public sealed partial class StandInPrinter : IDisposable
 {
     public string Serial { get; }
-    public string Firmware { get; init; } = "5.0.0";
+    public string Firmware { get; set; } = "5.0.0";
     public string Model { get; init; } = "NP-2900w";
     public string OutputDir { get; }
     /// <summary>How long the engine takes for one sheet.</summary>
@@ -73,7 +73,7 @@ public sealed class StandInPrinter : IDisposable
     private readonly List<StandInJob> _jobs = new();
     private readonly List<Ticket> _waiting = new();
     private readonly Dictionary<uint, (string Who, List<(uint Tag, int Pages, bool Usb)> Items)> _pcQueues = new();
-    private readonly DateTime _started = DateTime.UtcNow;
+    private DateTime _started = DateTime.UtcNow;        // set again by a restart
     private StandInJob? _active;
     private uint _lastId, _lastTicket;
     private int _sheets;
@@ -101,6 +101,7 @@ public sealed class StandInPrinter : IDisposable
             while (true)
             {
                 var tcp = await l.AcceptTcpClientAsync(_stop.Token);
+                if (_restarting) { tcp.Dispose(); continue; }       // a restarting board answers nothing
                 tcp.NoDelay = true;
                 _ = Task.Run(() => serve(tcp));
             }
@@ -158,7 +159,7 @@ public sealed class StandInPrinter : IDisposable
                         { ["u"] = q.Who, ["p"] = i.Pages, ["t"] = i.Tag, ["k"] = 1, ["usb"] = i.Usb ? 1 : 0 })))
                     .ToList(),
                 ["up"] = (int)(DateTime.UtcNow - _started).TotalSeconds,
-                ["ota"] = Updating ? 1 : 0, ["otap"] = 0,
+                ["ota"] = Updating ? _otaStage : 0, ["otap"] = Updating ? _otap : 0,
                 ["rm"] = Remote.On ? 1 : 0, ["rml"] = (int)Remote.Link, ["rme"] = Remote.Joins, ["rid"] = Remote.Id,
             };
             o["jqn"] = ((List<object>)o["jq"]!).Count;
@@ -238,7 +239,10 @@ public sealed class StandInPrinter : IDisposable
     internal void Lost(NplSession s)
     {
         lock (_gate)
+        {
             if (_active is { } j && j.Owner == s) Finish(j, NplSpec.OutFailed, "LS", "the connection to the computer was lost");
+            if (_installer == s) EndInstall();
+        }
     }
 
     internal void Fail(StandInJob j, string end, string why)
