@@ -43,6 +43,7 @@ public partial class App : System.Windows.Application
     PrintService? _service;
     TrayIcon? _tray;
     MainWindow? _window;
+    DuplexWindow? _flip;
     readonly System.Collections.Generic.List<System.Threading.EventWaitHandle> _handles = [];
     readonly System.Collections.Generic.List<System.Threading.RegisteredWaitHandle> _waits = [];
     System.Windows.Threading.DispatcherTimer? _stateTimer;
@@ -170,7 +171,7 @@ public partial class App : System.Windows.Application
     public bool SelfActivating => DateTime.UtcNow < _selfActivateUntil;
 
     WindowPlace Place() =>
-        _window is { IsVisible: true } ? (_window.WindowState == System.Windows.WindowState.Minimized ? WindowPlace.Minimized : WindowPlace.Open) : WindowPlace.Away;
+        _window is { IsVisible: true } ? (_window.WindowState == System.Windows.WindowState.Minimized ? WindowPlace.Taskbar : WindowPlace.Shown) : WindowPlace.Tray;
 
     void WindowTick()
     {
@@ -179,7 +180,7 @@ public partial class App : System.Windows.Application
         bool active = _service.Store.All().Any(j => !j.IsTerminal);
         var over = _window is not null && _window.IsMouseOver && PointerOver();
         Apply(_winPolicy.Tick(now, Place(), active, _window?.OnStatusTab ?? false, over));
-        _window?.ShowAutoHide(Place() == WindowPlace.Open ? _winPolicy.SecondsLeft(now) : (int?)null);
+        _window?.ShowAutoHide(Place() == WindowPlace.Shown ? _winPolicy.SecondsLeft(now) : (int?)null);
     }
 
     /// <summary>True while the window is under the pointer because the pointer moved onto it; false when the window appeared under a pointer that stayed still.</summary>
@@ -194,9 +195,9 @@ public partial class App : System.Windows.Application
     {
         switch (a)
         {
-            case WindowAction.PopupUp: _popCursor = System.Windows.Forms.Cursor.Position; ShowWindowPassive(); RefreshNow(); break;
-            case WindowAction.PopupFault: _popCursor = System.Windows.Forms.Cursor.Position; ShowWindowForFault(); RefreshNow(); break;
-            case WindowAction.CloseToTray:
+            case WindowAction.ShowPassive: _popCursor = System.Windows.Forms.Cursor.Position; ShowWindowPassive(); RefreshNow(); break;
+            case WindowAction.ShowActive: _popCursor = System.Windows.Forms.Cursor.Position; ShowWindowForFault(); RefreshNow(); break;
+            case WindowAction.ReturnToTray:
                 _window?.ShowAutoHide(null);
                 _window?.Hide();
                 Log.Info("status window: closed to the tray (nothing touched it, printing done)"); break;
@@ -222,16 +223,27 @@ public partial class App : System.Windows.Application
         {
             _tray?.Update(_service!.State, _service.Current ?? _service.Waiting, _service.Usb);
             _window?.ShowJobs();
-            if (_cfg.ShowWindowOnPrint && r.State is JobState.Sending or JobState.SendingRemote && _raisedFor.Add(r.Id + ":start"))
+            if (_cfg.ShowWindowOnPrint && r.State is JobState.Sending && _raisedFor.Add(r.Id + ":start"))
                 Apply(_winPolicy.JobStarted(Place()));
 
-            var person = r.State is JobState.NeedsHandling or JobState.WaitingForPrinter;
-            if ((_cfg.ShowWindowOnError || _cfg.ShowWindowOnPrint) && person && _raisedFor.Add(r.Id + ":" + r.State)) Apply(_winPolicy.NeedsPerson(Place(), r.State == JobState.NeedsHandling));
+            var person = r.State == JobState.Failed || r.MessageKey is "job.waitprinter" or "job.waitusb" or "job.waitremote";
+            if ((_cfg.ShowWindowOnError || _cfg.ShowWindowOnPrint) && person && _raisedFor.Add(r.Id + ":" + r.State)) Apply(_winPolicy.NeedsPerson(Place(), r.State == JobState.Failed));
 
             // The printer needs a firmware release before this job - offer it with the window rather than leave the job quietly waiting.
             if (r.MessageKey == "job.fwneeded" && _raisedFor.Add(r.Id + ":fw")) ShowWindow();
 
-            if (r.IsTerminal && r.State != JobState.NeedsHandling)
+            // A manual-duplex job waits for its stack to be turned: the prompt stays up until the job goes on.
+            var flipping = r.Flipping && !r.IsTerminal;
+            if (flipping && _flip is null)
+            {
+                _flip = new DuplexWindow(this, r);
+                _flip.Closed += (_, _) => _flip = null;
+                if (_window is { IsVisible: true }) _flip.Owner = _window; else _flip.WindowStartupLocation = WindowStartupLocation.CenterScreen;
+                _flip.Show();
+            }
+            else if (!flipping && _flip?.JobId == r.Id) _flip.Dismiss();
+
+            if (r.IsTerminal && r.State != JobState.Failed)
                 _raisedFor.RemoveWhere(k => k.StartsWith(r.Id + ":", StringComparison.Ordinal));
 
             WindowTick();
