@@ -106,6 +106,12 @@ internal sealed class NplSession
                 Send(new NplWriter(NplSpec.CancelOk).U32(id).U8(_p.Cancel(id) ? (byte)1 : (byte)0));
                 return true;
             }
+            case NplSpec.FlipGo when _proto >= 5:
+                _p.FlipGo(r.U32(), r.U32());
+                return true;
+            case NplSpec.TrayOk when _proto >= 5:
+                Send(_p.TrayOk());
+                return true;
             case NplSpec.Queue when _proto >= 3:
             {
                 uint source = r.U32(); r.U32(); var who = r.Str();

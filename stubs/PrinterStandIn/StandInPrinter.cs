@@ -2,7 +2,9 @@
 // GET /api/info with its live status JSON, speaks NPL on a TCP port (one NplSession per connection),
 // keeps one job printing and the others waiting in its queue, "prints" each page it is sent by
 // decoding it into a PBM file in its output folder, and lets its engine put one sheet out every
-// SheetTime, telling the job's connection with JOB_EVENT and, at the end, JOB_DONE.
+// SheetTime, telling the job's connection with JOB_EVENT and, at the end, JOB_DONE. The engine stops at
+// two gates: the paper confirmation (ConfirmPaper, opened by TRAY_OK) and, for a two-sided job, the
+// turned stack once its fronts are out (DUP events, opened by FLIP_GO with the gate's token).
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -30,6 +32,11 @@ public sealed class StandInJob
     internal NplSession? Owner;
     internal int HoldTold;
     internal DateTime? SheetDue;
+    internal bool PaperIn;                          // TRAY_OK came
+    internal uint FlipToken;
+    internal DateTime? FlipUntil;                   // set when the fronts are out and the stack waits to be turned
+    internal int FlipTold;
+    internal bool Flipped;                          // FLIP_GO came
 }
 
 public sealed class StandInPrinter : IDisposable
@@ -53,6 +60,13 @@ public sealed class StandInPrinter : IDisposable
     /// <summary>What stops the engine, as JOB_EVENT codes it: 2 paper out, 3 jam, 4 cover open,
     /// 5 no cartridge, 6 warming up; 0 = nothing.</summary>
     public int Hold { get; set; }
+    /// <summary>The panel's two-sided setting: every job of more than one page prints its fronts, then
+    /// waits at the flip gate until the stack is turned (FLIP_GO), as a job asking for duplex does.</summary>
+    public bool TwoSided { get; set; }
+    /// <summary>How long the flip gate waits before the job fails.</summary>
+    public TimeSpan FlipWait { get; set; } = TimeSpan.FromMinutes(5);
+    /// <summary>Asks for the user's word that paper is in the tray (TRAY_OK) before a job's first sheet.</summary>
+    public bool ConfirmPaper { get; set; }
 
     public string Name { get; private set; } = "";
     public (int X, int Y)? Cal { get; private set; }
@@ -141,7 +155,8 @@ public sealed class StandInPrinter : IDisposable
         lock (_gate)
         {
             var j = _active;
-            var printing = j is not null && j.SheetsOut < j.Received && Hold == 0;
+            var gated = j is not null && (TrayWaits(j) || j.FlipUntil is not null && !j.Flipped);
+            var printing = j is not null && j.SheetsOut < j.Received && Hold == 0 && !gated;
             var o = new Dictionary<string, object?>
             {
                 ["sn"] = Serial, ["proto"] = (int)NplSpec.Version, ["fw"] = Firmware, ["model"] = Model,
@@ -149,7 +164,8 @@ public sealed class StandInPrinter : IDisposable
                 ["ready"] = j is null && Hold == 0 && !Updating ? 1 : 0,
                 ["est"] = printing ? "4541" : "0000", ["eid"] = "0001", ["mf"] = FaultOf(Hold),
                 ["pg"] = _sheets,
-                ["jst"] = j is null ? 0 : Hold != 0 ? 4 : printing ? 2 : 1,
+                ["jst"] = j is null ? 0 : Hold != 0 ? 4 : gated ? 3 : printing ? 2 : 1,
+                ["tray"] = j is not null && TrayWaits(j) ? 1 : 0,
                 ["jid"] = j?.Id ?? 0, ["jpg"] = j?.SheetsOut ?? 0, ["jpgs"] = j?.Pages ?? 0,
                 ["jown"] = j?.Client ?? "", ["jname"] = j?.Name ?? "", ["juser"] = j?.User ?? "",
                 ["jend"] = _lastEnd, ["jerr"] = _lastEnd is "" or "OK" or "CN" ? 0 : 1,
@@ -184,7 +200,7 @@ public sealed class StandInPrinter : IDisposable
             {
                 if (at == 0) _waiting.RemoveAt(0);
                 _active = new StandInJob { Id = ++_lastId, Name = name, User = user, Client = s.ClientName,
-                    Pages = pages, Duplex = duplex, Owner = s };
+                    Pages = pages, Duplex = duplex || TwoSided, Owner = s };
                 _jobs.Add(_active);
                 return new NplWriter(NplSpec.JobOk).U32(_active.Id).ToArray();
             }
@@ -301,7 +317,7 @@ public sealed class StandInPrinter : IDisposable
             j.SheetDue = null;
             Event(j, Hold != 0 ? (byte)4 : (byte)2, Hold);
         }
-        if (Hold != 0) return;
+        if (Hold != 0 || Gated(j)) return;
         if (j.SheetsOut < j.Received)
         {
             j.SheetDue ??= DateTime.UtcNow + SheetTime;
@@ -313,6 +329,56 @@ public sealed class StandInPrinter : IDisposable
         }
         if (j.Ended && j.SheetsOut == j.Received) Finish(j, NplSpec.OutPrinted, "OK", "printed");
     }
+
+    // The gates the engine stops at: the paper confirmation before the first sheet, and for a
+    // two-sided job the turned stack once its fronts are out (a DUP each second while it waits).
+    private bool Gated(StandInJob j)
+    {
+        if (TrayWaits(j)) return true;
+        var fronts = (j.Pages + 1) / 2;
+        if (!j.Duplex || j.Flipped || j.SheetsOut != fronts || fronts == j.Pages) return false;
+        if (j.FlipUntil is null)
+        {
+            j.FlipToken = (uint)Random.Shared.Next(1, int.MaxValue);
+            j.FlipUntil = DateTime.UtcNow + FlipWait;
+        }
+        var left = (int)Math.Ceiling((j.FlipUntil.Value - DateTime.UtcNow).TotalSeconds);
+        if (left <= 0) Finish(j, NplSpec.OutFailed, "FL", "the stack was not turned in time");
+        else if (left != j.FlipTold) j.Owner?.Send(Dup(j, NplSpec.DupFlip, j.FlipTold = left, false));
+        return true;
+    }
+
+    private bool TrayWaits(StandInJob j) => ConfirmPaper && !j.PaperIn && j.SheetsOut == 0;
+
+    /// <summary>FLIP_GO: the job at the flip gate with this token goes on with its backs.</summary>
+    internal void FlipGo(uint job, uint token)
+    {
+        lock (_gate)
+        {
+            if (_active is not { FlipUntil: not null, Flipped: false } j || j.Id != job || j.FlipToken != token) return;
+            j.Flipped = true;
+            j.Owner?.Send(Dup(j, NplSpec.DupBacks, 0, false));
+        }
+    }
+
+    /// <summary>TRAY_OK: the paper is in. The answer's gate byte says whether a job waited for it.</summary>
+    internal NplWriter TrayOk()
+    {
+        lock (_gate)
+        {
+            var j = _active;
+            var waited = j is not null && TrayWaits(j);
+            if (waited) j!.PaperIn = true;
+            var state = j is not { Duplex: true } ? NplSpec.DupNone : j.Flipped ? NplSpec.DupBacks
+                : j.FlipUntil is not null ? NplSpec.DupFlip : NplSpec.DupFronts;
+            return Dup(j, state, 0, waited);
+        }
+    }
+
+    // DUP: job, state, token, fronts, seconds left, gate, then no skipped pages.
+    private static NplWriter Dup(StandInJob? j, byte state, int secondsLeft, bool gate) =>
+        new NplWriter(NplSpec.DupEvent).U32(j?.Id ?? 0).U8(state).U32(j?.FlipToken ?? 0)
+            .U16((ushort)(((j?.Pages ?? 0) + 1) / 2)).U16((ushort)secondsLeft).U8(gate ? (byte)1 : (byte)0).U16(0).U8(0);
 
     // JOB_EVENT: job, phase (2 printing, 4 held), sheets out, pages, hold, message.
     private void Event(StandInJob j, byte phase, int hold) =>
