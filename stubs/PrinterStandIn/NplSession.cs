@@ -25,10 +25,13 @@ internal sealed partial class NplSession
 
     public string ClientName { get; private set; } = "";
 
-    public NplSession(StandInPrinter p, TcpClient tcp)
+    public NplSession(StandInPrinter p, TcpClient tcp) : this(p, tcp.GetStream(), tcp) { }
+
+    /// <summary>Over any byte stream, e.g. the sealed channel through the relay stand-in.</summary>
+    public NplSession(StandInPrinter p, Stream s, IDisposable? owner)
     {
         _p = p;
-        _c = new NplConnection(tcp.GetStream(), tcp);
+        _c = new NplConnection(s, owner);
     }
 
     public async Task RunAsync(CancellationToken stop)

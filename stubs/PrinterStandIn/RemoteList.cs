@@ -1,8 +1,10 @@
 // A stand-in for the printer's remote-printing list (RM_GET/RM_SET/RM_INVITE/RM_DEVICE), for tests:
 // an in-memory list of the devices allowed to print from outside, their blocklist and the open
-// invite. There is no relay here: devices join through Add, which plays the relay's part.
+// invite. Through the relay stand-in (stubs/RelayStandIn) a device joins with the invite's code and
+// comes back with its key: Tickets are what the relay lets through, Admit is the printer's verdict.
 using System.Security.Cryptography;
 using Solvomex.Core.Npl;
+using Solvomex.Core.Remote;
 
 namespace PrinterStandIn;
 
@@ -13,19 +15,33 @@ public sealed class RemoteList
     private readonly List<byte[]> _blocked = new();
     private readonly string _serial;
     private RmInviteOk? _invite;
+    private byte _inviteDur;
+    private DateTime _inviteEnd;
+    private readonly Dictionary<string, byte[]> _keys = new();   // a device's key by its fingerprint (hex)
 
     public const int MaxDevices = 8;
     public bool On { get; private set; }
     /// <summary>The link to the relay as RM_INFO reports it (NplSpec.Rmw*); none here.</summary>
     public byte Link { get; set; } = NplSpec.RmwNone;
     public uint Joins { get; private set; }
-    public string Id => On ? "RM-" + _serial : "";
+    public string Id => On ? PrinterId : "";
+    /// <summary>The id the relay knows this printer by: 16 characters of [a-z2-7], from the serial.</summary>
+    public string PrinterId { get; }
+    /// <summary>The printer's static key for the relayed channel; an invite hands out its public half.</summary>
+    public byte[] PrivateKey { get; } = RandomNumberGenerator.GetBytes(32);
+    /// <summary>How far the printer's clock is ahead of this machine's (a grant runs out when it passes).</summary>
+    public TimeSpan ClockAhead { get; set; }
     public RmInviteOk? Invite { get { lock (_gate) return _invite; } }
     public IReadOnlyList<RmDevice> Devices { get { lock (_gate) return _devices.ToList(); } }
 
-    public RemoteList(string serial) => _serial = serial;
+    public RemoteList(string serial)
+    {
+        _serial = serial;
+        var h = SHA256.HashData(System.Text.Encoding.ASCII.GetBytes(serial));
+        PrinterId = string.Concat(h.Take(16).Select(b => "abcdefghijklmnopqrstuvwxyz234567"[b & 31]));
+    }
 
-    private static uint Now => (uint)DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+    public uint Now => (uint)(DateTimeOffset.UtcNow + ClockAhead).ToUnixTimeSeconds();
 
     /// <summary>A device joins (what the relay would do after an invite); the invite is used up.</summary>
     public void Add(byte[] fp, string name, byte kind = 1, byte dur = NplSpec.Dur1H)
@@ -39,7 +55,7 @@ public sealed class RemoteList
         }
     }
 
-    private static uint Until(byte dur) => dur switch
+    private uint Until(byte dur) => dur switch
     {
         NplSpec.Dur15M => Now + 15 * 60,
         NplSpec.Dur1H => Now + 3600,
@@ -87,7 +103,9 @@ public sealed class RemoteList
             if (!On) return Done(NplSpec.RmInvite, NplSpec.RmcOff, "remote printing is off");
             if (dur > NplSpec.DurForever) return Done(NplSpec.RmInvite, NplSpec.RmcBad, $"no such duration {dur}");
             if (_devices.Count >= MaxDevices) return Done(NplSpec.RmInvite, NplSpec.RmcFull, "the device list is full");
-            _invite = new RmInviteOk(Id, RandomNumberGenerator.GetBytes(32), RandomNumberGenerator.GetBytes(16), 600);
+            _invite = new RmInviteOk(Id, Noise.PublicKey(PrivateKey), RandomNumberGenerator.GetBytes(16), 600);
+            _inviteDur = dur;
+            _inviteEnd = DateTime.UtcNow.AddSeconds(_invite.LifeS);
             return new NplWriter(NplSpec.RmInviteOk).Str(_invite.Id).Bytes(_invite.Key).Bytes(_invite.Code)
                 .U16((ushort)_invite.LifeS).ToArray();
         }
@@ -121,6 +139,45 @@ public sealed class RemoteList
                 default: return Done(NplSpec.RmDevice, NplSpec.RmcBad, $"no such operation {op}");
             }
             return Done(NplSpec.RmDevice, NplSpec.RmcOk, "");
+        }
+    }
+
+    /// <summary>What the relay lets through for this printer: a ticket per known device, and the open invite's.</summary>
+    public IEnumerable<byte[]> Tickets()
+    {
+        lock (_gate)
+        {
+            var t = _devices.Select(d => _keys.GetValueOrDefault(Convert.ToHexString(d.Fp))).OfType<byte[]>()
+                .Select(k => RemoteWire.TicketDevice(PrinterId, k)).ToList();
+            if (_invite is not null && DateTime.UtcNow < _inviteEnd) t.Add(RemoteWire.TicketInvite(PrinterId, _invite.Code));
+            return t;
+        }
+    }
+
+    /// <summary>The printer's verdict on a device that proved its key: joining with the open invite's code,
+    /// or known, blocked, past its grant, or unknown; Off while remote printing is off.</summary>
+    public (RemoteVerdict Verdict, uint Until) Admit(byte[] key, RemoteKind kind, string name, byte[]? code)
+    {
+        var fp = RemoteIdentity.FingerprintOf(key);
+        bool Same(byte[] x) => x.AsSpan().SequenceEqual(fp);
+        lock (_gate)
+        {
+            if (!On) return (RemoteVerdict.Off, 0);
+            if (_blocked.Any(Same)) return (RemoteVerdict.Blocked, 0);
+            if (code is not null)
+            {
+                if (_invite is null || DateTime.UtcNow >= _inviteEnd || !CryptographicOperations.FixedTimeEquals(code, _invite.Code))
+                    return (RemoteVerdict.BadInvite, 0);
+                if (_devices.Count >= MaxDevices && !_devices.Any(d => Same(d.Fp))) return (RemoteVerdict.Full, 0);
+                _keys[Convert.ToHexString(fp)] = key;
+                Add(fp, name, (byte)kind, _inviteDur);
+                return (RemoteVerdict.Joined, _devices[^1].Until);
+            }
+            var i = _devices.FindIndex(d => Same(d.Fp));
+            if (i < 0 || !_keys.ContainsKey(Convert.ToHexString(fp))) return (RemoteVerdict.Unknown, 0);
+            if (_devices[i].Until != 0 && _devices[i].Until <= Now) return (RemoteVerdict.Expired, _devices[i].Until);
+            _devices[i] = _devices[i] with { Last = Now };
+            return (RemoteVerdict.Ok, _devices[i].Until);
         }
     }
 

@@ -108,6 +108,13 @@ public sealed partial class StandInPrinter : IDisposable
         _ = EngineAsync();
     }
 
+    /// <summary>The printer's NPL session over another byte stream (the relayed channel), until it ends.</summary>
+    public async Task ServeAsync(Stream s, CancellationToken ct)
+    {
+        using var stop = CancellationTokenSource.CreateLinkedTokenSource(_stop.Token, ct);
+        await new NplSession(this, s, s).RunAsync(stop.Token);
+    }
+
     private async Task AcceptAsync(TcpListener l, Func<TcpClient, Task> serve)
     {
         try

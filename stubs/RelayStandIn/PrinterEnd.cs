@@ -20,6 +20,8 @@ public interface IRelayPrinter
     byte[] PrivateKey { get; }
     string Name { get; }
     string Serial { get; }
+    /// <summary>The printer's clock, Unix seconds: the welcome's "now".</summary>
+    uint Now { get; }
     /// <summary>The tickets the printer lets the relay pass: one per known device, one per open invite.</summary>
     IEnumerable<byte[]> Tickets();
     /// <summary>The printer's word on a device that proved its key (and, joining, sent a code).</summary>
@@ -44,7 +46,7 @@ public sealed class PrinterEnd(IRelayPrinter p)
             return;
         }
         var (verdict, until) = p.Admit(hs.RemoteStatic!, hello.Kind, hello.Name, hello.Code);
-        var welcome = Welcome(verdict, until, (uint)DateTimeOffset.UtcNow.ToUnixTimeSeconds(), p.Name, p.Serial);
+        var welcome = Welcome(verdict, until, p.Now, p.Name, p.Serial);
         var (m2, transport) = hs.Write2(RandomNumberGenerator.GetBytes(Noise.KeyLength), welcome);
         await ws.SendAsync(m2, WebSocketMessageType.Binary, true, ct);
         if (verdict is not (RemoteVerdict.Ok or RemoteVerdict.Joined))
