@@ -1,7 +1,9 @@
 // A stand-in for the printer's side of the sealed remote channel, for tests and local runs: the mirror
 // of RemoteStream. Each binary WebSocket message is one ChaCha20-Poly1305 message (empty associated data)
-// opened with the handshake's receive cipher; writes collect until Flush, which seals them in chunks of
-// RemoteStream.Chunk with the send cipher. A close or a broken socket reads as the end of the stream.
+// opened with the handshake's receive cipher; none may be longer than one sealed RemoteStream.Chunk
+// (65,536 bytes, one over the Noise limit, which the printer takes). Writes collect until Flush, which
+// seals them in chunks of RemoteStream.Chunk with the send cipher. A close or a broken socket reads as
+// the end of the stream.
 using System.Net.WebSockets;
 using Solvomex.Core.Remote;
 
@@ -10,7 +12,7 @@ namespace RelayStandIn;
 public sealed class SealedStream(WebSocket ws, Noise.Transport t) : Stream
 {
     private readonly MemoryStream _w = new();
-    private readonly byte[] _in = new byte[RemoteStream.MaxIncoming];
+    private readonly byte[] _in = new byte[RemoteStream.Chunk + Noise.TagLength];
     private byte[] _pending = [];
     private int _off;
 
