@@ -134,19 +134,7 @@ public sealed partial class PrintService
     {
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
         var ct = cts.Token;
-        INplLink link;
-        if (OnCable(ListUsb(), serial) is not null)
-            link = await OpenUsbLinkAsync(serial, ct).ConfigureAwait(false);
-        else
-        {
-            var found = board is not null && !board.ViaUsb && !board.ViaRemote && (board.Ip ?? "").Length > 0
-                        && board.Serial.Equals(serial, StringComparison.OrdinalIgnoreCase)
-                ? board
-                : await ResolveAsync(serial, ct).ConfigureAwait(false);
-            if (found is null) throw new IOException("printer " + serial + " not found");
-            link = await TcpNplLink.ConnectAsync(found.Ip, NplPortFor?.Invoke(serial) ?? NplPort, ct)
-                                   .ConfigureAwait(false);
-        }
+        var link = await SetLinkAsync(serial, board, OnCable(ListUsb(), serial) is not null, ct).ConfigureAwait(false);
         using (link)
         {
             var client = link.Client;

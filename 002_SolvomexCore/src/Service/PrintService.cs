@@ -1601,10 +1601,9 @@ public sealed partial class PrintService : IDisposable
         }
     }
 
-    public async Task<NplSetResult> SetOnPrinterAsync(string serial,
-        Func<NplClient, CancellationToken, Task<NplSetResult>> set, BoardInfo? net, CancellationToken ct = default)
+    /// <summary>The printer's link for a setting: its cable, else the network at the board given or found.</summary>
+    private async Task<INplLink> SetLinkAsync(string serial, BoardInfo? net, bool viaCable, CancellationToken ct)
     {
-        var viaCable = OnCable(ListUsb(), serial) is not null;
         INplLink link;
         if (viaCable)
             link = await OpenUsbLinkAsync(serial, ct).ConfigureAwait(false);
@@ -1618,6 +1617,14 @@ public sealed partial class PrintService : IDisposable
             link = await TcpNplLink.ConnectAsync(found.Ip, NplPortFor?.Invoke(serial) ?? NplPort, ct)
                                    .ConfigureAwait(false);
         }
+        return link;
+    }
+
+    public async Task<NplSetResult> SetOnPrinterAsync(string serial,
+        Func<NplClient, CancellationToken, Task<NplSetResult>> set, BoardInfo? net, CancellationToken ct = default)
+    {
+        var viaCable = OnCable(ListUsb(), serial) is not null;
+        var link = await SetLinkAsync(serial, net, viaCable, ct).ConfigureAwait(false);
         using (link)
         {
             var client = link.Client;
