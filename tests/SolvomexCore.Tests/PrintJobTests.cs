@@ -29,7 +29,7 @@ public sealed class PrintJobTests : IDisposable
     }
 
     /// <summary>One page per box, each box black on white: (x, y, w, h) in points from the top left.</summary>
-    static byte[] Pdf(params (double X, double Y, double W, double H)[] boxes)
+    internal static byte[] Pdf(params (double X, double Y, double W, double H)[] boxes)
     {
         var sb = new StringBuilder("%PDF-1.4\n");
         var at = new List<int>();

@@ -18,7 +18,6 @@ public sealed class AppRoot { }
 [Collection(nameof(AppRoot))]
 public sealed class PrintServiceTests : IDisposable
 {
-    const double W = 297.64, H = 419.53;   // A6 keeps the 600 dpi renders small
     readonly string _dir = Path.Combine(Path.GetTempPath(), "printsvc-" + Guid.NewGuid().ToString("N"));
     readonly StandInPrinter _printer;
     readonly AppConfig _cfg;
@@ -55,25 +54,8 @@ public sealed class PrintServiceTests : IDisposable
     }
 
     /// <summary>A PDF of A6 pages, each with a black box.</summary>
-    static byte[] Pdf(int pages)
-    {
-        var sb = new StringBuilder("%PDF-1.4\n");
-        var at = new List<int>();
-        void Obj(string body) { at.Add(sb.Length); sb.Append($"{at.Count} 0 obj\n{body}\nendobj\n"); }
-        Obj("<< /Type /Catalog /Pages 2 0 R >>");
-        Obj($"<< /Type /Pages /Count {pages} /Kids [{string.Join(" ", Enumerable.Range(0, pages).Select(i => $"{3 + 2 * i} 0 R"))}] >>");
-        for (var i = 0; i < pages; i++)
-        {
-            var c = $"0 g {40 + 20 * i} 200 100 100 re f\n";
-            Obj(FormattableString.Invariant($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {W} {H}] /Contents {at.Count + 2} 0 R >>"));
-            Obj($"<< /Length {c.Length} >>\nstream\n{c}endstream");
-        }
-        var xref = sb.Length;
-        sb.Append($"xref\n0 {at.Count + 1}\n0000000000 65535 f \n");
-        foreach (var o in at) sb.Append($"{o:D10} 00000 n \n");
-        sb.Append($"trailer\n<< /Size {at.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
-        return Encoding.ASCII.GetBytes(sb.ToString());
-    }
+    static byte[] Pdf(int pages) =>
+        PrintJobTests.Pdf(Enumerable.Range(0, pages).Select(i => (40 + 20.0 * i, 120.0, 100.0, 100.0)).ToArray());
 
     string File(string name, int pages)
     {
