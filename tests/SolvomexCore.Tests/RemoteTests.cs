@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using System.Text;
 using PrinterStandIn;
 using RelayStandIn;
 using Solvomex.Core.Discovery;
@@ -91,23 +90,8 @@ public sealed class RemoteTests : IDisposable
 
     string Pdf(string name, int pages)
     {
-        var sb = new StringBuilder("%PDF-1.4\n");
-        var at = new List<int>();
-        void Obj(string body) { at.Add(sb.Length); sb.Append($"{at.Count} 0 obj\n{body}\nendobj\n"); }
-        Obj("<< /Type /Catalog /Pages 2 0 R >>");
-        Obj($"<< /Type /Pages /Count {pages} /Kids [{string.Join(" ", Enumerable.Range(0, pages).Select(i => $"{3 + 2 * i} 0 R"))}] >>");
-        for (var i = 0; i < pages; i++)
-        {
-            var c = $"0 g {40 + 20 * i} 200 100 100 re f\n";
-            Obj($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 297 419] /Contents {at.Count + 2} 0 R >>");
-            Obj($"<< /Length {c.Length} >>\nstream\n{c}endstream");
-        }
-        var xref = sb.Length;
-        sb.Append($"xref\n0 {at.Count + 1}\n0000000000 65535 f \n");
-        foreach (var o in at) sb.Append($"{o:D10} 00000 n \n");
-        sb.Append($"trailer\n<< /Size {at.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
         var path = Path.Combine(_dir, name + ".pdf");
-        File.WriteAllBytes(path, Encoding.ASCII.GetBytes(sb.ToString()));
+        File.WriteAllBytes(path, PrintJobTests.Pdf(Enumerable.Repeat((40.0, 200.0, 100.0, 100.0), pages).ToArray()));
         return path;
     }
 
