@@ -191,9 +191,8 @@ public static class NplWhat
     public const byte Name = NplSpec.SetKeyName, Cal = NplSpec.SetKeyCal, CalOff = NplSpec.SetKeyCalClear;
 }
 
-/// <summary>The states a DUP event reports; Gate is the copy waiting at the flip gate.</summary>
+/// <summary>The DUP state of a copy waiting at the flip gate.</summary>
 public static class NplDupState
 {
-    public const int None = NplSpec.DupNone, Fronts = NplSpec.DupFronts, FrontsIn = NplSpec.DupFrontsIn,
-        Gate = NplSpec.DupFlip, Backs = NplSpec.DupBacks;
+    public const int Gate = NplSpec.DupFlip;
 }
