@@ -24,35 +24,8 @@ public sealed partial class PrintService
             if (!fresh && _looks.TryGetValue(p.Id, out var last) && DateTime.UtcNow - last.At < RemoteLookEvery)
                 return (last.Info, last.Why);
         }
-        BoardInfo? info = null;
-        Exception? why = null;
-        double ms = 0;
-        try
-        {
-            using var link = await RemoteNplLink.ConnectAsync(RemoteBook.Target(p, Me()), ct).ConfigureAwait(false);
-            RemoteBook.Answered(p.Id, link.Welcome);
-            await link.Client.HelloAsync("SOLVOMEX-Windows-status", ct).ConfigureAwait(false);
-            var sw = Stopwatch.StartNew();
-            var status = await link.Client.StatusAsync(ct).ConfigureAwait(false);
-            ms = sw.Elapsed.TotalMilliseconds;
-            info = BoardInfo.Parse(status) with { ViaRemote = true };
-        }
-        catch (RemoteRefusedException refused)
-        {
-            RemoteBook.Answered(p.Id, refused.Welcome);
-            why = refused;
-        }
-        catch (Exception ex) when (ex is IOException or InvalidDataException or JsonException
-                                   || ex is OperationCanceledException && !ct.IsCancellationRequested)
-        {
-            why = ex;
-        }
-        lock (_remoteLookLock)
-        {
-            if (info is not null) Graded(p.Id, info, ms);
-            if (info is not null || !Momentary(p.Id, why!))
-                _looks[p.Id] = new RemoteLook(DateTime.UtcNow, info, why, info is null ? null : ms);
-        }
+        var (info, why, rtts) = await LookAsync(p, "SOLVOMEX-Windows-status", 1, ct).ConfigureAwait(false);
+        KeepLook(p.Id, info, why, rtts, info is null ? null : rtts[0]);
         return (info, why);
     }
 

@@ -752,6 +752,23 @@ public sealed partial class PrintService : IDisposable
                 : await RemoteHealth.ServerAsync(_health.Value, u, ct).ConfigureAwait(false);
         }
 
+        var (info, why, rtts) = await LookAsync(p, "SOLVOMEX-Windows-check", statusRounds, ct).ConfigureAwait(false);
+        var rtt = RemoteHealth.Median(rtts);
+        KeepLook(p.Id, info, why, rtts, rtt);
+
+        var verdict = new RemoteCheck(
+            DateTime.Now,
+            kind,
+            server.Reachable, server.Ms, door?.Url.Host ?? "", server.Line, server.Mine,
+            info is not null, rtt, why);
+        Log.Info($"remote: check of {p.Serial} - network {(kind.Length > 0 ? kind : "none")}, server {door?.Url.Host} {(server.Reachable ? $"{server.Ms:0} ms {server.Line}" : "unreachable")}, printer {(info is not null ? $"{rtt:0} ms" : NplClosedException.Describe(why!))}");
+        return verdict;
+    }
+
+    /// <summary>One look at a printer through the relay: HELLO, then STATUS <paramref name="rounds"/> times, each timed.</summary>
+    private async Task<(BoardInfo? Info, Exception? Why, List<double> Rtts)> LookAsync(RemotePrinter p, string client, int rounds,
+        CancellationToken ct)
+    {
         var rtts = new List<double>();
         BoardInfo? info = null;
         Exception? why = null;
@@ -760,8 +777,8 @@ public sealed partial class PrintService : IDisposable
             using var link = await Solvomex.Core.Remote.RemoteNplLink.ConnectAsync(
                 RemoteBook.Target(p, Me()), ct).ConfigureAwait(false);
             RemoteBook.Answered(p.Id, link.Welcome);
-            await link.Client.HelloAsync("SOLVOMEX-Windows-check", ct).ConfigureAwait(false);
-            for (var i = 0; i < Math.Max(1, statusRounds); i++)
+            await link.Client.HelloAsync(client, ct).ConfigureAwait(false);
+            for (var i = 0; i < Math.Max(1, rounds); i++)
             {
                 var sw = Stopwatch.StartNew();
                 var status = await link.Client.StatusAsync(ct).ConfigureAwait(false);
@@ -779,26 +796,21 @@ public sealed partial class PrintService : IDisposable
         {
             why = ex;
         }
+        return (info, why, rtts);
+    }
 
-        var rtt = RemoteHealth.Median(rtts);
-
+    /// <summary>Grades a look's round trips and keeps it in _looks, unless it failed only for a moment.</summary>
+    private void KeepLook(string id, BoardInfo? info, Exception? why, List<double> rtts, double? rtt)
+    {
         lock (_remoteLookLock)
         {
             if (info is not null)
             {
-                foreach (var m in rtts) Graded(p.Id, info, m);
+                foreach (var m in rtts) Graded(id, info, m);
             }
-            if (info is not null || !Momentary(p.Id, why!))
-                _looks[p.Id] = new RemoteLook(DateTime.UtcNow, info, why, rtt);
+            if (info is not null || !Momentary(id, why!))
+                _looks[id] = new RemoteLook(DateTime.UtcNow, info, why, rtt);
         }
-
-        var verdict = new RemoteCheck(
-            DateTime.Now,
-            kind,
-            server.Reachable, server.Ms, door?.Url.Host ?? "", server.Line, server.Mine,
-            info is not null, rtt, why);
-        Log.Info($"remote: check of {p.Serial} - network {(kind.Length > 0 ? kind : "none")}, server {door?.Url.Host} {(server.Reachable ? $"{server.Ms:0} ms {server.Line}" : "unreachable")}, printer {(info is not null ? $"{rtt:0} ms" : NplClosedException.Describe(why!))}");
-        return verdict;
     }
 
     /// <summary>
