@@ -113,9 +113,11 @@ public class OfficeTests : IDisposable
         Assert.True(r.Canceled);
         // soffice starts soffice.bin under it: nothing started on this profile may be left running.
         var profile = OfficeDoc.ProfileUrl(OfficeConverter.ProfileDir);
-        var left = Directory.EnumerateDirectories("/proc").Where(d => int.TryParse(Path.GetFileName(d), out _))
+        IEnumerable<string> Left() => Directory.EnumerateDirectories("/proc").Where(d => int.TryParse(Path.GetFileName(d), out _))
             .Where(d => { try { return File.ReadAllText(Path.Combine(d, "cmdline")).Contains(profile); } catch (IOException) { return false; } });
-        Assert.Empty(left);
+        // A killed process may take a moment to leave /proc.
+        for (var i = 0; i < 50 && Left().Any(); i++) await Task.Delay(100);
+        Assert.Empty(Left());
     }
 }
 

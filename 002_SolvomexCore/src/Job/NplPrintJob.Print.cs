@@ -213,13 +213,17 @@ public sealed partial class NplPrintJob
         Report(_allSent ? "printing" : "sent", _sent, _pages, _wire);
     }
 
+    private int _flipSeconds;
+
     // The duplex gate: the fronts are out and the stack waits to be turned over.
     private void OnDup(NplDupEvent d)
     {
         LastAnsweredUtc = DateTime.UtcNow;
         if (_id == 0 || d.JobId != _id) return;
+        // Every report carries the gate's seconds while the copy waits there, job events too.
+        _flipSeconds = d.State == NplDupState.Gate ? d.SecondsLeft : 0;
         if (d.State == NplDupState.Gate)
-            Report("held", _sent, _pages, _wire, "Turn the printed stack over and put it back in the tray", d.SecondsLeft);
+            Report("held", _sent, _pages, _wire, "Turn the printed stack over and put it back in the tray");
         else
             Report(_allSent ? "printing" : "sent", _sent, _pages, _wire);
     }

@@ -145,7 +145,7 @@ public sealed partial class NplPrintJob
         finally { _cancel.Cancel(); }
     }
 
-    private void Report(string phase, int page, int pages, long wire, string? msg = null, int flipSeconds = 0)
+    private void Report(string phase, int page, int pages, long wire, string? msg = null)
     {
         // The printer's reason for a hold beats the line's.
         var c = _hold is null
@@ -160,7 +160,7 @@ public sealed partial class NplPrintJob
         string? usb = _hold is null
             ? (c is { } cc ? UsbState.KeyFor(cc, "state.printing") : null)
             : UsbStateKey(_holdClass);
-        Progress?.Report(new JobProgress(phase, page, pages, wire, msg, _outSheets, usb, c, _id) { FlipSeconds = flipSeconds });
+        Progress?.Report(new JobProgress(phase, page, pages, wire, msg, _outSheets, usb, c, _id) { FlipSeconds = _flipSeconds });
     }
 
     private static bool NeedsHand(PrinterCondition c) =>
