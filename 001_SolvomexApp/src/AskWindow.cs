@@ -18,15 +18,8 @@ public sealed class AskWindow : Window
 
     private AskWindow(string title, string body, string ok, string cancel, string? option, bool danger)
     {
-        FlowDirection = L10n.Flow;
-        FontFamily = L10n.UiFont;
-        Title = title;
-        SizeToContent = SizeToContent.WidthAndHeight;
-        ResizeMode = ResizeMode.NoResize;
+        PrintFileWindow.Dress(this, title);
         ShowInTaskbar = false;
-        Background = Brushes.White;
-        TextOptions.SetTextFormattingMode(this, TextFormattingMode.Display);
-        UseLayoutRounding = true;
 
         var panel = new StackPanel { Margin = new Thickness(22, 20, 22, 20), Width = 380 };
         panel.Children.Add(PrintFileWindow.Text(title, 17, FontWeights.SemiBold, Palette.Deep));
@@ -57,9 +50,7 @@ public sealed class AskWindow : Window
     public static bool? Ask(Window owner, string title, string body, string ok, string cancel, string? option, bool danger)
     {
         var w = new AskWindow(title, body, ok, cancel, option, danger);
-        if (owner is { IsVisible: true }) { w.Owner = owner; w.WindowStartupLocation = WindowStartupLocation.CenterOwner; }
-        else w.WindowStartupLocation = WindowStartupLocation.CenterScreen;
-        w.ShowDialog();
+        PrintFileWindow.ShowOver(w, owner);
         return w._answer;
     }
 }

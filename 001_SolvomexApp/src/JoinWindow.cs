@@ -27,14 +27,7 @@ public sealed class JoinWindow : Window
     private JoinWindow(App app, string? link)
     {
         _app = app;
-        FlowDirection = L10n.Flow;
-        FontFamily = L10n.UiFont;
-        Title = L10n.T("remote.join.title");
-        SizeToContent = SizeToContent.WidthAndHeight;
-        ResizeMode = ResizeMode.NoResize;
-        Background = Brushes.White;
-        TextOptions.SetTextFormattingMode(this, TextFormattingMode.Display);
-        UseLayoutRounding = true;
+        PrintFileWindow.Dress(this, L10n.T("remote.join.title"));
 
         var panel = new StackPanel { Margin = new Thickness(22, 20, 22, 20), Width = 420 };
         panel.Children.Add(PrintFileWindow.Text(L10n.T("remote.join.title"), 18, FontWeights.SemiBold, Palette.Deep));
@@ -69,9 +62,7 @@ public sealed class JoinWindow : Window
     public static void Open(App app, Window? owner, string? link)
     {
         var w = new JoinWindow(app, link);
-        if (owner is { IsVisible: true }) { w.Owner = owner; w.WindowStartupLocation = WindowStartupLocation.CenterOwner; }
-        else w.WindowStartupLocation = WindowStartupLocation.CenterScreen;
-        w.ShowDialog();
+        PrintFileWindow.ShowOver(w, owner);
     }
 
     private void Say(string text, Color color)

@@ -18,15 +18,8 @@ public sealed class PrepareWindow : Window
     public PrepareWindow(string fileName, CancellationTokenSource cts)
     {
         _cts = cts;
-        FlowDirection = L10n.Flow;
-        FontFamily = L10n.UiFont;
-        Title = L10n.T("file.title");
-        SizeToContent = SizeToContent.WidthAndHeight;
-        ResizeMode = ResizeMode.NoResize;
+        PrintFileWindow.Dress(this, L10n.T("file.title"));
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
-        Background = Brushes.White;
-        TextOptions.SetTextFormattingMode(this, TextFormattingMode.Display);
-        UseLayoutRounding = true;
 
         var panel = new StackPanel { Margin = new Thickness(22, 20, 22, 20), Width = 360 };
         panel.Children.Add(PrintFileWindow.Text(L10n.T("file.prepare"), 17, FontWeights.SemiBold, Palette.Deep));

@@ -67,15 +67,8 @@ public sealed class PrintFileWindow : Window
         _pdf = pick.Pdf;
         _pages = new PageChoice(Math.Max(1, pick.Pages));
         _options = (options ?? JobPrintOptions.Of(app.Config)).Normal();
-        FlowDirection = L10n.Flow;
-        FontFamily = L10n.UiFont;
-        Title = L10n.T("file.title");
-        SizeToContent = SizeToContent.WidthAndHeight;
-        ResizeMode = ResizeMode.NoResize;
+        PrintFileWindow.Dress(this, L10n.T("file.title"));
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
-        Background = Brushes.White;
-        TextOptions.SetTextFormattingMode(this, TextFormattingMode.Display);
-        UseLayoutRounding = true;
         PreviewKeyDown += (_, e) => { if (e.Key == Key.Escape) { Close(); e.Handled = true; } };
 
         var head = new StackPanel { Margin = new Thickness(0, 0, 0, 14) };
@@ -388,6 +381,27 @@ public sealed class PrintFileWindow : Window
         panel.Children.Add(Text(L10n.T("file.fit.hint"), 12, FontWeights.Normal, Palette.Muted, new Thickness(22, 2, 0, 0)));
         Show();
         return panel;
+    }
+
+    /// <summary>The look every window of the App's own shares: its language, font, size to content and plain white.</summary>
+    internal static void Dress(Window w, string title)
+    {
+        w.FlowDirection = L10n.Flow;
+        w.FontFamily = L10n.UiFont;
+        w.Title = title;
+        w.SizeToContent = SizeToContent.WidthAndHeight;
+        w.ResizeMode = ResizeMode.NoResize;
+        w.Background = Brushes.White;
+        TextOptions.SetTextFormattingMode(w, TextFormattingMode.Display);
+        w.UseLayoutRounding = true;
+    }
+
+    /// <summary>Shows a dialog over its owner when the owner is on screen, else in the middle of the screen.</summary>
+    internal static void ShowOver(Window w, Window? owner)
+    {
+        if (owner is { IsVisible: true }) { w.Owner = owner; w.WindowStartupLocation = WindowStartupLocation.CenterOwner; }
+        else w.WindowStartupLocation = WindowStartupLocation.CenterScreen;
+        w.ShowDialog();
     }
 
     internal static TextBlock Label(string key) => new()

@@ -40,14 +40,7 @@ public sealed class ShareWindow : Window
         _self = self;
         _dur = self ? (byte)4 : (byte)2;
         _next = () => _ = MakeAsync();
-        FlowDirection = L10n.Flow;
-        FontFamily = L10n.UiFont;
-        Title = L10n.T(self ? "remote.self" : "remote.share");
-        SizeToContent = SizeToContent.WidthAndHeight;
-        ResizeMode = ResizeMode.NoResize;
-        Background = Brushes.White;
-        TextOptions.SetTextFormattingMode(this, TextFormattingMode.Display);
-        UseLayoutRounding = true;
+        PrintFileWindow.Dress(this, L10n.T(self ? "remote.self" : "remote.share"));
 
         var panel = new StackPanel { Margin = new Thickness(22, 20, 22, 20), Width = 420 };
         panel.Children.Add(PrintFileWindow.Text(Title, 18, FontWeights.SemiBold, Palette.Deep));
@@ -88,9 +81,7 @@ public sealed class ShareWindow : Window
     public static void Open(App app, Window? owner, BoardInfo b, bool self)
     {
         var w = new ShareWindow(app, b, self);
-        if (owner is { IsVisible: true }) { w.Owner = owner; w.WindowStartupLocation = WindowStartupLocation.CenterOwner; }
-        else w.WindowStartupLocation = WindowStartupLocation.CenterScreen;
-        w.ShowDialog();
+        PrintFileWindow.ShowOver(w, owner);
     }
 
     private void Say(string text, Color color)
