@@ -139,4 +139,23 @@ public class ImagePdfTests
         Assert.False(OfficeTests.Dark(page, 0.2, 0.8, 0.3, 0.9), "dark at the bottom left: the picture is upside down");
         Assert.False(OfficeTests.Dark(page, 0.7, 0.1, 0.8, 0.2), "dark at the top right: the picture is mirrored");
     }
+
+    [Fact]
+    public void LandscapePictureTurnedOnPortraitPaperKeepsItsProportions()
+    {
+        // 600 x 400 white with a black 200 x 200 square in the middle: turned on A4, the square stays square.
+        var px = new byte[600 * 400];
+        Array.Fill(px, (byte)255);
+        for (int y = 100; y < 300; y++) Array.Fill(px, (byte)0, y * 600 + 200, 200);
+
+        using var pdf = new PdfiumDocument(ImagePdf.Build([new GrayImage(600, 400, px)], PhotoPaper.A4));
+        var page = pdf.RenderGray(0, 72);
+        int left = page.Width, right = -1, top = page.Height, bottom = -1;
+        for (int y = 0; y < page.Height; y++)
+            for (int x = 0; x < page.Width; x++)
+                if (page.Pixels[y * page.Stride + x] < 128)
+                    (left, right, top, bottom) = (Math.Min(left, x), Math.Max(right, x), Math.Min(top, y), Math.Max(bottom, y));
+        Assert.True(right > left, "no square on the page");
+        Assert.InRange((right - left) - (bottom - top), -2, 2);
+    }
 }

@@ -67,7 +67,7 @@ public static class ImagePdf
             var (rotated, x, y, w, h) = Fit(im.Width, im.Height, m, m, paper.WidthPt - 2 * m, paper.HeightPt - 2 * m, turn);
             // A rotated image is turned a quarter turn to fill the fitted box.
             string place = rotated
-                ? $"0 {Sc(-w)} {Sc(h)} 0 {Sc(x)} {Sc(y + w)}"
+                ? $"0 {Sc(-h)} {Sc(w)} 0 {Sc(x)} {Sc(y + h)}"
                 : $"{Sc(w)} 0 0 {Sc(h)} {Sc(x)} {Sc(y)}";
             string content = $"q {place} cm /Im0 Do Q\n";
 
