@@ -18,8 +18,10 @@ public sealed class RemoteList
     private byte _inviteDur;
     private DateTime _inviteEnd;
     private readonly Dictionary<string, byte[]> _keys = new();   // a device's key by its fingerprint (hex)
+    private readonly List<RmJoin> _joins = new();                // the last joins made with an invite
 
     public const int MaxDevices = 8;
+    private const int JoinsKept = 8;
     public bool On { get; private set; }
     /// <summary>The link to the relay as RM_INFO reports it (NplSpec.Rmw*); none here.</summary>
     public byte Link { get; set; } = NplSpec.RmwNone;
@@ -63,7 +65,8 @@ public sealed class RemoteList
         _ => 0,   // forever
     };
 
-    /// <summary>RM_INFO: state, devices, blocked count, log, joins, then health, seen and blocked lists.</summary>
+    /// <summary>RM_INFO: state, devices, blocked count, log, join count and the last joins, then health, seen and
+    /// blocked lists.</summary>
     public byte[] Info()
     {
         lock (_gate)
@@ -71,7 +74,8 @@ public sealed class RemoteList
             var w = new NplWriter(NplSpec.RmInfo).U8(On ? (byte)1 : (byte)0).U8(Link).U32(Now).Str(Id)
                 .U8((byte)_devices.Count);
             foreach (var d in _devices) w.Bytes(d.Fp).Str(d.Name).U8(d.Kind).U32(d.Until).U32(d.Added).U32(d.Last);
-            w.U8((byte)_blocked.Count).U8(0).U32(Joins).U8(0);
+            w.U8((byte)_blocked.Count).U8(0).U32(Joins).U8((byte)_joins.Count);
+            foreach (var j in _joins) w.U32(j.Seq).Bytes(j.Fp).U32(j.Until).Bytes(j.Code4);
             // Health with nothing measured (no relay), nobody seen, then the blocklist.
             w.U8(1).U16(0xFFFF).U16(0xFFFF).U16(0xFFFF).U32(0).U16(0).U32(0).U8(0).Str("").Str("");
             w.U8(0).U8((byte)_blocked.Count);
@@ -171,6 +175,8 @@ public sealed class RemoteList
                 if (_devices.Count >= MaxDevices && !_devices.Any(d => Same(d.Fp))) return (RemoteVerdict.Full, 0);
                 _keys[Convert.ToHexString(fp)] = key;
                 Add(fp, name, (byte)kind, _inviteDur);
+                _joins.Add(new RmJoin(Joins, fp, _devices[^1].Until, code[..4]));
+                if (_joins.Count > JoinsKept) _joins.RemoveAt(0);
                 return (RemoteVerdict.Joined, _devices[^1].Until);
             }
             var i = _devices.FindIndex(d => Same(d.Fp));

@@ -78,16 +78,6 @@ public sealed class RemoteTests : IDisposable
         return p;
     }
 
-    static async Task Until(Func<bool> done, string what)
-    {
-        var end = DateTime.UtcNow.AddSeconds(60);
-        while (!done())
-        {
-            if (DateTime.UtcNow > end) throw new TimeoutException("waited for " + what);
-            await Task.Delay(50);
-        }
-    }
-
     string Pdf(string name, int pages)
     {
         var path = Path.Combine(_dir, name + ".pdf");
@@ -105,6 +95,10 @@ public sealed class RemoteTests : IDisposable
         Assert.Equal((_printer.Serial, nameof(RemoteVerdict.Joined)), (p.Serial, p.LastVerdict));
         Assert.Equal(p.Id, svc.RemoteEntry(_printer.Serial)?.Id);
         Assert.Equal(_me.Fingerprint, Assert.Single(_printer.Remote.Devices).Fp);
+        var (info, _) = await svc.RemoteOfficeAsync(_printer.Serial, (c, ct) => c.RmGetAsync(ct), null, _ct);
+        var join = Assert.Single(info!.LastJoins);
+        Assert.Equal(inv.Code[..4], join.Code4);
+        Assert.Equal(_me.Fingerprint, join.Fp);
 
         var other = new RemoteIdentity(RandomNumberGenerator.GetBytes(32));
         var used = await Assert.ThrowsAsync<RemoteRefusedException>(() => RemoteBook.JoinAsync(inv, other, _ct));
@@ -122,19 +116,19 @@ public sealed class RemoteTests : IDisposable
         await JoinedFromOutsideAsync(svc);
 
         var r = svc.Enqueue(Pdf("far", 2), "far");
-        await Until(() => r.IsTerminal, "the remote job");
+        await PrintServiceTests.Until(() => r.IsTerminal, "the remote job");
         Assert.Equal((JobState.Printed, 2, true), (r.State, r.PagesPrinted, r.Remote));
         Assert.Equal(2, Assert.Single(_printer.Jobs).Files.Count);
 
         _printer.Remote.ClockAhead = TimeSpan.FromHours(2);   // the one-hour grant has run out
         var late = svc.Enqueue(Pdf("late", 1), "late");
-        await Until(() => late.IsTerminal, "the expired job");
+        await PrintServiceTests.Until(() => late.IsTerminal, "the expired job");
         Assert.Equal((JobState.Failed, "job.remoteexpired"), (late.State, late.MessageKey));
 
         _printer.Remote.ClockAhead = TimeSpan.Zero;
         Door.Detach(_printer.Remote.PrinterId);
         var gone = svc.Enqueue(Pdf("gone", 1), "gone");
-        await Until(() => gone.IsTerminal, "the offline job");
+        await PrintServiceTests.Until(() => gone.IsTerminal, "the offline job");
         Assert.Equal((JobState.Failed, "job.remoteoffline"), (gone.State, gone.MessageKey));
         Assert.Single(_printer.Jobs);
     }
@@ -155,7 +149,7 @@ public sealed class RemoteTests : IDisposable
         using (var watching = CancellationTokenSource.CreateLinkedTokenSource(_ct))
         {
             var watch = svc.WatchRemoteAsync(p, watching.Token);
-            await Until(() => { lock (seen) return seen.Any(b => b is { ViaRemote: true } && b.Serial == _printer.Serial); }, "the watched state");
+            await PrintServiceTests.Until(() => { lock (seen) return seen.Any(b => b is { ViaRemote: true } && b.Serial == _printer.Serial); }, "the watched state");
             watching.Cancel();
             await watch;
         }
