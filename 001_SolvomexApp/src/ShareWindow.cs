@@ -38,7 +38,7 @@ public sealed class ShareWindow : Window
         _app = app;
         _board = b;
         _self = self;
-        _dur = self ? (byte)4 : (byte)2;
+        _dur = self ? NplSpec.DurForever : NplSpec.Dur1H;
         _next = () => _ = MakeAsync();
         PrintFileWindow.Dress(this, L10n.T(self ? "remote.self" : "remote.share"));
 
@@ -48,7 +48,7 @@ public sealed class ShareWindow : Window
 
         _choose.Children.Add(PrintFileWindow.Label("remote.share.how"));
         var durations = new WrapPanel();
-        foreach (var (code, key) in new[] { ((byte)1, "remote.dur.15m"), ((byte)2, "remote.dur.1h"), ((byte)3, "remote.dur.1month"), ((byte)4, "remote.dur.forever") })
+        foreach (var (code, key) in new[] { (NplSpec.Dur15M, "remote.dur.15m"), (NplSpec.Dur1H, "remote.dur.1h"), (NplSpec.Dur1Month, "remote.dur.1month"), (NplSpec.DurForever, "remote.dur.forever") })
         {
             var r = new RadioButton { Content = L10n.T(key), GroupName = "dur", IsChecked = code == _dur, FontSize = 13, Margin = new Thickness(0, 0, 16, 6) };
             r.Checked += (_, _) => _dur = code;

@@ -9,15 +9,14 @@ namespace Solvomex.App;
 /// <summary>
 /// The program's icon in the notification area: a printer whose light takes the colour of the
 /// state, a red dot while the bell has unread notices, the state, the job and the cable in its
-/// tooltip. A click shows or hides the window; its menu opens the window, prints a file or a
-/// test sheet, and quits.
+/// tooltip. A click shows or hides the window; its menu opens the window, prints a file, and quits.
 /// </summary>
 internal sealed class TrayIcon : IDisposable
 {
     private readonly App _app;
     private readonly NotifyIcon _icon;
     private readonly ContextMenuStrip _menu;
-    private readonly ToolStripMenuItem _open, _print, _test, _quit;
+    private readonly ToolStripMenuItem _open, _print, _quit;
     /// <summary>Drawn once per light colour and dot; their handles go with the icon.</summary>
     private readonly Dictionary<(int, bool), Icon> _icons = [];
     private System.Windows.Media.Color _light = Controls.Palette.Gray;
@@ -31,16 +30,11 @@ internal sealed class TrayIcon : IDisposable
         _open = new ToolStripMenuItem("", null, (_, _) => _app.ShowWindow());
         _open.Font = new Font(_open.Font, System.Drawing.FontStyle.Bold);
         _print = new ToolStripMenuItem("", null, (_, _) => _app.PrintFile(null));
-        _test = new ToolStripMenuItem("", null, (_, _) => _app.PrintTestSheet(_app.Service.Usb.Connected ? PrintRoute.Usb : PrintRoute.Wifi));
         _quit = new ToolStripMenuItem("", null, (_, _) => _app.Quit());
         _menu = new ContextMenuStrip();
-        _menu.Items.AddRange([_open, new ToolStripSeparator(), _print, _test, new ToolStripSeparator(), _quit]);
-        // Nothing new starts from the menu while a dialog is up; a test sheet needs a printer.
-        _menu.Opening += (_, _) =>
-        {
-            _print.Enabled = !_app.InDialog;
-            _test.Enabled = !_app.InDialog && (_app.Config.HasPrinter || _app.Service.Usb.Connected);
-        };
+        _menu.Items.AddRange([_open, new ToolStripSeparator(), _print, new ToolStripSeparator(), _quit]);
+        // Nothing new starts from the menu while a dialog is up.
+        _menu.Opening += (_, _) => _print.Enabled = !_app.InDialog;
         _icon = new NotifyIcon { ContextMenuStrip = _menu };
         _icon.MouseClick += (_, e) => { if (e.Button == MouseButtons.Left) Toggle(); };
         RightToLeft = L10n.Flow == System.Windows.FlowDirection.RightToLeft;
@@ -58,7 +52,6 @@ internal sealed class TrayIcon : IDisposable
     {
         _open.Text = L10n.T("menu.open");
         _print.Text = L10n.T("menu.print");
-        _test.Text = L10n.T("menu.testsheet");
         _quit.Text = L10n.T("menu.quit");
     }
 

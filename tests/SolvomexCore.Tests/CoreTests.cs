@@ -1,9 +1,9 @@
-using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text;
+using PrinterStandIn;
 using Solvomex.Core.Discovery;
 using Solvomex.Core.Job;
 using Solvomex.Core.Npl;
@@ -15,34 +15,6 @@ namespace Solvomex.Core.Tests;
 
 public class CoreTests
 {
-    /// <summary>Undoes NplClient.EncodePage: zlib, then records of (count-1, [ref], PackBits line).</summary>
-    static List<byte[]> DecodePage(NplPage p)
-    {
-        using var z = new ZLibStream(new MemoryStream(p.Zlib), CompressionMode.Decompress);
-        var raw = new MemoryStream();
-        z.CopyTo(raw);
-        var b = raw.ToArray();
-        Assert.Equal(p.CodedLength, b.Length);
-        int bpl = (p.WidthPx + 7) / 8, i = 0;
-        var rows = new List<byte[]>();
-        while (i < b.Length)
-        {
-            int count = b[i++] + 1;
-            int refRow = p.Enc == 3 ? b[i++] : 0;
-            var line = new byte[bpl];
-            for (int o = 0; o < bpl;)
-            {
-                int c = b[i++];
-                if (c < 128) { Array.Fill(line, b[i++], o, c + 1); o += c + 1; }
-                else { int n = 257 - c; Array.Copy(b, i, line, o, n); i += n; o += n; }
-            }
-            if (refRow == 32)
-                for (int k = 0; k < bpl; k++) line[k] ^= rows[rows.Count - 32][k];
-            for (int k = 0; k < count; k++) rows.Add(line);
-        }
-        return rows;
-    }
-
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
@@ -63,9 +35,11 @@ public class CoreTests
         var page = NplClient.EncodePage(width, height, c => { foreach (var l in written) c.WriteLine(l); }, v32);
 
         Assert.Equal(v32 ? 3 : 1, page.Enc);
-        var rows = DecodePage(page);
-        Assert.Equal(height, rows.Count);
-        for (int y = 0; y < height; y++) Assert.Equal(written[y], rows[y]);
+        var image = PageImage.Decode(page.WidthPx, page.Rows, page.Enc, page.CodedLength, page.Zlib);
+        Assert.Equal(height, image.Height);
+        for (int y = 0; y < height; y++)
+            for (int x = 0; x < width; x++)
+                Assert.Equal((written[y][x >> 3] & (0x80 >> (x & 7))) == 0, image.IsBlack(x, y));
     }
 
     [Fact]

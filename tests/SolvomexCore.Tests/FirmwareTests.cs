@@ -7,6 +7,7 @@ using Org.BouncyCastle.Crypto.Signers;
 using Org.BouncyCastle.Security;
 using PrinterStandIn;
 using Solvomex.Core.Discovery;
+using Solvomex.Core.Job;
 using Solvomex.Core.Npl;
 using Solvomex.Core.Update;
 using Xunit;
@@ -88,7 +89,7 @@ public sealed class FirmwareTests : IDisposable
         var stages = new List<OtaProgress>();
         var uploader = new FirmwareUploader
         {
-            Progress = new SyncProgress<OtaProgress>(p => { lock (stages) stages.Add(p); }),
+            Progress = new ImmediateProgress<OtaProgress>(p => { lock (stages) stages.Add(p); }),
             PollInterval = TimeSpan.FromMilliseconds(100),
             RebootWindow = TimeSpan.FromSeconds(20),
             NotTakenGrace = TimeSpan.FromSeconds(2),
@@ -102,11 +103,6 @@ public sealed class FirmwareTests : IDisposable
             Probe, board.Serial, file, ct);
         Assert.Equal([FirmwareVia.Network], used);
         return (result, stages);
-    }
-
-    private sealed class SyncProgress<T>(Action<T> report) : IProgress<T>
-    {
-        public void Report(T value) => report(value);
     }
 
     /// <summary>The release server: GET of the files it was given, 404 for anything else.</summary>

@@ -64,7 +64,7 @@ public sealed class PrintServiceTests : IDisposable
         return path;
     }
 
-    static Task Until(Func<bool> done, string what) => Until(() => Task.FromResult(done()), what);
+    internal static Task Until(Func<bool> done, string what) => Until(() => Task.FromResult(done()), what);
 
     static async Task Until(Func<Task<bool>> done, string what)
     {

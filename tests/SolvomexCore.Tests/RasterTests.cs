@@ -3,7 +3,7 @@ using Solvomex.Core.Raster;
 using Solvomex.Core.Render;
 using Xunit;
 
-namespace SolvomexCore.Tests;
+namespace Solvomex.Core.Tests;
 
 public class RasterTests
 {
@@ -22,7 +22,7 @@ public class RasterTests
     /* The print job's path: a black block on the sheet comes out as dots exactly where the
      * printable origin and the calibration shifts put it (shifts are whole pixels: 30 and -15). */
     [Fact]
-    public void SheetRaster_puts_block_at_shifted_device_position()
+    public void SheetRasterPutsBlockAtShiftedDevicePosition()
     {
         var placement = PlacementSettings.Default with { ShiftXMm = 1.27, ShiftYMm = -0.635 };
         var raster = new SheetRaster(Sheet(1000, 2000, 100, 100), PageGeometry.A4, new Halftone(), placement, true, 5);
@@ -46,7 +46,7 @@ public class RasterTests
     /* A full-bleed page prints 1:1 unless borderless fit is on; then the whole page is shrunk
      * into the printable area less the 5 mm margin, centred, leaving white all round. */
     [Fact]
-    public void Full_bleed_page_fits_inside_margin_only_when_fit_is_on()
+    public void FullBleedPageFitsInsideMarginOnlyWhenFitIsOn()
     {
         var page = Sheet(0, 0, SheetW, SheetH);
         var zero = PlacementSettings.Default with { ShiftYMm = 0 };
@@ -73,7 +73,7 @@ public class RasterTests
     [InlineData(0, 2, 2)]
     [InlineData(5, 2, 4)]
     [InlineData(-5, 3, 1)]
-    public void Darkness_changes_stroke_width(int darkness, int line, int expected)
+    public void DarknessChangesStrokeWidth(int darkness, int line, int expected)
     {
         var placement = PlacementSettings.Default with { ShiftYMm = 0 };
         var raster = new SheetRaster(Sheet(2000, 1000, line, 2000), PageGeometry.A4, new Halftone(247, 0, darkness), placement, true, 5);
