@@ -53,12 +53,13 @@ public sealed class RemoteOffice
         lock (_lock)
         {
             var joined = _joinsSeen.TryGetValue(b.Serial, out var seen) && b.RemoteJoins > seen;
+            // While another reading runs, the count stays as remembered, so this rise is seen again.
+            if (joined && _mine.Count > 0 && Interlocked.Exchange(ref _checking, 1) != 0) return;
             _joinsSeen[b.Serial] = b.RemoteJoins;
             // Only a count higher than the one remembered is a join, and only a pending code
             // of our own is worth asking about.
             if (!joined || _mine.Count == 0) return;
         }
-        if (Interlocked.Exchange(ref _checking, 1) != 0) return;
         _ = Task.Run(async () =>
         {
             try

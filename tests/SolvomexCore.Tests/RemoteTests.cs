@@ -107,6 +107,12 @@ public sealed class RemoteTests : IDisposable
             () => RemoteBook.JoinAsync(fresh with { Code = RandomNumberGenerator.GetBytes(16) }, other, _ct));
         Assert.Equal((RemoteVerdict.BadInvite, RemoteVerdict.BadInvite), (used.Welcome.Verdict, wrong.Welcome.Verdict));
         Assert.Single(RemoteBook.All());
+
+        // A list cut short cannot be read: taking a printer off it fails rather than saving an empty list.
+        var cut = File.ReadAllText(RemoteBook.File)[..^3];
+        File.WriteAllText(RemoteBook.File, cut);
+        Assert.Throws<IOException>(() => RemoteBook.Remove(p.Id));
+        Assert.Equal(cut, File.ReadAllText(RemoteBook.File));
     }
 
     [Fact]

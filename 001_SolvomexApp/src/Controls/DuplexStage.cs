@@ -472,10 +472,11 @@ internal sealed class DuplexStage : Canvas
         _point.Opacity = pop;
 
         // Fade out at the end of the round and back in at its start.
-        Opacity = (1 - Clamp01((t - 9.25) / 0.35)) * Clamp01(t / 0.25 + (t < 1e-3 ? 1 : 0));
+        Opacity = (1 - Clamp01((t - 9.25) / 0.35)) * Clamp01(t / 0.25 + (t < 1e-3 && (FrozenAt is not null || !_clock.IsRunning) ? 1 : 0));
         // Raised after every drawn frame, including the constructor's, with the time just drawn.
-        // The opacity formula above gives 0.4 at t = 0.1, and it forces 1 at exactly t = 0 so that
-        // a frame frozen at the start shows fully.
+        // The opacity formula above gives 0.4 at t = 0.1, and it forces 1 at t = 0 for a still frame
+        // (frozen, or drawn while the loop is not running) so that it shows fully; a running loop
+        // fades in from 0.
         Frame?.Invoke(t);
     }
 

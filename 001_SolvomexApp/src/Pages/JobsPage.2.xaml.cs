@@ -124,7 +124,8 @@ public partial class JobsPage : UserControl
     {
         if (user.Length == 0) return false;
         if (string.Equals(user, Me, StringComparison.Ordinal)) return true;
-        if (System.Text.Encoding.UTF8.GetByteCount(Me) > 63
+        // A cut between characters keeps 60 to 63 of the 63 bytes.
+        if (System.Text.Encoding.UTF8.GetByteCount(Me) > 63 && System.Text.Encoding.UTF8.GetByteCount(user) >= 60
             && Me.StartsWith(user, StringComparison.Ordinal)) return true;
         return string.Equals(user, RemoteWire.DeviceName(Me), StringComparison.Ordinal);
     }

@@ -180,9 +180,10 @@ public partial class JobsPage : System.Windows.Controls.UserControl
         // ours here.
         if (user.Length == 0) return false;
         if (string.Equals(user, Me, StringComparison.Ordinal)) return true;
-        // The prefix test applies only when our name is over 63 UTF-8 bytes; it uses StartsWith,
-        // so the reported name need only be a leading part of ours.
-        if (Encoding.UTF8.GetByteCount(Me) > 63 && Me.StartsWith(user, StringComparison.Ordinal)) return true;
+        // The prefix test applies only when our name is over 63 UTF-8 bytes: the printer's cut,
+        // between characters, leaves a leading part of ours of 60 to 63 bytes.
+        if (Encoding.UTF8.GetByteCount(Me) > 63 && Encoding.UTF8.GetByteCount(user) >= 60
+            && Me.StartsWith(user, StringComparison.Ordinal)) return true;
         return string.Equals(user, RemoteWire.DeviceName(Me), StringComparison.Ordinal);
     }
 

@@ -326,6 +326,7 @@ public sealed class NplClient : IDisposable
     /// </summary>
     public async Task<NplGrant> RequestJobAsync(uint ticket, int pages, string name, string user, CancellationToken ct)
     {
+        _done = null;   // a new job: the last job's PRINT_DONE says nothing of this one
         _c.Send(new NplWriter(16).U32(ticket).U16((ushort)Math.Clamp(pages, 0, 65535)).Str(name).Str(user).ToArray());
         var f = await ExpectAsync(ReplyTimeout, ct, 144, 145, 146).ConfigureAwait(false) ??
                 throw new NplClosedException("NPL: the printer did not answer JOB_REQ");

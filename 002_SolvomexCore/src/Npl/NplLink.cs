@@ -33,6 +33,7 @@ public sealed class TcpNplLink : INplLink
     private readonly string _host; private readonly int _port;
     public NplClient Client { get; }
     public string Route => "wifi";
+    public string Host => _host;
 
     private TcpNplLink(string host, int port, NplClient c) { _host = host; _port = port; Client = c; }
 

@@ -58,7 +58,7 @@ public static class RemoteBook
     {
         lock (_lock)
         {
-            var all = Load().Where(x => x.Id != p.Id
+            var all = Load(keep: true).Where(x => x.Id != p.Id
                 && !(p.Serial.Length == 12 && x.Serial.Equals(p.Serial, StringComparison.OrdinalIgnoreCase))).ToList();
             all.Add(p);
             Save(all);
@@ -67,7 +67,7 @@ public static class RemoteBook
 
     public static void Remove(string id)
     {
-        lock (_lock) Save(Load().Where(x => x.Id != id).ToList());
+        lock (_lock) Save(Load(keep: true).Where(x => x.Id != id).ToList());
     }
 
     // The printer's answer is the better clock, and says what the timetable is now,
@@ -128,7 +128,8 @@ public static class RemoteBook
     private static readonly object _lock = new();
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
 
-    private static List<RemotePrinter> Load()
+    // A writer passes keep: a list it cannot read is not saved over, and the write fails instead.
+    private static List<RemotePrinter> Load(bool keep = false)
     {
         try
         {
@@ -140,6 +141,7 @@ public static class RemoteBook
         {
             // A lost list means setting printers up again; say so rather than pretend there were none.
             Log.Info($"remote: {File} unreadable - {ex.Message}");
+            if (keep) throw new IOException($"{File} unreadable", ex);
             return [];
         }
     }

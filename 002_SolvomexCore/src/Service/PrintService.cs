@@ -1621,7 +1621,7 @@ public sealed partial class PrintService : IDisposable
             link = await OpenUsbLinkAsync(serial, ct).ConfigureAwait(false);
         else
         {
-            var found = net is not null && !net.ViaUsb && (net.Ip ?? "").Length > 0
+            var found = net is not null && !net.ViaUsb && !net.ViaRemote && (net.Ip ?? "").Length > 0
                         && net.Serial.Equals(serial, StringComparison.OrdinalIgnoreCase)
                 ? net
                 : await ResolveAsync(serial, ct).ConfigureAwait(false);
@@ -1657,7 +1657,7 @@ public sealed partial class PrintService : IDisposable
                     {
                         var info = BoardInfo.Parse(await client.StatusAsync(ct).ConfigureAwait(false));
                         if (info is not null && info.LooksLikeSolvomex)
-                            BoardSeen?.Invoke(info with { Ip = net?.Ip ?? info.Ip });
+                            BoardSeen?.Invoke(info with { Ip = (link as TcpNplLink)?.Host ?? info.Ip });
                     }
                     catch (Exception ex) when (ex is IOException or InvalidDataException or JsonException)
                     {

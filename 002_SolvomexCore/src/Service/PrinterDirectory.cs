@@ -27,6 +27,8 @@ public sealed class PrinterDirectory : System.IDisposable
     private int _ticks;
     private int _asking;
     private int _sweeping;
+    private readonly System.Action<MachineState, BoardInfo?> _onState;
+    private readonly System.Action<UsbState> _onUsb;
 
     public System.TimeSpan TickEvery { get; init; } = System.TimeSpan.FromSeconds(2);
 
@@ -45,9 +47,9 @@ public sealed class PrinterDirectory : System.IDisposable
         _svc = svc;
         _probe = probe ?? ((ip, t) => BoardProbe.ProbeAsync(ip, t));
         _sweep = sweep ?? (async (found, ct) => await SubnetScanner.ScanAsync(found, ct).ConfigureAwait(false));
-        _svc.StateChanged += (_, b) => { if (b != null) Found(b); };
+        _svc.StateChanged += _onState = (_, b) => { if (b != null) Found(b); };
         _svc.BoardSeen += Found;
-        _svc.UsbChanged += _ => Changed?.Invoke();
+        _svc.UsbChanged += _onUsb = _ => Changed?.Invoke();
     }
 
     /// <summary>یک سرکِ کامل در جریان است.</summary>
@@ -270,6 +272,9 @@ public sealed class PrinterDirectory : System.IDisposable
             _timer = null;
             _watchers = 0;
         }
+        _svc.StateChanged -= _onState;
+        _svc.BoardSeen -= Found;
+        _svc.UsbChanged -= _onUsb;
     }
 
     private sealed class Handle(PrinterDirectory d) : System.IDisposable

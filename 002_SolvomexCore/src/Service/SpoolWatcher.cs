@@ -147,6 +147,7 @@ public sealed class SpoolWatcher : System.IDisposable
 
             try
             {
+                name ??= AskName();
                 var to = System.IO.Path.Combine(_incomingDir, $"{_prefix}{System.DateTime.Now:yyyyMMdd-HHmmss-fff}.pdf");
                 if (System.IO.File.Exists(to))
                 {

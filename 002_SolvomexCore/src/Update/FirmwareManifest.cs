@@ -82,7 +82,8 @@ public sealed record FirmwareManifest(
         JsonElement r;
         try
         {
-            r = JsonDocument.Parse(json).RootElement;
+            using var doc = JsonDocument.Parse(json);
+            r = doc.RootElement.Clone();
         }
         catch (JsonException e)
         {

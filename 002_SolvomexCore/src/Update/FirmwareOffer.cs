@@ -25,9 +25,9 @@ public static class FirmwareOffer
         // only a direct board counts as the network answer.
         if (network is { ViaRemote: true }) network = null;
 
-        // Decide against whatever the printer answered with, network first.
+        // Decide against whatever the printer answered with, network first, else the cable.
         // Unreadable both ways → Unknown, never a prompt.
-        var board = network ?? cable;
+        var board = network is not null && DriverManifest.IsValidVersion(network.Firmware) ? network : cable;
         if (board is null || !DriverManifest.IsValidVersion(board.Firmware))
             return FirmwareOfferKind.Unknown;
 
