@@ -164,24 +164,24 @@ public sealed class NplClient : IDisposable
     public static NplDupEvent ParseDup(NplFrame f)
     {
         var r = f.Reader();
-        // The layout is id, flags, source, copy and page counts, a gate byte and a cap, then a U8
-        // count followed by that many U16 plan entries.
-        uint id = r.U32(); int flags = r.U8(); uint src = r.U32();
-        int copy = r.U16(), pages = r.U16(); bool gate = r.U8() != 0;
-        int cap = r.U16();
-        int n = r.U8(); var plan = new int[n];
-        for (int i = 0; i < n; i++) plan[i] = r.U16();
-        return new NplDupEvent(id, flags, src, copy, pages, gate, cap, plan);
+        // The layout is id, state, token, fronts and seconds left, a gate byte and the skipped count,
+        // then a U8 count followed by that many U16 skipped page numbers.
+        uint id = r.U32(); int state = r.U8(); uint token = r.U32();
+        int fronts = r.U16(), secondsLeft = r.U16(); bool gate = r.U8() != 0;
+        int skipped = r.U16();
+        int n = r.U8(); var skipPages = new int[n];
+        for (int i = 0; i < n; i++) skipPages[i] = r.U16();
+        return new NplDupEvent(id, state, token, fronts, secondsLeft, gate, skipped, skipPages);
     }
 
     public static NplJobDone ParseDone(NplFrame f)
     {
         var r = f.Reader();
-        uint id = r.U32(); int outcome = r.U8(); int qwords = r.U16();
+        uint id = r.U32(); int outcome = r.U8(); int sheetsOut = r.U16();
         // The reason is exactly two ASCII bytes, not a length-prefixed string like the trailing
         // text.
         string reason = Encoding.ASCII.GetString(r.Bytes(2));
-        return new NplJobDone(id, outcome, qwords, reason, r.Str());
+        return new NplJobDone(id, outcome, sheetsOut, reason, r.Str());
     }
 
     public async Task<NplHello> HelloAsync(string clientName, CancellationToken ct)
@@ -317,15 +317,15 @@ public sealed class NplClient : IDisposable
     {
         int? Ms(ushort d) => d == 0xFFFF ? null : d;   // an unmeasured window is distinct from 0ms
         var r = new NplReader(p);
-        // A fixed head of paused flag, own byte, key and serial is followed by device, log and
+        // A fixed head of on flag, link byte, key and id is followed by device, log and
         // join lists, each prefixed by a U8 count.
-        bool paused = r.U8() != 0; byte my = r.U8(); uint key = r.U32(); string serial = r.Str();
+        bool on = r.U8() != 0; byte link = r.U8(); uint key = r.U32(); string id = r.Str();
         int ng = r.U8(); var devices = new List<RmDevice>();
         for (int i = 0; i < ng; i++) devices.Add(new RmDevice(r.Bytes(8), r.Str(), r.U8(), r.U32(), r.U32(), r.U32()));
-        int qed = r.U8();
+        int blockedCount = r.U8();
         int n = r.U8(); var log = new List<RmLogLine>();
         for (int i = 0; i < n; i++) log.Add(new RmLogLine(r.Bytes(8), r.U32(), r.U16()));
-        uint jobs = r.U32();
+        uint joinCount = r.U32();
         int nj = r.U8(); var joins = new List<RmJoin>();
         for (int i = 0; i < nj; i++) joins.Add(new RmJoin(r.U32(), r.Bytes(8), r.U32(), r.Bytes(4)));
         // Trailing blocks in order: each reader probes for bytes left.
@@ -334,9 +334,9 @@ public sealed class NplClient : IDisposable
         // and so neither trailing list is read either.
         if (r.Remaining > 0 && r.U8() == 1)
         {
-            var t0 = Ms(r.U16()); var t1 = Ms(r.U16()); var f = Ms(r.U16());
-            uint trays = r.U32(); int copies = r.U16(); uint secs = r.U32(); byte gen = r.U8();
-            health = new RmHealth(t0, t1, f, trays, copies, secs, gen, r.Str(), r.Str());
+            var rtt = Ms(r.U16()); var avg = Ms(r.U16()); var max = Ms(r.U16());
+            uint upSince = r.U32(); int drops = r.U16(); uint lastDrop = r.U32(); byte lastWhy = r.U8();
+            health = new RmHealth(rtt, avg, max, upSince, drops, lastDrop, lastWhy, r.Str(), r.Str());
         }
         // Trailing list of seen devices, read only after a health block.
         List<RmSeen>? seen = null;
@@ -355,7 +355,7 @@ public sealed class NplClient : IDisposable
             int nb = r.U8();
             for (int i = 0; i < nb; i++) blocked.Add(r.Bytes(8));
         }
-        return new RmInfo(paused, my, key, serial, devices, qed, log, jobs, joins)
+        return new RmInfo(on, link, key, id, devices, blockedCount, log, joinCount, joins)
             { Health = health, Seen = seen, BlockedDevices = blocked };
     }
 
