@@ -188,7 +188,7 @@ public sealed class NplClient : IDisposable
     {
         // Sends 5 as the protocol number along with the client name; the Proto field in the
         // printer's reply then decides which Proto2 to Proto5 features are used.
-        _c.Send(new NplWriter(NplMsg.HELLO).U16(5).Str(clientName).ToArray());
+        _c.Send(new NplWriter(NplMsg.HELLO).U16(NplSpec.Version).Str(clientName).ToArray());
         var f = await ExpectAsync(ReplyTimeout, ct, NplMsg.HELLO_ACK).ConfigureAwait(false)
                 ?? throw new NplClosedException("NPL: the printer did not answer HELLO");
         var r = f.Reader();
@@ -207,7 +207,7 @@ public sealed class NplClient : IDisposable
         // Needs the nonce and serial that HelloAsync stored, so HELLO must come first.
         var h = Hello ?? throw new InvalidOperationException("HELLO first");
         // The nonce and serial come from HELLO_ACK.
-        _c.Send(new NplWriter(NplMsg.AUTH).Bytes(NplAuth.Proof("SOLVOMEX-PRINT/2|", h.Nonce, h.Serial)).ToArray());
+        _c.Send(new NplWriter(NplMsg.AUTH).Bytes(NplAuth.Proof(NplAuth.PrintDomain, h.Nonce, h.Serial)).ToArray());
         // The AUTH_ACK payload is not read; only its arrival within ReplyTimeout counts.
         if (await ExpectAsync(ReplyTimeout, ct, NplMsg.AUTH_ACK).ConfigureAwait(false) is null)
             throw new NplClosedException("NPL: the printer did not answer AUTH");
@@ -241,7 +241,7 @@ public sealed class NplClient : IDisposable
     public static byte[] QueueFrame(uint source, uint head, string who, IReadOnlyList<NplQueueItem> items)
     {
         // At most 16 entries go out; for example, 20 items send the first 16 with a count of 16.
-        int n = Math.Min(items.Count, 16);
+        int n = Math.Min(items.Count, NplSpec.QueueItems);
         var w = new NplWriter(NplMsg.INFO_QUEUE).U32(source).U32(head).Str(who).U8((byte)n);
         for (int i = 0; i < n; i++)
             w.U32(items[i].Tag).U16((ushort)Math.Clamp(items[i].Pages, 0, 65535))
@@ -426,7 +426,7 @@ public sealed class NplClient : IDisposable
             zs.Write(raw.GetBuffer(), 0, (int)raw.Length);
         // CodedLength is the size before compression. Enc is 3 for v32 pages and 1 otherwise, and
         // PageBeginAsync checks it.
-        return new NplPage(widthPx, rows, checked((int)raw.Length), z.ToArray(), v32 ? (byte)3 : (byte)1);
+        return new NplPage(widthPx, rows, checked((int)raw.Length), z.ToArray(), v32 ? NplSpec.EncV32Zlib : NplSpec.EncZlib);
     }
 
     /// <summary>
@@ -435,8 +435,8 @@ public sealed class NplClient : IDisposable
     public async Task<PageGrant> PageBeginAsync(NplPage p, ushort pageNo, TimeSpan silence, CancellationToken ct)
     {
         // Before protocol 2, only encoding 1 is allowed.
-        if (p.Enc != 1 && !Proto2) throw new InvalidOperationException("a V32 page on a protocol-1 session");
-        var w = new NplWriter(NplMsg.PAGE_BEGIN).U16((ushort)p.WidthPx).U16((ushort)p.Rows).U16(600).U8(1).U8(p.Enc)
+        if (p.Enc != NplSpec.EncZlib && !Proto2) throw new InvalidOperationException("a V32 page on a protocol-1 session");
+        var w = new NplWriter(NplMsg.PAGE_BEGIN).U16((ushort)p.WidthPx).U16((ushort)p.Rows).U16(Raster.DeviceGrid.Dpi).U8(1).U8(p.Enc)
                 .U32((uint)p.CodedLength);
         if (Proto2) w.U16(pageNo);        // protocol-1 printers take no page number
         _c.Send(w.ToArray());
@@ -477,15 +477,14 @@ public sealed class NplClient : IDisposable
         var data = new NplDataStream(_c, NplMsg.PAGE_DATA);
         // Data goes out in 61440-byte chunks; 150000 compressed bytes go as 61440, 61440 and
         // 27120.
-        const int that = 61440;
-        for (int i = 0; i < p.Zlib.Length; i += that)
+        for (int i = 0; i < p.Zlib.Length; i += NplSpec.DataChunk)
         {
             // Frames are drained before each chunk, so a COPY_AGAIN is seen between chunks. After
             // such a stop, Written counts only the chunks already handed to the stream.
             Pump();
             if (_again != 0) return data.Written;
             if (Side is not null) { data.Flush(); SendSide(); }  // before the burst it measures
-            data.Write(p.Zlib, i, Math.Min(that, p.Zlib.Length - i));
+            data.Write(p.Zlib, i, Math.Min(NplSpec.DataChunk, p.Zlib.Length - i));
         }
         // Flushing here makes all page data go out before PAGE_END.
         data.Flush();
@@ -618,7 +617,7 @@ public sealed class NplClient : IDisposable
         var h = Hello ?? throw new InvalidOperationException("HELLO first");
         // Uses a different label string from AuthAsync, with the same nonce and serial from HELLO.
         _c.Send(new NplWriter(NplMsg.FIRMWARE_BEGIN).U32((uint)size)
-            .Bytes(NplAuth.Proof("SOLVOMEX-FW/2|", h.Nonce, h.Serial)).ToArray());
+            .Bytes(NplAuth.Proof(NplAuth.FirmwareDomain, h.Nonce, h.Serial)).ToArray());
         // READY, or a RESULT when the printer turns the upload away at once.  Only a silent
         // printer is a dead link.
         var f = await ExpectAsync(TimeSpan.FromSeconds(30), ct, NplMsg.FIRMWARE_READY, NplMsg.FIRMWARE_RESULT).ConfigureAwait(false)
@@ -631,9 +630,9 @@ public sealed class NplClient : IDisposable
     {
         // Builds header and payload in one buffer, 8 header bytes then n file bytes; n = 4096
         // makes a 4104-byte frame.
-        var f = new byte[8 + n];
+        var f = new byte[NplSpec.HeaderLength + n];
         NplWriter.Header(f, NplMsg.FIRMWARE_DATA, n);
-        Buffer.BlockCopy(file, off, f, 8, n);
+        Buffer.BlockCopy(file, off, f, NplSpec.HeaderLength, n);
         _c.Send(f);
     }
 

@@ -36,7 +36,7 @@ public sealed class NplPageCoder
         _xor = new byte[PwgLineEncoder.MaxEncodedLength(bytesPerLine)];
         _diff = new byte[bytesPerLine];
         // 32 lines × bpl, only on v32
-        _hist = v32 ? [.. Enumerable.Range(0, 32).Select(_ => new byte[bytesPerLine])] : [];
+        _hist = v32 ? [.. Enumerable.Range(0, NplSpec.V32Span).Select(_ => new byte[bytesPerLine])] : [];
         _enc = _plain;
     }
 
@@ -57,20 +57,20 @@ public sealed class NplPageCoder
             _encLen = PwgLineEncoder.Encode(line, _plain);
             _ref = 0;
             // v32: the line 32 above when that compresses better
-            if (_v32 && _written >= 32)
+            if (_v32 && _written >= NplSpec.V32Span)
             {
-                var ago = _hist[(_written - 32) % 32];
+                var ago = _hist[(_written - NplSpec.V32Span) % NplSpec.V32Span];
                 for (int i = 0; i < _bpl; i++) _diff[i] = (byte)(line[i] ^ ago[i]);
                 int n = PwgLineEncoder.Encode(_diff, _xor);
                 // The XOR form is used only when it is strictly shorter; on a tie the plain coding
                 // stays.
-                if (n < _encLen) { _enc = _xor; _encLen = n; _ref = 32; }
+                if (n < _encLen) { _enc = _xor; _encLen = n; _ref = NplSpec.V32Span; }
             }
             _pending = 1;
         }
         // The ring is updated for repeated lines too, so each slot stays aligned with its row
         // number.
-        if (_v32) line.CopyTo(_hist[_written % 32]);   // the history the next lines diff against
+        if (_v32) line.CopyTo(_hist[_written % NplSpec.V32Span]);   // the history the next lines diff against
         _written++;
     }
 
