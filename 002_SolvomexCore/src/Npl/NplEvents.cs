@@ -42,5 +42,5 @@ public sealed record NplDupEvent(uint JobId, int State, uint Token, int Fronts, 
 /// </summary>
 public sealed record NplFwResult(bool Ok, string Code, string Message, string Version);
 
-/// A pending job as reported by QLIST.
+/// A pending job as INFO_QUEUE carries it.
 public sealed record NplQueueItem(uint Tag, int Pages, bool Usb);
