@@ -27,12 +27,12 @@ public sealed record PageGeometry(int WidthPx, int Rows,
         double shortPt = Math.Min(wPt, hPt), longPt = Math.Max(wPt, hPt);
         if (Math.Abs(shortPt - 595.3) < 3 && Math.Abs(longPt - 841.9) < 3) return A4; // A4 in points
         int wpx = Math.Clamp(((int)Math.Round(shortPt / 72.0 * DeviceGrid.Dpi) - BandLossPx) / 8 * 8, 8, DeviceGrid.WidthPx);
-        int rows = Math.Clamp((int)Math.Floor(longPt / 72.0 * DeviceGrid.Dpi), 8, 7100);
+        int rows = Math.Clamp((int)Math.Floor(longPt / 72.0 * DeviceGrid.Dpi), 8, DeviceGrid.MaxRows);
         return new PageGeometry(wpx, rows, shortPt / 72.0 * 25.4, longPt / 72.0 * 25.4);
     }
 
     /// <summary>A4 page geometry.</summary>
     public static PageGeometry A4 { get; } = new(
-        WidthPx: 4736, Rows: DeviceGrid.A4HeightPx,
+        WidthPx: DeviceGrid.WidthPx, Rows: DeviceGrid.A4HeightPx,
         SheetWidthMm: DeviceGrid.A4WidthMm, SheetHeightMm: DeviceGrid.A4HeightMm);
 }
