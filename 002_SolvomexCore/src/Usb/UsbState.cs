@@ -36,7 +36,7 @@ string Other = "")
 
     /// <summary>Nothing in the way and nothing occupying the port: this is the only state<br/>
     /// a print may start from.</summary>
-    public bool Ready => Connected && !PortBusy && !Printing && Condition is null or 0;
+    public bool Ready => Connected && !PortBusy && !Printing && Condition is null or PrinterCondition.Ready;
 
     /// <summary>The person has to attend to the machine - paper, door, jam, toner, service -<br/>
     /// before a print can go on.</summary>
