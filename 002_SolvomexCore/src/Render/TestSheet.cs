@@ -21,9 +21,9 @@ public static class TestSheet
             c.Append(FormattableString.Invariant($"{w:0.###} w {x1 * Pt:0.###} {y1 * Pt:0.###} m {x2 * Pt:0.###} {y2 * Pt:0.###} l S\n"));
         }
 
-        void Rect(double x, double y, double w, double j)
+        void Rect(double x, double y, double w, double h)
         {
-            c.Append(FormattableString.Invariant($"{x * Pt:0.###} {y * Pt:0.###} {w * Pt:0.###} {j * Pt:0.###} re f\n"));
+            c.Append(FormattableString.Invariant($"{x * Pt:0.###} {y * Pt:0.###} {w * Pt:0.###} {h * Pt:0.###} re f\n"));
         }
 
         c.Append("0 G 0 g 0 J\n"); // stroking black, butt caps
