@@ -109,7 +109,7 @@ public sealed record BoardInfo
     {
         using var doc = JsonDocument.Parse(json);
         var r = doc.RootElement;
-        var job = new BoardInfo
+        return new BoardInfo
         {
             Serial = Str(r, "sn").ToUpperInvariant(),
             Proto = I32(r, "proto"),
@@ -163,7 +163,6 @@ public sealed record BoardInfo
             RemoteJoins = U32(r, "rme"),
             RemoteId = Str(r, "rid"),
         };
-        return job;
     }
 
     // The queue as an array of per-entry objects, in pool admission order. "usb":1 or
@@ -173,15 +172,15 @@ public sealed record BoardInfo
     {
         if (!r.TryGetProperty("jq", out var q) || q.ValueKind != JsonValueKind.Array)
             return [];
-        var out_ = new List<QueuedJob>();
+        var jobs = new List<QueuedJob>();
         foreach (var e in q.EnumerateArray())
             if (e.ValueKind == JsonValueKind.Object)
-                out_.Add(new QueuedJob(
+                jobs.Add(new QueuedJob(
                     Str(e, "u"), Str(e, "n"), U32(e, "p"),
                     I32(e, "usb") != 0 || Str(e, "via") == "usb",
                     U32(e, "id"), U32(e, "t"), I32(e, "k") != 0,
                     Str(e, "via") == "remote"));
-        return out_;
+        return jobs;
     }
 
     // The calibration tuple "cal" — [level,bar], both ints. Strict shape check: any other
