@@ -262,15 +262,15 @@ public sealed class NplClient : IDisposable
     }
 
     public Task<NplSetResult> SetNameAsync(string name, CancellationToken ct) =>
-        SetAsync(new NplWriter(NplMsg.SET_REQ).U8(NplWhat.Name).Str(name), ct);
+        SetAsync(new NplWriter(NplMsg.SET_REQ).U8(NplSetKey.Name).Str(name), ct);
     /// <summary>
     /// Offsets go out as 16-bit two's complement: -3 becomes 65533, and values outside the short
     /// range wrap.
     /// </summary>
     public Task<NplSetResult> SetCalAsync(int x, int y, CancellationToken ct) =>
-        SetAsync(new NplWriter(NplMsg.SET_REQ).U8(NplWhat.Cal).U16((ushort)(short)x).U16((ushort)(short)y), ct);
+        SetAsync(new NplWriter(NplMsg.SET_REQ).U8(NplSetKey.Cal).U16((ushort)(short)x).U16((ushort)(short)y), ct);
     public Task<NplSetResult> ClearCalAsync(CancellationToken ct) =>
-        SetAsync(new NplWriter(NplMsg.SET_REQ).U8(NplWhat.CalOff), ct);
+        SetAsync(new NplWriter(NplMsg.SET_REQ).U8(NplSetKey.CalOff), ct);
 
     private async Task<NplSetResult> SetAsync(NplWriter w, CancellationToken ct)
     {

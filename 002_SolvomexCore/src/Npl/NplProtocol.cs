@@ -186,7 +186,7 @@ public static class NplMsg
 }
 
 /// <summary>The SET keys.</summary>
-public static class NplWhat
+public static class NplSetKey
 {
     public const byte Name = NplSpec.SetKeyName, Cal = NplSpec.SetKeyCal, CalOff = NplSpec.SetKeyCalClear;
 }
