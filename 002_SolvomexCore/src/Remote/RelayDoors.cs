@@ -239,15 +239,15 @@ public static class RelayDoors
     /* Doors that answered, are not paused and gave a time come first,
      * fastest first; the rest follow in the list's own order. */
     public static IReadOnlyList<Door> Rank(
-        IReadOnlyList<(Door D, (bool Ok, double? Ms, string Qla, bool Levol) M)> m)
+        IReadOnlyList<(Door D, (bool Ok, double? Ms, string Colo, bool Paused) M)> m)
     {
         var r = new List<Door>();
-        r.AddRange(m.Where(x => x.M.Ok && !x.M.Levol && x.M.Ms.HasValue).OrderBy(x => x.M.Ms!.Value).Select(x => x.D));
-        r.AddRange(m.Where(x => !x.M.Ok || x.M.Levol || !x.M.Ms.HasValue).Select(x => x.D));
+        r.AddRange(m.Where(x => x.M.Ok && !x.M.Paused && x.M.Ms.HasValue).OrderBy(x => x.M.Ms!.Value).Select(x => x.D));
+        r.AddRange(m.Where(x => !x.M.Ok || x.M.Paused || !x.M.Ms.HasValue).Select(x => x.D));
         return r;
     }
 
-    private static async Task<(Door D, (bool Ok, double? Ms, string Qla, bool Levol) M)[]> MeasureAsync(
+    private static async Task<(Door D, (bool Ok, double? Ms, string Colo, bool Paused) M)[]> MeasureAsync(
         List list, CancellationToken ct)
     {
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
@@ -256,11 +256,11 @@ public static class RelayDoors
             .ConfigureAwait(false);
         ct.ThrowIfCancellationRequested();
         Log.Info("remote: doors - " + string.Join(", ", res.Select(x =>
-            $"{x.D.Url.Host} {(!x.M.Ok ? "no answer" : $"{x.M.Ms:0} ms{(x.M.Qla.Length > 0 ? " " + x.M.Qla : "")}{(x.M.Levol ? " paused" : "")}")}")));
+            $"{x.D.Url.Host} {(!x.M.Ok ? "no answer" : $"{x.M.Ms:0} ms{(x.M.Colo.Length > 0 ? " " + x.M.Colo : "")}{(x.M.Paused ? " paused" : "")}")}")));
         return res;
     }
 
-    private static async Task<(Door D, (bool Ok, double? Ms, string Qla, bool Levol) M)> MeasureOneAsync(
+    private static async Task<(Door D, (bool Ok, double? Ms, string Colo, bool Paused) M)> MeasureOneAsync(
         Door d, CancellationToken ct)
     {
         try
