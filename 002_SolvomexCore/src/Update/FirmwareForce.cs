@@ -24,7 +24,7 @@ public static class FirmwareForce
     public static string? Held(bool? decision, string printer, string? heldNow) => decision is null ? heldNow : decision.Value ? printer : "";
 
     /// <summary>Whether a wire answer says the file will not do for this printer.</summary>
-    public static bool Refused(string code) => code is "model" or "chip" or "image" or "size" or "older";
+    public static bool Refused(string code) => code is OtaCode.Model or OtaCode.Chip or OtaCode.Image or OtaCode.Size or OtaCode.Older;
 
     /// <summary>Adds key as the most recent entry, dropping any earlier copy of it<br/>
     /// (case-insensitive), and keeps at most <paramref name="cap"/> entries, the most recent.</summary>

@@ -173,10 +173,10 @@ public sealed record FirmwareManifest(
             if (json is null)
             {
                 if (notFoundIsNone) return null;
-                throw new HttpRequestException(baseUrl + "manifest.json: 404",
+                throw new HttpRequestException(baseUrl + ManifestName + ": 404",
                     null, System.Net.HttpStatusCode.NotFound);
             }
-            var sig = await DriverManifest.GetCappedAsync(http, baseUrl + "manifest.json.sig", 1024, ct)
+            var sig = await DriverManifest.GetCappedAsync(http, baseUrl + ManifestName + ".sig", 1024, ct)
                 .ConfigureAwait(false);
             if (DriverManifest.VerifyDetached(json, sig, publicKey))
                 return Parse(json, channel);

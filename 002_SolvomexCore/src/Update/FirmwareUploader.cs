@@ -156,21 +156,21 @@ public sealed class FirmwareUploader
                 if (info.UptimeSeconds < ConfirmedUptime)
                     continue;
                 Log.Info($"firmware update: printer {serial} runs {info.Firmware} (up {info.UptimeSeconds} s) - done");
-                return new OtaResult("ok", "updated to " + info.Firmware, info.Firmware);
+                return new OtaResult(OtaCode.Ok, "updated to " + info.Firmware, info.Firmware);
             }
 
             if (isOld && (sawNew || rebooted))
-                return Fail("rollback", "the printer came back on its previous firmware " + info.Firmware);
+                return Fail(OtaCode.Rollback, "the printer came back on its previous firmware " + info.Firmware);
 
             if (uncertain && !rebooted && isOld)
             {
                 idleOld ??= DateTime.UtcNow;
                 if (DateTime.UtcNow - idleOld.Value >= NotTakenGrace)
-                    return Fail("connection", "the answer was lost and the printer did not take the file; it keeps its current firmware");
+                    return Fail(OtaCode.Connection, "the answer was lost and the printer did not take the file; it keeps its current firmware");
             }
         }
 
-        return Fail("timeout", $"printer {serial} did not come back within {RebootWindow.TotalSeconds:0} s");
+        return Fail(OtaCode.Timeout, $"printer {serial} did not come back within {RebootWindow.TotalSeconds:0} s");
     }
 
     private static bool SameSerial(string a, string b) =>

@@ -2,5 +2,5 @@ namespace Solvomex.Core.Update;
 
 public sealed record OtaResult(string Code, string Message, string? Version = null)
 {
-    public bool Ok => Code == "ok";
+    public bool Ok => Code == OtaCode.Ok;
 }
