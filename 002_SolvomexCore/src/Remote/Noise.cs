@@ -175,7 +175,7 @@ public static class Noise
         public (byte[] Payload, Transport Transport)? Read2(ReadOnlySpan<byte> m)
         {
             if (!_initiator || _e is null) throw new InvalidOperationException("Noise: message 2 before message 1");
-            if (m.Length < KeyLength + 16) return null;
+            if (m.Length < KeyLength + TagLength) return null;
             _re = m[..KeyLength].ToArray();
             MixHash(_re);
             MixKey(Dh(_e, _re));

@@ -69,7 +69,7 @@ public sealed class RemoteStream : Stream
         var hs = new Handshake(true, RemoteWire.Prologue(printerId), me.PrivateKey, printerKey);
         // The 32 random bytes for Write1 are wiped as soon as the first message is built, so they
         // do not outlive their one use.
-        var eph = RandomNumberGenerator.GetBytes(32);
+        var eph = RandomNumberGenerator.GetBytes(KeyLength);
         var m1 = hs.Write1(eph, Hello(kind, name, code));
         CryptographicOperations.ZeroMemory(eph);
         try { await ws.SendAsync(m1, WebSocketMessageType.Binary, true, ct).ConfigureAwait(false); }
@@ -84,16 +84,16 @@ public sealed class RemoteStream : Stream
             // A close before any reply maps the relay's code to an exception: 4404 and 4429 each
             // have their own, and 4403 becomes a refusal. Any other code, CloseGone included, or
             // no code at all, becomes a plain IOException.
-            var code2 = ws.CloseStatus is { } c ? (int)c : (int?)null;
+            var closeCode = ws.CloseStatus is { } c ? (int)c : (int?)null;
             // Every failure path aborts the socket before throwing, because no stream will exist
             // to own and dispose of it.
             ws.Abort();
-            if (code2 == 4404) throw new RemoteOfflineException();
-            if (code2 == 4429) throw new RemoteBusyException();
+            if (closeCode == CloseOffline) throw new RemoteOfflineException();
+            if (closeCode == CloseLimit) throw new RemoteBusyException();
             // A refusal with a code in hand reads as a bad invite, so the holder is told the code is wrong.
-            if (code2 == 4403) throw new RemoteRefusedException(new Welcome(
+            if (closeCode == CloseDenied) throw new RemoteRefusedException(new Welcome(
                 code is null ? RemoteVerdict.Unknown : RemoteVerdict.BadInvite, 0, 0, "", ""));
-            throw new IOException($"The relay closed the channel ({code2?.ToString() ?? "no code"})");
+            throw new IOException($"The relay closed the channel ({closeCode?.ToString() ?? "no code"})");
         }
         // Read2 yields null when the reply does not complete the handshake against the given
         // printer key. A reply that completes it but whose payload fails ParseWelcome is handled
