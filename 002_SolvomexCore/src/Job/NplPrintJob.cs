@@ -203,7 +203,7 @@ public sealed partial class NplPrintJob
         catch (Exception e) when (e is not OperationCanceledException)
             { throw new RenderFailedException(e); }
         var raster = new SheetRaster(g, geometry, _halftone, _placement, FullBleedFit, FullBleedMarginMm);
-        var bits = new byte[592];
+        var bits = new byte[DeviceGrid.Stride];
         return NplClient.EncodePage(raster.WidthPx, raster.Rows, coder =>
         {
             for (var r = 0; r < raster.Rows; r++)

@@ -25,8 +25,8 @@ public static class SheetPreview
     {
         if (maxHeight < 1)
             throw new ArgumentOutOfRangeException(nameof(maxHeight));
-        int w = Math.Max(1, (int)Math.Round(geometry.SheetWidthMm / 25.4 * 600.0));
-        int h = Math.Max(1, (int)Math.Round(geometry.SheetHeightMm / 25.4 * 600.0));
+        int w = Math.Max(1, (int)Math.Round(geometry.SheetWidthMm / 25.4 * DeviceGrid.Dpi));
+        int h = Math.Max(1, (int)Math.Round(geometry.SheetHeightMm / 25.4 * DeviceGrid.Dpi));
         int scale = Math.Max(1, (h + maxHeight - 1) / maxHeight);
         int outW = (w + scale - 1) / scale, outH = (h + scale - 1) / scale;
         var sums = new int[outW * outH];
@@ -40,7 +40,7 @@ public static class SheetPreview
             int gx = sx + sourceX0;
             ox[sx] = gx < 0 || gx >= w ? -1 : gx / scale;
         }
-        var bits = new byte[592];
+        var bits = new byte[DeviceGrid.Stride];
         for (int row = 0; row < raster.Rows; row++)
         {
             int gy = row + sourceY0;

@@ -21,15 +21,15 @@ public static class SheetRender
         if (plan.Actual)
         {
             // actual size: one render
-            var gray = doc.RenderGray(page, 600, antialiasText, plan.Rotate);
+            var gray = doc.RenderGray(page, DeviceGrid.Dpi, antialiasText, plan.Rotate);
             return (gray, plan.Geometry);
         }
         // any other page renders at the scale that fits the sheet,
         // then is centered on a white sheet
-        var dpi = Math.Max(1, (int)Math.Floor(600 * plan.Scale));
+        var dpi = Math.Max(1, (int)Math.Floor(DeviceGrid.Dpi * plan.Scale));
         var small = doc.RenderGray(page, dpi, antialiasText, plan.Rotate);
-        var sw = (int)Math.Round(plan.SheetWPt / 72 * 600);
-        var sh = (int)Math.Round(plan.SheetHPt / 72 * 600);
+        var sw = (int)Math.Round(plan.SheetWPt / 72 * DeviceGrid.Dpi);
+        var sh = (int)Math.Round(plan.SheetHPt / 72 * DeviceGrid.Dpi);
         var pixels = new byte[sw * sh];
         Array.Fill(pixels, (byte)255);
         var x = Math.Max(0, (sw - small.Width) / 2);
