@@ -68,8 +68,8 @@ public static class SheetPreview
             int n = Math.Min(scale, h - oy * scale);
             for (int oxx = 0; oxx < outW; oxx++)
             {
-                int srcH = Math.Min(scale, w - oxx * scale);
-                int total = n * srcH;
+                int srcW = Math.Min(scale, w - oxx * scale);
+                int total = n * srcW;
                 px[oy * outW + oxx] = (byte)(255 - (255 * sums[oy * outW + oxx] + total / 2) / total);
             }
         }
