@@ -43,7 +43,7 @@ public sealed partial class OfficeConverter
         bool missed = false;
         try
         {
-            for (int n = 1; n <= MaxNeed; n++)
+            for (int n = 1; n <= MaxAttempts; n++)
             {
                 if (File.Exists(resultFile)) File.Delete(resultFile);
                 if (File.Exists(pdf)) File.Delete(pdf);

@@ -96,7 +96,7 @@ public sealed partial class OfficeConverter
         var watch = Stopwatch.StartNew();
 
         bool missed = false;
-        for (int n = 1; n <= MaxNeed; n++)
+        for (int n = 1; n <= MaxAttempts; n++)
         {
             var (ran, code) = HiddenProcess.Run(soffice, args, cwd: s.WorkDir, Limit, ct);
 

@@ -58,7 +58,7 @@ public sealed partial class OfficeConverter
             var watch = Stopwatch.StartNew();
             int runs = 0;
             bool done = false;
-            while (!done && runs < MaxNeed)
+            while (!done && runs < MaxAttempts)
             {
                 runs++;
                 HiddenProcess.Run(exe, OfficeDoc.ConvertArgs(OfficeDoc.ProfileUrl(ProfileDir), dir, input), dir, Limit, CancellationToken.None);

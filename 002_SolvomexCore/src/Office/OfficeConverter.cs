@@ -15,7 +15,7 @@ public sealed partial class OfficeConverter
     private static readonly TimeSpan Limit = TimeSpan.FromMinutes(2);
 
     /// <summary>How many times LibreOffice is started for one result before it counts as failed.</summary>
-    private const int MaxNeed = 3;
+    private const int MaxAttempts = 3;
 
     /// <summary>One conversion at a time, so a second document waits its turn here instead of
     /// racing the first over the same profile.</summary>
