@@ -36,7 +36,7 @@ public static class OfficeLayout
 
     /// <summary>The converter's arguments against its own profile folder: no window, no dialog boxes.</summary>
     public static string Args(string profileUrl) =>
-        "--headless --invisible --norestore --nolockcheck --nodefault --nofirststartwizard --nologo"
+        OfficeDoc.Flags
         + $" \"-env:UserInstallation={profileUrl}\" \"{MacroUrl}\"";
 
     /// <summary>The macro's work files, next to the basic folder.</summary>
