@@ -34,7 +34,7 @@ public static class RemoteHealth
         if (h.LastDrop != 0 && printerNow != 0 && printerNow - h.LastDrop < RecentDrop.TotalSeconds)
             return HealthGrade.Poor;
         var ms = h.AvgMs ?? h.RttMs;
-        return Of(ms is { } v ? v : null);
+        return Of(ms);
     }
 
     // An unknown grade gives way to the other one.

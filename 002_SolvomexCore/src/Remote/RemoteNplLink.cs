@@ -123,7 +123,6 @@ public sealed class RemoteNplLink : INplLink, IDisposable
                     last = ex; continue;          // next door
                 }
             }
-            ws = null;
         }
         throw new RemoteUnreachableException("The LANTEBEX server could not be reached - check the Internet connection", last);
     }
