@@ -49,15 +49,7 @@ public static class LantebexNet
         var all = addresses.Select(a => a.IsIPv4MappedToIPv6 ? a.MapToIPv4() : a).Distinct().ToList();
         var v4 = new List<IPAddress>(all.Where(a => a.AddressFamily == AddressFamily.InterNetwork));
         v4.AddRange(all.Where(a => a.AddressFamily == AddressFamily.InterNetworkV6));
-        return new ReadOnlyList<IPAddress>(v4);
-    }
-
-    private sealed class ReadOnlyList<T>(List<T> xs) : IReadOnlyList<T>
-    {
-        public T this[int i] => xs[i];
-        public int Count => xs.Count;
-        public IEnumerator<T> GetEnumerator() => xs.GetEnumerator();
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => xs.GetEnumerator();
+        return v4.AsReadOnly();
     }
 
     /// <summary>
