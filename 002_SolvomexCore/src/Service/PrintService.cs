@@ -159,21 +159,21 @@ public sealed partial class PrintService : IDisposable
         {
             _watcherWifi = new SpoolWatcher(AppPaths.SpoolFileWifi, AppPaths.IncomingDir, null, "wifi-")
             {
-                DocumentNameProvider = NameOf(documentName, "LANTEBEX SOLVOMEX - WIFI", "SOLVOMEX - WIFI"),
+                DocumentNameProvider = NameOf(documentName, AppPaths.QueueNameWifi, AppPaths.OldQueueNameWifi),
             };
             _watcherWifi.Claimed += (path, name) =>
                 Enqueue(path, name ?? Path.GetFileNameWithoutExtension(path), autoRoute: true);
             _watcherUsb = new SpoolWatcher(AppPaths.SpoolFileUsb, AppPaths.IncomingDir, null, "usb-")
             {
-                DocumentNameProvider = NameOf(documentName, "LANTEBEX SOLVOMEX - USB", "SOLVOMEX - USB"),
+                DocumentNameProvider = NameOf(documentName, AppPaths.QueueNameUsb, AppPaths.OldQueueNameUsb),
             };
             _watcherUsb.Claimed += (path, name) =>
                 Enqueue(path, name ?? Path.GetFileNameWithoutExtension(path), autoRoute: true);
             if (OperatingSystem.IsWindows())
             {
-                _pipeOne = MakePipe("LANTEBEX_SOLVOMEX", "job-", NameOf(documentName, "LANTEBEX SOLVOMEX"));
-                _pipeWifi = MakePipe("LANTEBEX_SOLVOMEX_WIFI", "wifi-", NameOf(documentName, "LANTEBEX SOLVOMEX - WIFI"));
-                _pipeUsb = MakePipe("LANTEBEX_SOLVOMEX_USB", "usb-", NameOf(documentName, "LANTEBEX SOLVOMEX - USB"));
+                _pipeOne = MakePipe(AppPaths.PipeNameOne, "job-", NameOf(documentName, AppPaths.QueueName));
+                _pipeWifi = MakePipe(AppPaths.PipeNameWifi, "wifi-", NameOf(documentName, AppPaths.QueueNameWifi));
+                _pipeUsb = MakePipe(AppPaths.PipeNameUsb, "usb-", NameOf(documentName, AppPaths.QueueNameUsb));
             }
         }
 

@@ -4,21 +4,21 @@ public static class QueueMigration
 {
     public static readonly string[] ToRemove =
     {
-        "LANTEBEX SOLVOMEX - USB",
-        "LANTEBEX SOLVOMEX - WIFI",
-        "SOLVOMEX - USB",
-        "SOLVOMEX - WIFI",
+        AppPaths.QueueNameUsb,
+        AppPaths.QueueNameWifi,
+        AppPaths.OldQueueNameUsb,
+        AppPaths.OldQueueNameWifi,
     };
 
     public static bool IsInstalled(System.Func<string, bool> exists)
     {
-        if (exists("LANTEBEX SOLVOMEX"))
+        if (exists(AppPaths.QueueName))
         {
             return true;
         }
 
-        return exists("LANTEBEX SOLVOMEX - USB") && exists("LANTEBEX SOLVOMEX - WIFI")
-            || exists("SOLVOMEX - USB") && exists("SOLVOMEX - WIFI");
+        return exists(AppPaths.QueueNameUsb) && exists(AppPaths.QueueNameWifi)
+            || exists(AppPaths.OldQueueNameUsb) && exists(AppPaths.OldQueueNameWifi);
     }
 
     public static bool NeedsPortUpdate(System.Func<string, bool> exists, System.Func<string, string> portOf)
@@ -28,7 +28,7 @@ public static class QueueMigration
             return true;
         }
 
-        if (exists("LANTEBEX SOLVOMEX") && portOf("LANTEBEX SOLVOMEX") is { } port)
+        if (exists(AppPaths.QueueName) && portOf(AppPaths.QueueName) is { } port)
         {
             return !System.String.Equals(port, AppPaths.PipePortName, System.StringComparison.OrdinalIgnoreCase);
         }
@@ -38,14 +38,14 @@ public static class QueueMigration
 
     public static string? CurrentNameOf(string name)
     {
-        return IsOurs(name) ? "LANTEBEX SOLVOMEX" : null;
+        return IsOurs(name) ? AppPaths.QueueName : null;
     }
 
     public static string? DefaultToSet(string? before, string? now, System.Func<string, bool> exists)
     {
         var ours = IsOurs(before) ? CurrentNameOf(before!)
             : IsOurs(now) ? CurrentNameOf(now!)
-            : before is { Length: 0 } && System.String.IsNullOrEmpty(now) ? "LANTEBEX SOLVOMEX"
+            : before is { Length: 0 } && System.String.IsNullOrEmpty(now) ? AppPaths.QueueName
             : null;
 
         if (ours is null || Is(now, ours) || !exists(ours))
