@@ -95,7 +95,7 @@ public sealed partial class PrintService : IDisposable
     public TimeSpan RetryBase { get; set; } = TimeSpan.FromSeconds(5);
     public TimeSpan QueueLinkTolerance { get; set; } = TimeSpan.FromSeconds(25);
     /// <summary>Raw-NPL port of a printer found on the network.</summary>
-    public int NplPort { get; init; } = 9120;
+    public int NplPort { get; init; } = NplSpec.TcpPort;
     /// <summary>Raw-NPL port per printer serial, in place of <see cref="NplPort"/>.</summary>
     public Func<string, int>? NplPortFor { get; init; }
     /// <summary>HTTP port of the printer's status pages, used to probe it.</summary>
@@ -1040,7 +1040,7 @@ public sealed partial class PrintService : IDisposable
         {
             return _pending
                 .Where(j => !j.IsTerminal && j.Id != except && SerialOf(j).Equals(serial, StringComparison.OrdinalIgnoreCase))
-                .Take(16)
+                .Take(NplSpec.QueueItems)
                 .Select(j => new NplQueueItem(j.Tag, j.Pages, j.Route == PrintRoute.Usb))
                 .ToList();
         }
