@@ -654,7 +654,7 @@ public sealed partial class PrintService : IDisposable
                 _lanRetryAt = b is null && rp is not null ? DateTime.UtcNow + LanRetryWhileRemote : DateTime.MinValue;
             }
             if (b is null && rp is not null)
-                b = (await RemoteLookAsync(rp, ct, false).ConfigureAwait(false)).Item1;
+                b = (await RemoteLookAsync(rp, ct, false).ConfigureAwait(false)).Info;
         }
         _lastProbe = DateTime.UtcNow;
         Publish(b);
@@ -1330,7 +1330,7 @@ public sealed partial class PrintService : IDisposable
     public PlacementSettings PlacementFor(BoardInfo? printer)
     {
         if (printer?.Cal is not { } cal) return _cfg.Placement;
-        return _cfg.Placement with { ShiftXMm = cal.Item1 / 100d, ShiftYMm = cal.Item2 / 100d };
+        return _cfg.Placement with { ShiftXMm = cal.Level / 100d, ShiftYMm = cal.Bar / 100d };
     }
 
     private void SetNpl(Flight? f, NplPrintJob? job)
