@@ -219,8 +219,7 @@ public sealed class NoticeCenter
         // A board mid-update is skipped, and its fault reading settles nothing.
         if (b.Updating) return;
 
-        // Cast through int, so the board's fault maps onto MachineFault by number.
-        var fault = (MachineFault)(int)b.MachineFault;
+        var fault = (MachineFault)b.MachineFault;
         if (fault is not (MachineFault.None or MachineFault.Warmup)) return;
 
         bool changed;

@@ -1454,11 +1454,10 @@ public sealed partial class PrintService : IDisposable
                 _store.Update(r);
                 var board = await ReadBoardAsync(link, serial, ct).ConfigureAwait(false);
                 if (board is null) Interlocked.Exchange(ref first, null)?.Dispose();
-                var sn = serial;
                 var job = MakeJob(r, serial, board ?? (mine ? FreshBoard(Usb) ?? _lastInfo : null),
                     c => Interlocked.Exchange(ref first, null) is { } open
                         ? Task.FromResult(open)
-                        : OpenUsbLinkAsync(sn, c),
+                        : OpenUsbLinkAsync(serial, c),
                     out var stop);
                 SetNpl(flight, job);
                 if (ct.IsCancellationRequested) _ = job.CancelAsync();

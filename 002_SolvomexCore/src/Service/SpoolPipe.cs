@@ -106,8 +106,7 @@ public sealed partial class SpoolPipe : System.IDisposable
         var stamp = $"{System.DateTime.Now:yyyyMMdd-HHmmss-fff}";
         var seq = System.Threading.Interlocked.Increment(ref _seq);
 
-        var o = _incomingDir;
-        var part = System.IO.Path.Combine(o, $"{_prefix}{stamp}-{seq}.part");
+        var part = System.IO.Path.Combine(_incomingDir, $"{_prefix}{stamp}-{seq}.part");
         long n = 0;
         try
         {
