@@ -1339,9 +1339,9 @@ public sealed partial class PrintService : IDisposable
         lock (_pending) f.Npl = job;
     }
 
-    private async Task<bool> RunUsbAsync(JobRecord r, string serial0, Park pk, Flight? flight, CancellationToken ct)
+    private async Task<bool> RunUsbAsync(JobRecord r, string wanted, Park pk, Flight? flight, CancellationToken ct)
     {
-        var mine = serial0.Equals(_cfg.PrinterSerial, StringComparison.OrdinalIgnoreCase);
+        var mine = wanted.Equals(_cfg.PrinterSerial, StringComparison.OrdinalIgnoreCase);
         byte[] pdf;
         try
         {
@@ -1373,14 +1373,14 @@ public sealed partial class PrintService : IDisposable
                 else
                 {
                     var devs = ListUsb();
-                    var dev = OnCable(devs, serial0);
+                    var dev = OnCable(devs, wanted);
                     if (dev is null)
                     {
                         waitKey = devs.Count > 0 ? "job.usbother" : "job.waitusb";
                         why = devs.Count > 0
                             ? "the USB cable holds another printer ("
                               + string.Join(", ", devs.Select(d => UsbState.NameFor(d.Serial) is { Length: > 0 } n ? n : d.Serial))
-                              + "), not " + serial0
+                              + "), not " + wanted
                             : "no printer on the USB cable";
                     }
                     else
