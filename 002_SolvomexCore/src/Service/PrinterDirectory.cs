@@ -231,25 +231,25 @@ public sealed class PrinterDirectory : System.IDisposable
     /// <summary>همهٔ چاپگرها: نخست چاپگرِ برگزیده، سپس بر پایهٔ نام.</summary>
     public IReadOnlyList<Entry> Entries()
     {
-        List<Entry> byHand;
+        List<Entry> entries;
         var cable = _svc.CableSerials;
         lock (_gate)
-            byHand = _net.Keys.Concat(cable)
+            entries = _net.Keys.Concat(cable)
                 .Distinct(System.StringComparer.OrdinalIgnoreCase)
                 .Select(s => new Entry(s.ToUpperInvariant(), _net.GetValueOrDefault(s), cable.Contains(s, System.StringComparer.OrdinalIgnoreCase), ""))
                 .ToList();
 
         var book = (RemoteBookOverride ?? RemoteBook.All)();
         var remote = book.Where(p => p.Serial.Length == 12).ToList();
-        for (int i = 0; i < byHand.Count; i++)
+        for (int i = 0; i < entries.Count; i++)
         {
-            var r = remote.FirstOrDefault(p => p.Serial.Equals(byHand[i].Serial, System.StringComparison.OrdinalIgnoreCase));
-            if (r != null) byHand[i] = byHand[i] with { Remote = r };
+            var r = remote.FirstOrDefault(p => p.Serial.Equals(entries[i].Serial, System.StringComparison.OrdinalIgnoreCase));
+            if (r != null) entries[i] = entries[i] with { Remote = r };
         }
-        byHand.AddRange(remote.Where(p => !byHand.Any(e => e.Serial.Equals(p.Serial, System.StringComparison.OrdinalIgnoreCase)))
+        entries.AddRange(remote.Where(p => !entries.Any(e => e.Serial.Equals(p.Serial, System.StringComparison.OrdinalIgnoreCase)))
             .Select(p => new Entry(p.Serial.ToUpperInvariant(), null, false, "") { Remote = p, Look = _svc.RemoteCached(p.Serial) }));
         string mine = _svc.Config.PrinterSerial;
-        return byHand.Select(e => e with
+        return entries.Select(e => e with
                 {
                     Name = e.ViaCloud && e.Look == null && e.Remote.Name.Length > 0 ? e.Remote.Name : NameOf(e.Serial, e.Net ?? e.Look)
                 })
