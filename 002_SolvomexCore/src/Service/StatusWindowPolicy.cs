@@ -104,7 +104,7 @@ public sealed class StatusWindowPolicy
             return WindowAction.None;
         }
 
-        if ((!DriverOwned || FailurePinned) | jobsActive || !onStatusTab)
+        if (!DriverOwned || FailurePinned || jobsActive || !onStatusTab)
         {
             _deadline = null;
             return WindowAction.None;
