@@ -192,7 +192,7 @@ public partial class AboutPage
                 VerticalAlignment = System.Windows.VerticalAlignment.Top,
                 Margin = new System.Windows.Thickness(0, 4, 0, 0),
             };
-            var meaning = new System.Windows.Controls.TextBlock
+            var pattern = new System.Windows.Controls.TextBlock
             {
                 Text = L10n.T(rows[i].Key + ".p"),
                 TextWrapping = System.Windows.TextWrapping.Wrap,
@@ -206,13 +206,13 @@ public partial class AboutPage
             };
 
             System.Windows.Controls.Grid.SetRow(dot, i);
-            System.Windows.Controls.Grid.SetRow(meaning, i);
+            System.Windows.Controls.Grid.SetRow(pattern, i);
             System.Windows.Controls.Grid.SetRow(indication, i);
-            System.Windows.Controls.Grid.SetColumn(meaning, 1);
+            System.Windows.Controls.Grid.SetColumn(pattern, 1);
             System.Windows.Controls.Grid.SetColumn(indication, 2);
 
             g.Children.Add(dot);
-            g.Children.Add(meaning);
+            g.Children.Add(pattern);
             g.Children.Add(indication);
         }
     }
