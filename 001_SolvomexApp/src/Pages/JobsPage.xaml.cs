@@ -346,7 +346,7 @@ public partial class JobsPage : System.Windows.Controls.UserControl
             uint page = mine && local is { BoardId: not 0 } && local.BoardId == b.JobId ? Math.Max(b.JobPage, (uint)Math.Max(0, local.PagesPrinted)) : b.JobPage;
             // While the machine is resuming or warming up, Engine stays false even in the Printing
             // phase.
-            var origin = (MachineFault)b.MachineFault;
+            var fault = (MachineFault)b.MachineFault;
             // A flip always gets the flip hint; otherwise only our own job brings a hold message,
             // from the local record.
             string? hold = flip ? Hint("state.flip") : mine ? local?.Message : null;
@@ -356,7 +356,7 @@ public partial class JobsPage : System.Windows.Controls.UserControl
             return new Live(title, whoJ, doc, page, (uint)Math.Max(0, pages), false,
                 mode, mine ? local : null, hold,
                 Key: mine && local is not null ? "L:" + local.Id : $"B:{b.Serial}/{b.JobId}/{b.JobOwner}/{b.JobUser}",
-                Engine: phase == BoardJobPhase.Printing && origin is not (MachineFault.Resuming or MachineFault.Warmup));
+                Engine: phase == BoardJobPhase.Printing && fault is not (MachineFault.Resuming or MachineFault.Warmup));
         }
 
         // From here on the board reports no active job, so only our local record is left to speak.
@@ -472,18 +472,18 @@ public partial class JobsPage : System.Windows.Controls.UserControl
             // MachineState.From turns the raw USB board into the same kind of state the Wi-Fi path
             // gives, so the severity test below works the same.
             var b = usb.Board;
-            var b2 = b is null ? null : MachineState.From(b);
+            var usbState = b is null ? null : MachineState.From(b);
             // When the USB printer needs a hand, this branch is skipped and UsbHero gives the
             // fault with its hint.
-            if (!usb.NeedsHand && b2 is { Severity: Severity.Error or Severity.Attention } && b2.Fault != MachineFault.None)
+            if (!usb.NeedsHand && usbState is { Severity: Severity.Error or Severity.Attention } && usbState.Fault != MachineFault.None)
             {
-                mode = b2.Severity == Severity.Attention ? HeroMode.Attention : HeroMode.Error;
-                title = Short(L10n.T(b2.Key)!);
+                mode = usbState.Severity == Severity.Attention ? HeroMode.Attention : HeroMode.Error;
+                title = Short(L10n.T(usbState.Key)!);
                 // The sub line names the held job, for example "job of you — report.pdf".
                 var who = job is null ? "" : L10n.F("status.job.of", job.Who)! + (job.Doc.Length > 0 ? " — " + job.Doc : "");
                 // Empty parts are dropped before the join, so a fault with no hint and no job
                 // shows no stray newline.
-                sub = string.Join("\n", new[] { Hint(b2.Key) ?? "", who }.Where(x => x.Length > 0));
+                sub = string.Join("\n", new[] { Hint(usbState.Key) ?? "", who }.Where(x => x.Length > 0));
                 // fault turns off the bar's sheen and hides the hold text further down.
                 fault = true;
             }
@@ -856,7 +856,7 @@ public partial class JobsPage : System.Windows.Controls.UserControl
             if (job is not null) matched.Add(job.Id);
             // A row is ours when it pairs with one of our jobs or the machine names us as its
             // sender.
-            bool am = job is not null || IsMe(q.User);
+            bool ours = job is not null || IsMe(q.User);
             // Our paired jobs show their local name with a route suffix; unpaired entries use the
             // machine's name.
             var name = job is null ? q.Name : job.Route == PrintRoute.Usb ? job.Name + "  ·  USB" : job.Remote ? job.Name + "  ·  " + L10n.T("route.remote.short") : job.Name;
@@ -865,8 +865,8 @@ public partial class JobsPage : System.Windows.Controls.UserControl
             var msg = job is { MessageKey.Length: > 0 } && job.MessageKey is not ("job.inline" or "job.canceling") ? L10n.T(job.MessageKey)! : L10n.T("job.queued")!;
             // Remote entries not paired with one of ours are labelled remote around the sender's
             // name.
-            var whoName = am ? L10n.T("status.you")! : q.Remote ? L10n.F("queue.remote", Who(q.User, ""))! : Who(q.User, "");
-            rows.Add(new QLine(++n, whoName, name, q.Pages, msg, am, job, job?.MessageKey == "job.canceling"));
+            var whoName = ours ? L10n.T("status.you")! : q.Remote ? L10n.F("queue.remote", Who(q.User, ""))! : Who(q.User, "");
+            rows.Add(new QLine(++n, whoName, name, q.Pages, msg, ours, job, job?.MessageKey == "job.canceling"));
         }
         // Jobs the machine counts but doesn't list become a "more" count; floored at 0 when the
         // list is longer than the total.
