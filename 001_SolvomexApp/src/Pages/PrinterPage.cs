@@ -794,12 +794,12 @@ public partial class PrinterPage : UserControl
         if (blocked) title.Inlines.Add(new Run("   ⦸ " + L10n.T("remote.dev.blocked")) { FontSize = 11.5, FontWeight = FontWeights.SemiBold, Foreground = Palette.Brush(Palette.Bad) });
         else if (info.Connected(fp) == true) title.Inlines.Add(new Run("   ● " + L10n.T("remote.dev.live")) { FontSize = 11.5, FontWeight = FontWeights.SemiBold, Foreground = Palette.Brush(Palette.Good) });
         left.Children.Add(title);
-        var left_ = RemoteText.Left(d.Until, info.Now, since);
+        var timeLeft = RemoteText.Left(d.Until, info.Now, since);
         bool endingSoon = d.Until != 0 && info.Now != 0 && d.Until <= info.Now + since.TotalSeconds;
         int recent = info.Log.Where(l => l.Fp.AsSpan().SequenceEqual(fp)).Sum(l => l.Pages);
         var meta = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 12, Foreground = Palette.Brush(Palette.Muted), Margin = new Thickness(0, 2, 0, 0) };
         meta.Inlines.Add(new Run(RemoteText.Kind(d.Kind) + "  ·  "));
-        meta.Inlines.Add(new Run(left_) { Foreground = Palette.Brush(endingSoon ? Palette.Bad : Color.FromRgb(43, 43, 43)), FontWeight = FontWeights.SemiBold });
+        meta.Inlines.Add(new Run(timeLeft) { Foreground = Palette.Brush(endingSoon ? Palette.Bad : Color.FromRgb(43, 43, 43)), FontWeight = FontWeights.SemiBold });
         meta.Inlines.Add(new Run("  ·  " + (d.Last == 0 ? L10n.T("remote.last.never") : L10n.F("remote.last", RemoteText.When(d.Last)))));
         if (recent > 0) meta.Inlines.Add(new Run("  ·  " + L10n.F("remote.dev.recent", recent)));
         if (info.Now != 0 && (d.Last != 0 ? d.Last : d.Added) + 90u * 86400u < info.Now) meta.Inlines.Add(new Run("  ·  " + L10n.T("remote.idle")) { Foreground = Palette.Brush(Palette.AmberText) });
@@ -1104,12 +1104,12 @@ public partial class PrinterPage : UserControl
             pill.Margin = new Thickness(12, 0, 0, 0);
             tail.Children.Add(pill);
         }
-        if (c.Cloud && c.Entry.Remote is { } fp)
+        if (c.Cloud && c.Entry.Remote is { } remote)
         {
             var x = new TextBlock { Text = "✕", FontSize = 12, Foreground = Palette.Brush(Palette.Muted), Margin = new Thickness(12, 0, 2, 0), VerticalAlignment = VerticalAlignment.Center, Cursor = Cursors.Hand, ToolTip = L10n.T("remote.mine.forget") };
             x.MouseEnter += (_, _) => x.Foreground = Palette.Brush(Palette.Bad);
             x.MouseLeave += (_, _) => x.Foreground = Palette.Brush(Palette.Muted);
-            x.MouseLeftButtonUp += (_, e) => { e.Handled = true; PickerPopup.IsOpen = false; ForgetCloud(fp, NameOf(c)); };
+            x.MouseLeftButtonUp += (_, e) => { e.Handled = true; PickerPopup.IsOpen = false; ForgetCloud(remote, NameOf(c)); };
             tail.Children.Add(x);
         }
         Grid.SetColumn(tail, 2);
@@ -1309,14 +1309,14 @@ public partial class PrinterPage : UserControl
     /// <summary>The ⟳ button: refresh the printer and check for firmware again.</summary>
     private Button RefreshButton(FirmwareUpdater f)
     {
-        var ren = new Button
+        var refresh = new Button
         {
             Content = "⟳", Style = (Style)FindResource("Small"), Height = 22, Width = 24, Padding = new Thickness(0), FontSize = 13,
             Margin = new Thickness(6, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center,
             ToolTip = L10n.T("fw.refresh.tip"), IsEnabled = !f.Checking,
         };
-        ren.Click += async (_, _) => { ren.IsEnabled = false; _app.Service.RefreshStateAsync(TimeSpan.Zero, CancellationToken.None); await f.CheckAsync(true); };
-        return ren;
+        refresh.Click += async (_, _) => { refresh.IsEnabled = false; _app.Service.RefreshStateAsync(TimeSpan.Zero, CancellationToken.None); await f.CheckAsync(true); };
+        return refresh;
     }
 
     /// <summary>Cancel beside the percent - so a stalled download can be taken off.</summary>
