@@ -176,7 +176,7 @@ public partial class PrinterPage : UserControl
         else if (usb.Connected)
         {
             AddRow(PrinterRows, L10n.T("spec.engine"), Short(L10n.T(usb.Key)) + " · USB",
-                leadColor: usb.NeedsHand ? Palette.Bad : usb.Ready ? Palette.Good : (Color?)null,
+                leadColor: usb.NeedsHand ? Palette.Bad : usb.Ready ? Palette.Good : null,
                 tailColor: grey);
         }
         else
@@ -751,9 +751,8 @@ public partial class PrinterPage : UserControl
             var menu = new ContextMenu { FontFamily = L10n.UiFont };
             foreach (var (code, key) in new[] { ((byte)1, "remote.dur.15m"), ((byte)2, "remote.dur.1h"), ((byte)3, "remote.dur.1month"), ((byte)4, "remote.dur.forever") })
             {
-                byte d0 = code;
                 var item = new MenuItem { Header = L10n.T(key) };
-                item.Click += (_, _) => OfficeAsync((c, ct) => c.RmDeviceAsync(1, fp, d0, ct));
+                item.Click += (_, _) => OfficeAsync((c, ct) => c.RmDeviceAsync(1, fp, code, ct));
                 menu.Items.Add(item);
             }
             HoldWhileOpen(menu);
@@ -1084,8 +1083,7 @@ public partial class PrinterPage : UserControl
         }
         if (look != null)
         {
-            var info2 = look;
-            var st = MachineState.From(info2);
+            var st = MachineState.From(look);
             var pulse = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(4, 0, 0, 0) };
             pulse.Children.Add(new Ellipse { Width = 8, Height = 8, Fill = Palette.Brush(StateBanner.AccentOf(st.Severity)), Margin = new Thickness(0, 0, 6, 0), VerticalAlignment = VerticalAlignment.Center });
             pulse.Children.Add(new TextBlock { Text = Short(L10n.State(st)) + (saw == null ? "" : "  ·  " + saw), FontSize = 11.5, Foreground = Palette.Brush(Palette.Muted), VerticalAlignment = VerticalAlignment.Center });
@@ -1118,13 +1116,12 @@ public partial class PrinterPage : UserControl
         row.Child = grid;
         row.MouseEnter += (_, _) => row.Background = new SolidColorBrush(hover);
         row.MouseLeave += (_, _) => row.Background = new SolidColorBrush(rest);
-        var pick = c;
         row.MouseLeftButtonUp += (_, _) =>
         {
             PickerPopup.IsOpen = false;
-            if (pick.Serial.Equals(_app.Config.PrinterSerial, StringComparison.OrdinalIgnoreCase)) return;
-            _app.Service.UseMachine(pick.Serial, pick.Net?.Ip ?? "", pick.Net?.Host ?? "", true);
-            ShowCurrent(pick.Net is { } n ? MachineState.From(n) : MachineState.Offline, pick.Net);
+            if (c.Serial.Equals(_app.Config.PrinterSerial, StringComparison.OrdinalIgnoreCase)) return;
+            _app.Service.UseMachine(c.Serial, c.Net?.Ip ?? "", c.Net?.Host ?? "", true);
+            ShowCurrent(c.Net is { } n ? MachineState.From(n) : MachineState.Offline, c.Net);
             ShowUsb(_app.Service.Usb);
         };
         return row;
