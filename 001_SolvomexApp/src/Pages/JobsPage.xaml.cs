@@ -741,12 +741,12 @@ public partial class JobsPage : System.Windows.Controls.UserControl
         var usb = _app.Service.Usb;
         var green = System.Windows.Media.Color.FromRgb(31, 122, 52);
         var gray = System.Windows.Media.Color.FromRgb(138, 128, 140);   // MutedSoft
-        var amber = System.Windows.Media.Color.FromRgb(232, 138, 26);
+        var amber = Palette.Busy;
         var usbFact = usb.Connected
             ? usb.PortBusy ? Fact(L10n.T("fact.usb")!, L10n.T("usb.inuse")!, amber, right: true)
                            : Fact(L10n.T("fact.usb")!, L10n.T("spec.usb.connected")!, green, right: true)
             : usb.OtherPrinter
-                ? Fact(L10n.T("fact.usb")!, L10n.F("spec.usb.other", OtherLabel(usb))!, System.Windows.Media.Color.FromRgb(232, 138, 26), right: true)
+                ? Fact(L10n.T("fact.usb")!, L10n.F("spec.usb.other", OtherLabel(usb))!, amber, right: true)
                 : Fact(L10n.T("fact.usb")!, L10n.T("usb.notconnected")!, gray, right: true);
         // Without a configured printer both columns stay empty.
         if (!cfg.HasPrinter) return;

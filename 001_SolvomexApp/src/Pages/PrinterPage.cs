@@ -1020,15 +1020,15 @@ public partial class PrinterPage : UserControl
     }
 
     /// <summary>Chip colours: blue = Wi-Fi, purple = USB, plum = cloud.</summary>
-    private static readonly Color ChipWifi = Color.FromRgb(0x2B, 0x6C, 0xB0);
+    private static readonly Color ChipWifi = Palette.Info;
 
-    private static readonly Color ChipUsb = Color.FromRgb(0x93, 0x27, 0x8F);
+    private static readonly Color ChipUsb = Palette.Purple;
 
-    private static readonly Color ChipCloud = Color.FromRgb(0x5E, 0x18, 0x5B);
+    private static readonly Color ChipCloud = Palette.Deep;
 
     private Border ChoiceRow(Choice c, bool current)
     {
-        var rest = current ? Color.FromRgb(246, 236, 246) : Colors.Transparent;
+        var rest = current ? Palette.Tint : Colors.Transparent;
         var hover = Color.FromRgb(243, 230, 243);
         var row = new Border
         {
