@@ -15,10 +15,10 @@ namespace Solvomex.App.Controls
 
         public static Color AccentOf(Severity s) => s switch
         {
-            Severity.Ok => Color.FromRgb(46, 158, 68),
-            Severity.Attention => Color.FromRgb(232, 138, 26),
-            Severity.Error => Color.FromRgb(192, 57, 43),
-            _ => Color.FromRgb(43, 108, 176),
+            Severity.Ok => Palette.Good,
+            Severity.Attention => Palette.Busy,
+            Severity.Error => Palette.Bad,
+            _ => Palette.Info,
         };
 
         /// <summary>Colour the banner by severity and show the title, with the hint

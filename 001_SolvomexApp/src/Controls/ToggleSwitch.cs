@@ -107,8 +107,7 @@ public sealed class ToggleSwitch : Border
 
     private void Paint(bool animate)
     {
-        var accent = Palette.Purple;
-        _track.Background = _on ? Palette.Brush(accent) : Brushes.White;
+        _track.Background = _on ? Palette.Brush(Palette.Purple) : Brushes.White;
         _track.BorderBrush = _on ? Palette.Brush(Palette.Deep) : Palette.Brush(Color.FromRgb(138, 128, 140));
         _knob.Fill = _on ? Brushes.White : Palette.Brush(Color.FromRgb(107, 99, 109));
 
