@@ -166,7 +166,7 @@ internal sealed class DuplexStage : Canvas
         Canvas.SetTop(_glow, (gy0 + gy1) / 2 - gry);
         Children.Add(_glow);
 
-        _ring = new Polygon { Points = glyph, Fill = null, StrokeThickness = Lift1, Stroke = Brush("#2B8CFF") };
+        _ring = new Polygon { Points = glyph, Fill = null, StrokeThickness = 2.6, Stroke = Brush("#2B8CFF") };
         Children.Add(_ring);
         Children.Add(new Polygon { Points = Points("310.33,139.22 310.51,138.88 310.54,138.54 310.44,138.21 310.20,137.91 309.85,137.66 309.39,137.47 308.86,137.34 308.27,137.29 307.66,137.31 307.06,137.41 306.49,137.58 306.00,137.81 305.59,138.10 305.29,138.41 305.11,138.75 305.08,139.10 305.18,139.42 305.41,139.72 305.76,139.98 306.21,140.17 306.75,140.30 307.34,140.35 307.95,140.33 308.56,140.23 309.13,140.06 309.63,139.82 310.04,139.54"), Fill = Brush("#F2F2F5"), Stroke = ink, StrokeThickness = 0.7 });
         Children.Add(new Polygon { Points = Points("303.36,147.54 303.48,147.19 303.36,146.86 303.03,146.60 302.52,146.44 301.91,146.41 301.31,146.52 300.79,146.75 300.45,147.06 300.32,147.41 300.43,147.75 300.77,148.01 301.28,148.17 301.88,148.20 302.49,148.09 303.01,147.86"), Fill = Brush("#2B6CB0") });
