@@ -9,7 +9,7 @@ using System.Windows.Shapes;
 namespace Solvomex.App.Controls;
 
 /// <summary>
-/// Test 1.2.2 / 1.3.2 / 1.7.1 — an on/off switch (a pill with a sliding white dot).
+/// An on/off switch (a pill with a sliding white dot).
 ///
 /// The mockup draws it as a control that CANNOT hold an optimistic state: the click
 /// marks it busy (<see cref="Busy"/>) and only a confirmed result changes <see cref="IsOn"/>.
