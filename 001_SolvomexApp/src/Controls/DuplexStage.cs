@@ -48,7 +48,7 @@ internal sealed class DuplexStage : Canvas
     /// Slide offset at the start of the push: OnTray with -64 places the sheet 64 units further out
     /// along TrayOut than its resting place.
     /// </summary>
-    private const double From = -64;
+    private const double PushFrom = -64;
     private const double In0 = 0.6, In1 = 1.5;
     /// <summary>
     /// The lift lasts Lift1 - Lift0 = 0.8 s and the carry Sw1 - Lift1 = 1.9 s, matching the
@@ -65,7 +65,7 @@ internal sealed class DuplexStage : Canvas
     /// Pixel in the hand image that is pinned to the grip point, and the tilt in degrees removed
     /// from the image before it is scaled and turned.
     /// </summary>
-    private const double CornerX = 93, CornerY = 78, Edge = 8;
+    private const double HandX = 93, HandY = 78, HandTilt = 8;
     private const double PxMm = 1.38;
     /// <summary>
     /// Pixel in the pointer image that lands on the button.
@@ -313,7 +313,7 @@ internal sealed class DuplexStage : Canvas
             double s = (t - Lift1) / 1.9;
             double e = Ease(s);
             var from = OnCover(k, Rise);
-            var to = OnTray(k, From);
+            var to = OnTray(k, PushFrom);
             var m0 = Add(from.Head, Scl(from.V, L / 2));
             var m1 = Add(to.Head, Scl(to.V, L / 2));
             var ctrl = Add(Scl(Add(m0, m1), 0.5), new double[] { 0, -120, 70 });
@@ -325,7 +325,7 @@ internal sealed class DuplexStage : Canvas
             return new Pose(Sub(mid, Scl(v, L / 2)), v, Where.Free);
         }
         // Push: the slide goes from -64 at Sw1 to 0 at Push1, for example -32 halfway.
-        if (t < Push1) return OnTray(k, From * (1 - Ease((t - Sw1) / (Push1 - Sw1))));
+        if (t < Push1) return OnTray(k, PushFrom * (1 - Ease((t - Sw1) / (Push1 - Sw1))));
         return OnTray(k, 0);
     }
 
@@ -437,8 +437,8 @@ internal sealed class DuplexStage : Canvas
         // Steps, in order: pin the sprite's grip pixel at the origin, remove its built-in tilt,
         // scale to the sheet's depth, turn to the resting grip angle, then move to the grip point.
         var gt = Matrix.Identity;
-        gt.Translate(-CornerX, -CornerY);
-        gt.Rotate(-Edge);
+        gt.Translate(-HandX, -HandY);
+        gt.Rotate(-HandTilt);
         gt.Scale(ce, ce);
         gt.Rotate(HoldAng);
         gt.Translate(px, py);
@@ -455,9 +455,9 @@ internal sealed class DuplexStage : Canvas
             double a = EaseOut((t - Pt0) / 0.7);
             double b = Ease((t - Press - 0.25) / 0.5);
             double dv = 1 - a + b;
-            double leak = t >= Press - 0.15 && t < 7.25 ? 1.6 : 0;
-            PX += Math.Cos(PA) * dv * 150 - Math.Cos(PA) * leak;
-            PY += Math.Sin(PA) * dv * 150 - Math.Sin(PA) * leak + leak * 0.6;
+            double dip = t >= Press - 0.15 && t < 7.25 ? 1.6 : 0;
+            PX += Math.Cos(PA) * dv * 150 - Math.Cos(PA) * dip;
+            PY += Math.Sin(PA) * dv * 150 - Math.Sin(PA) * dip + dip * 0.6;
             // The pointer fades in over its first 0.2 s and out over its last 0.2 s.
             pop = Clamp01((t - Pt0) / 0.20) * (1 - Clamp01((t - Pt1 + 0.2) / 0.20));
         }

@@ -119,10 +119,10 @@ namespace Solvomex.App.Controls
             _links = (wifi, wifiFlow, usb, usbFlow, cloud, cloudJob);
 
             // Inactive links are drawn in a muted grey.
-            var mint = Color.FromRgb(184, 176, 188);
-            var waves = cloud || cloudJob;       // show the cloud shape instead of the waves
-            Cloud.Visibility  = waves ? Visibility.Visible : Visibility.Collapsed;
-            Waves.Visibility  = waves ? Visibility.Collapsed : Visibility.Visible;
+            var idle = Color.FromRgb(184, 176, 188);
+            var showCloud = cloud || cloudJob;       // show the cloud shape instead of the waves
+            Cloud.Visibility  = showCloud ? Visibility.Visible : Visibility.Collapsed;
+            Waves.Visibility  = showCloud ? Visibility.Collapsed : Visibility.Visible;
             Usb.Visibility    = cloud ? Visibility.Collapsed : Visibility.Visible;
 
             // Restart from resting opacity so switching link combinations never compounds
@@ -132,27 +132,27 @@ namespace Solvomex.App.Controls
             Wave0.Opacity = Wave1.Opacity = Wave2.Opacity = Wave3.Opacity =
                 CloudArrow.Opacity = 1.0;
 
-            if (waves)
+            if (showCloud)
             {
-                var brush = new SolidColorBrush(wifi ? Palette.Info : mint);
+                var brush = new SolidColorBrush(wifi ? Palette.Info : idle);
                 CloudShape.Stroke = brush; CloudArrow.Stroke = brush;
                 CloudShape.Fill = new SolidColorBrush(Color.FromArgb(22,
-                    (wifi ? Palette.Info : mint).R, (wifi ? Palette.Info : mint).G,
-                    (wifi ? Palette.Info : mint).B));
+                    (wifi ? Palette.Info : idle).R, (wifi ? Palette.Info : idle).G,
+                    (wifi ? Palette.Info : idle).B));
                 Cloud.Opacity = wifi ? 1.0 : 0.4;
                 if (wifi && wifiFlow) Blink(CloudArrow, 0.3);   // the arrow pumps through
                 if (cloud) return;   // the cloud itself is the link; no cable chrome
             }
             else
             {
-                var wb = new SolidColorBrush(wifi ? Palette.Info : mint);
+                var wb = new SolidColorBrush(wifi ? Palette.Info : idle);
                 Wave0.Fill = wb;
                 Wave1.Stroke = wb; Wave2.Stroke = wb; Wave3.Stroke = wb;
                 Waves.Opacity = wifi ? 1.0 : 0.35;
                 if (wifi && wifiFlow) { WavePulse(Wave0, 0.0); WavePulse(Wave1, 0.18); WavePulse(Wave2, 0.36); WavePulse(Wave3, 0.54); }
             }
 
-            var ub = new SolidColorBrush(usb ? Palette.Deep : mint);
+            var ub = new SolidColorBrush(usb ? Palette.Deep : idle);
             UsbMark.Stroke = ub;
             UsbHead.Fill = ub; UsbDotL.Fill = ub; UsbSqR.Fill = ub; UsbBase.Fill = ub;
             Usb.Opacity = usb ? 1.0 : 0.35;
