@@ -387,9 +387,8 @@ public sealed partial class FirmwareUpdater
             if (FirmwareRoute.Pick(cable, net) is not { } v)
             { Fail("unreachable", "the printer does not answer over the network or the cable"); return; }
             // the board as read over the route picked
-            var via = v == FirmwareVia.Cable ? cable! : net!;
-            if (via.CableOnly) { Fail("cable", ""); return; }
-            b = via;
+            var board = v == FirmwareVia.Cable ? cable! : net!;
+            if (board.CableOnly) { Fail("cable", ""); return; }
             SetVia(v, net);
             // the flow reports which link it is on as it changes
             bool live = true;
@@ -420,7 +419,7 @@ public sealed partial class FirmwareUpdater
                         x => ((IProgress<FirmwareVia>)viaReport).Report(x)),
                     // re-reads the printer's state once it has restarted
                     async ct => { await _app.Service.RefreshStateAsync(TimeSpan.FromSeconds(5), ct); return Network ?? Cable; },
-                    via.Serial,
+                    board.Serial,
                     file);
             }
             finally { live = false; }
@@ -428,7 +427,7 @@ public sealed partial class FirmwareUpdater
             {
                 DoneVersion = result.Version ?? m.Version;
                 SetPhase(Phase.Done, 100);
-                Log.Info($"firmware: printer {via.Serial} updated to {DoneVersion}");
+                Log.Info($"firmware: printer {board.Serial} updated to {DoneVersion}");
             }
             else
             {
@@ -436,11 +435,11 @@ public sealed partial class FirmwareUpdater
                 // printer runs whatever it runs, and the market must not go dark
                 if (result.Code == "rollback")
                 {
-                    _app.Config.FirmwareRolledBack[via.Serial.ToUpperInvariant()] = m.Version;
-                    StopForcing(via.Serial, m.Version, "went back to the old firmware");
+                    _app.Config.FirmwareRolledBack[board.Serial.ToUpperInvariant()] = m.Version;
+                    StopForcing(board.Serial, m.Version, "went back to the old firmware");
                 }
                 else if (FirmwareForce.Refused(result.Code))
-                    StopForcing(via.Serial, m.Version, $"was refused by the printer ({result.Code})");
+                    StopForcing(board.Serial, m.Version, $"was refused by the printer ({result.Code})");
                 // an update that failed at the very end may already have finished on
                 // the printer's side - ask again now, so the connection lamp need not
                 // wait for the printer's next announce
