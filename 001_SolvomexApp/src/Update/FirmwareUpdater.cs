@@ -114,7 +114,7 @@ public sealed partial class FirmwareUpdater
         _timer.Tick += async (_, _) =>
         {
             _timer.Interval = Period;       // the startup check has run; from here the four-hour spacing
-            if (LastCheck is not { } t || DateTime.Now - t > TimeSpan.FromMinutes(1))
+            if (LastCheck is not { } t || DateTime.Now - t > StaleOnOpen)
                 await CheckAsync();
         };
         // Every two seconds; LookForDrive decides whether a drive scan is due.
@@ -410,7 +410,7 @@ public sealed partial class FirmwareUpdater
             // the printer's network address, where its port 9120 answers
             var host = net?.Ip ?? "";
             Func<CancellationToken, Task<INplLink>>? tcpLink = net is not null
-                ? async ct => await TcpNplLink.ConnectAsync(host, 9120, ct) : null;
+                ? async ct => await TcpNplLink.ConnectAsync(host, NplSpec.TcpPort, ct) : null;
             OtaResult result;
             try
             {
