@@ -29,7 +29,7 @@ internal static class Program
                     // Asks every running driver to exit, then waits until none of them is left.
                     try
                     {
-                        using var ev = EventWaitHandle.OpenExisting(@"Global\LantebexSolvomexDriver.Exit");
+                        using var ev = EventWaitHandle.OpenExisting(App.ExitEventName);
                         ev.Set();
                     }
                     catch { }
@@ -199,7 +199,7 @@ internal static class Program
         // Close the running program — otherwise the file can't be deleted.
         try
         {
-            using var ev = EventWaitHandle.OpenExisting(@"Global\LantebexSolvomexDriver.Exit");
+            using var ev = EventWaitHandle.OpenExisting(App.ExitEventName);
             ev.Set();
             Thread.Sleep(800);
         }
