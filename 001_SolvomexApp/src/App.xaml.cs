@@ -426,16 +426,16 @@ public partial class App : System.Windows.Application
                 if (chosen.Length == 1 && OfficeDoc.IsOffice(chosen[0]))
                 {
                     office = OfficeConverter.Shared.Open(chosen[0], out var openError);
-                    var office0 = office is null ? null : await PrepareOfficeAsync(owner, office);
-                    if (office0?.Canceled == true) return;
-                    var pdf = office0?.Pdf;
+                    var converted = office is null ? null : await PrepareOfficeAsync(owner, office);
+                    if (converted?.Canceled == true) return;
+                    var pdf = converted?.Pdf;
                     if (pdf is null)
-                        pick = new FilePick { Name = Path.GetFileName(chosen[0]), Files = chosen, Error = office0?.ErrorKey ?? openError ?? "file.office.failed" };
+                        pick = new FilePick { Name = Path.GetFileName(chosen[0]), Files = chosen, Error = converted?.ErrorKey ?? openError ?? "file.office.failed" };
                     else
                     {
                         pick = await Task.Run(() => FilePick.Read([pdf]));
                         pick.Name = Path.GetFileName(chosen[0]);
-                        if (pick.Error is null) { pick.Office = office; pick.OfficeInfo = office0!.Info; }
+                        if (pick.Error is null) { pick.Office = office; pick.OfficeInfo = converted!.Info; }
                     }
                 }
                 else
@@ -459,7 +459,7 @@ public partial class App : System.Windows.Application
                 }
                 var paperKey = pick.IsPdf ? c.Paper?.Key ?? "" : "";
                 string
-                    pageList = pick.IsPdf && !pick.IsOffice ? PageTurns.Key(c.Turn) : "",
+                    turnKey = pick.IsPdf && !pick.IsOffice ? PageTurns.Key(c.Turn) : "",
                     stamp = $"{DateTime.Now:yyyyMMdd-HHmmss-fff}";
                 // One file per chosen printer.
                 for (var i = 0; i < c.Printers.Count; i++)
@@ -470,7 +470,7 @@ public partial class App : System.Windows.Application
                     var temp = path + ".tmp";
                     await File.WriteAllBytesAsync(temp, bytes);
                     File.Move(temp, path);
-                    _service.Enqueue(path, pick.Name, route, c.Pages, c.Copies, endpoint, paperKey, pageList, c.Options);
+                    _service.Enqueue(path, pick.Name, route, c.Pages, c.Copies, endpoint, paperKey, turnKey, c.Options);
                 }
                 if (c.Printers.Count > 1) Log.Info($"print a file: {pick.Name} on {c.Printers.Count} printers ({string.Join(", ", c.Printers.Select(p => p.Endpoint))})");
                 if (again is not null) _service.Dismiss(again.Id);
