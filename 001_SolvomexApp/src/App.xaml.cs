@@ -100,7 +100,7 @@ public partial class App : System.Windows.Application
         Listen(ExitEventName, () => Dispatcher.BeginInvoke(Quit));
         if (!_startHidden) ShowWindow();
         if (StartInvite is not null) { ShowWindow(); _window?.ShowInvite(); } else CheckPrinters();
-        // До первой загрузки окна состояния один опрос уже должен состояться - иначе картинка в окне расходится с иконкой в лотке.
+        // One poll is done before the status window first loads - otherwise the window's picture and the tray icon disagree.
         _service.RefreshStateAsync();
         Updater.Start();
         Firmware.Start();
