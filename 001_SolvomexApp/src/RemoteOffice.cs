@@ -66,7 +66,7 @@ public sealed class RemoteOffice
             {
                 // Only the Remote Office read — nothing else is needed here.
                 var info = (await _app.Service.RemoteOfficeAsync(
-                    b.Serial, (c, ct) => c.RmGetAsync(ct, false), b, default).ConfigureAwait(false)).Item1;
+                    b.Serial, (c, ct) => c.RmGetAsync(ct, false), b, default).ConfigureAwait(false)).Info;
                 if (info is not null) Joined(b.Serial, info);
             }
             catch (Exception e) when (e is IOException or NotSupportedException or InvalidDataException) { }
