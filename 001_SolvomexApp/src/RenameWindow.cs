@@ -73,9 +73,9 @@ public sealed class RenameWindow : Window
 			Width = 400.0
 		};
 		base.Content = stackPanel;
-		string text = ((board != null && board.Host.Length > 0) ? BoardInfo.ShortHost(board.Host) : UsbState.NameFor(serial));
+		string shortName = ((board != null && board.Host.Length > 0) ? BoardInfo.ShortHost(board.Host) : UsbState.NameFor(serial));
 		stackPanel.Children.Add(PrintFileWindow.Text(L10n.T("printer.rename"), 18.0, FontWeights.SemiBold, Palette.Deep));
-		stackPanel.Children.Add(PrintFileWindow.Text(text + "  ·  " + serial, 12.5, FontWeights.Normal, Palette.Muted, new Thickness(0.0, 2.0, 0.0, 0.0)));
+		stackPanel.Children.Add(PrintFileWindow.Text(shortName + "  ·  " + serial, 12.5, FontWeights.Normal, Palette.Muted, new Thickness(0.0, 2.0, 0.0, 0.0)));
 		stackPanel.Children.Add(new TextBlock
 		{
 			Text = L10n.T("printer.rename.label").ToUpper(L10n.Culture),
@@ -96,7 +96,7 @@ public sealed class RenameWindow : Window
 		};
 		stackPanel.Children.Add(_box);
 		stackPanel.Children.Add(_count);
-		stackPanel.Children.Add(PrintFileWindow.Text(L10n.F("printer.rename.hint", text), 12.5, FontWeights.Normal, Palette.Muted, new Thickness(0.0, 6.0, 0.0, 0.0)));
+		stackPanel.Children.Add(PrintFileWindow.Text(L10n.F("printer.rename.hint", shortName), 12.5, FontWeights.Normal, Palette.Muted, new Thickness(0.0, 6.0, 0.0, 0.0)));
 		if (board?.DirectNet?.Length > 0)
 		{
 			stackPanel.Children.Add(PrintFileWindow.Text(L10n.T("printer.rename.wifi"), 12.5, FontWeights.Normal, Palette.Muted, new Thickness(0.0, 4.0, 0.0, 0.0)));
@@ -119,8 +119,8 @@ public sealed class RenameWindow : Window
 		{
 			SaveAsync();
 		});
-		Border child = PrintFileWindow.Btn(L10n.T("file.cancel"), primary: false, Close);
-		StackPanel panel = PrintFileWindow.Row(child, _save);
+		Border cancel = PrintFileWindow.Btn(L10n.T("file.cancel"), primary: false, Close);
+		StackPanel panel = PrintFileWindow.Row(cancel, _save);
 		panel.HorizontalAlignment = HorizontalAlignment.Right;
 		panel.Margin = new Thickness(0.0, 20.0, 0.0, 0.0);
 		_save.Margin = new Thickness(10.0, 0.0, 0.0, 0.0);
@@ -154,24 +154,24 @@ public sealed class RenameWindow : Window
 	private void Refresh()
 	{
 		string wanted = Wanted;
-		int num = Chars(wanted);
-		bool flag = num > 32 || Encoding.UTF8.GetByteCount(wanted) > 96;
-		bool flag2 = wanted.Any(char.IsControl);
-		_count.Text = $"{num}/{32}";
-		_count.Foreground = Palette.Brush(flag ? Palette.Bad : Palette.Muted);
-		_box.BorderBrush = Palette.Brush(((flag || flag2) ? true : false) ? Palette.Bad : Palette.Purple);
-		IReadOnlyList<string> readOnlyList = ((wanted.Length > 0) ? _app.Printers.SameName(wanted, _serial) : Array.Empty<string>());
+		int chars = Chars(wanted);
+		bool tooLong = chars > 32 || Encoding.UTF8.GetByteCount(wanted) > 96;
+		bool control = wanted.Any(char.IsControl);
+		_count.Text = $"{chars}/{32}";
+		_count.Foreground = Palette.Brush(tooLong ? Palette.Bad : Palette.Muted);
+		_box.BorderBrush = Palette.Brush(((tooLong || control) ? true : false) ? Palette.Bad : Palette.Purple);
+		IReadOnlyList<string> sameName = ((wanted.Length > 0) ? _app.Printers.SameName(wanted, _serial) : Array.Empty<string>());
 		if (_blocked != null)
 		{
 			_warn.Text = _blocked;
 			_warn.Foreground = Palette.Brush(Palette.AmberText);
 		}
-		else if (readOnlyList.Count > 0)
+		else if (sameName.Count > 0)
 		{
-			_warn.Text = L10n.F("printer.rename.same", string.Join(", ", readOnlyList.Select(delegate(string sn)
+			_warn.Text = L10n.F("printer.rename.same", string.Join(", ", sameName.Select(delegate(string sn)
 			{
-				string text = UsbState.NameFor(sn);
-				return (text != null && text.Length > 0) ? text : sn;
+				string name = UsbState.NameFor(sn);
+				return (name != null && name.Length > 0) ? name : sn;
 			})));
 			_warn.Foreground = Palette.Brush(Palette.Bad);
 		}
@@ -180,8 +180,8 @@ public sealed class RenameWindow : Window
 			_warn.Text = "";
 		}
 		_warn.Visibility = ((_warn.Text.Length > 0) ? Visibility.Visible : Visibility.Collapsed);
-		_box.BorderBrush = Palette.Brush(((!flag && !flag2 && readOnlyList.Count <= 0) ? true : false) ? Palette.Purple : Palette.Bad);
-		PrintFileWindow.SetBtn(_save, true, !_busy && _blocked == null && !flag && !flag2 && readOnlyList.Count == 0 && wanted != (_board?.Name ?? ""));
+		_box.BorderBrush = Palette.Brush(((!tooLong && !control && sameName.Count <= 0) ? true : false) ? Palette.Purple : Palette.Bad);
+		PrintFileWindow.SetBtn(_save, true, !_busy && _blocked == null && !tooLong && !control && sameName.Count == 0 && wanted != (_board?.Name ?? ""));
 	}
 
 	private async Task SaveAsync()
@@ -197,14 +197,14 @@ public sealed class RenameWindow : Window
 		string error = null;
 		try
 		{
-			NplSetResult nplSetResult = await _app.Service.SetOnPrinterAsync(_serial, (NplClient c, CancellationToken ct) => c.SetNameAsync(name, ct), _board);
-			if (!nplSetResult.Ok)
+			NplSetResult result = await _app.Service.SetOnPrinterAsync(_serial, (NplClient c, CancellationToken ct) => c.SetNameAsync(name, ct), _board);
+			if (!result.Ok)
 			{
-				error = nplSetResult.Code switch
+				error = result.Code switch
 				{
 					1 => L10n.T("printer.rename.direct"), 
 					2 => L10n.T("printer.rename.bad"), 
-					_ => L10n.F("printer.rename.failed", nplSetResult.Message), 
+					_ => L10n.F("printer.rename.failed", result.Message), 
 				};
 			}
 		}
