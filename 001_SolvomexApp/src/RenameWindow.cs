@@ -155,9 +155,9 @@ public sealed class RenameWindow : Window
 	{
 		string wanted = Wanted;
 		int chars = Chars(wanted);
-		bool tooLong = chars > 32 || Encoding.UTF8.GetByteCount(wanted) > 96;
+		bool tooLong = chars > NplSpec.NameChars || Encoding.UTF8.GetByteCount(wanted) > NplSpec.NameBytes;
 		bool control = wanted.Any(char.IsControl);
-		_count.Text = $"{chars}/{32}";
+		_count.Text = $"{chars}/{NplSpec.NameChars}";
 		_count.Foreground = Palette.Brush(tooLong ? Palette.Bad : Palette.Muted);
 		_box.BorderBrush = Palette.Brush(((tooLong || control) ? true : false) ? Palette.Bad : Palette.Purple);
 		IReadOnlyList<string> sameName = ((wanted.Length > 0) ? _app.Printers.SameName(wanted, _serial) : Array.Empty<string>());
@@ -202,8 +202,8 @@ public sealed class RenameWindow : Window
 			{
 				error = result.Code switch
 				{
-					1 => L10n.T("printer.rename.direct"), 
-					2 => L10n.T("printer.rename.bad"), 
+					NplSpec.SetFace => L10n.T("printer.rename.direct"), 
+					NplSpec.SetBad => L10n.T("printer.rename.bad"), 
 					_ => L10n.F("printer.rename.failed", result.Message), 
 				};
 			}
