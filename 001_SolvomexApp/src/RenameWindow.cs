@@ -134,13 +134,13 @@ public sealed class RenameWindow : Window
 			}
 			else if (e.Key == Key.Return)
 			{
-				a = SaveAsync();
+				_ = SaveAsync();
 				e.Handled = true;
 			}
 		};
 		base.Loaded += delegate
 		{
-			((UIElement)_box).Focus();
+			_box.Focus();
 			_box.SelectAll();
 		};
 		Refresh();
@@ -159,7 +159,7 @@ public sealed class RenameWindow : Window
 		bool control = wanted.Any(char.IsControl);
 		_count.Text = $"{chars}/{NplSpec.NameChars}";
 		_count.Foreground = Palette.Brush(tooLong ? Palette.Bad : Palette.Muted);
-		_box.BorderBrush = Palette.Brush(((tooLong || control) ? true : false) ? Palette.Bad : Palette.Purple);
+		_box.BorderBrush = Palette.Brush((tooLong || control) ? Palette.Bad : Palette.Purple);
 		IReadOnlyList<string> sameName = ((wanted.Length > 0) ? _app.Printers.SameName(wanted, _serial) : Array.Empty<string>());
 		if (_blocked != null)
 		{
@@ -180,7 +180,7 @@ public sealed class RenameWindow : Window
 			_warn.Text = "";
 		}
 		_warn.Visibility = ((_warn.Text.Length > 0) ? Visibility.Visible : Visibility.Collapsed);
-		_box.BorderBrush = Palette.Brush(((!tooLong && !control && sameName.Count <= 0) ? true : false) ? Palette.Purple : Palette.Bad);
+		_box.BorderBrush = Palette.Brush((!tooLong && !control && sameName.Count <= 0) ? Palette.Purple : Palette.Bad);
 		PrintFileWindow.SetBtn(_save, true, !_busy && _blocked == null && !tooLong && !control && sameName.Count == 0 && wanted != (_board?.Name ?? ""));
 	}
 
@@ -192,7 +192,7 @@ public sealed class RenameWindow : Window
 		}
 		_busy = true;
 		string name = Wanted;
-		((TextBlock)((Decorator)_save).Child).Text = L10n.T("printer.rename.saving");
+		((TextBlock)_save.Child).Text = L10n.T("printer.rename.saving");
 		Refresh();
 		string error = null;
 		try
@@ -218,7 +218,7 @@ public sealed class RenameWindow : Window
 			error = L10n.T("printer.rename.offline");
 		}
 		_busy = false;
-		((TextBlock)((Decorator)_save).Child).Text = L10n.T("printer.rename.save");
+		((TextBlock)_save.Child).Text = L10n.T("printer.rename.save");
 		if (error == null)
 		{
 			base.DialogResult = true;
