@@ -43,12 +43,12 @@ public static class RemoteText
         ? ""
         : DateTimeOffset.FromUnixTimeSeconds(at).ToLocalTime().ToString("g", L10n.Culture);
 
-    public static string Kind(byte k) => k switch
+    public static string Kind(byte k) => (RemoteKind)k switch
     {
-        1 => "iPhone",
-        2 => "Android",
-        3 => "Windows",
-        4 => "Mac",
+        RemoteKind.IPhone => "iPhone",
+        RemoteKind.Android => "Android",
+        RemoteKind.Windows => "Windows",
+        RemoteKind.Mac => "Mac",
         _ => L10n.T("remote.kind.other"),
     };
 
