@@ -37,9 +37,7 @@ internal sealed class DuplexWindow : Window
     /// </summary>
     private bool _sent;
 
-    private static readonly Color Purple = Color.FromRgb(147, 39, 143);
     private static readonly Color PurpleHover = Color.FromRgb(126, 31, 122);
-    private static readonly Color Deep = Color.FromRgb(94, 24, 91);
 
     /// <summary>
     /// Alt+F4 is swallowed below, so this is the code path for closing; Go also uses it when the
@@ -61,15 +59,15 @@ internal sealed class DuplexWindow : Window
 
         // title row: small blue flip glyph + deep purple text
         var mark = new Grid { Width = 19, Height = 19, Margin = new Thickness(0, 1, 9, 0), VerticalAlignment = VerticalAlignment.Center };
-        mark.Children.Add(new Ellipse { Fill = new SolidColorBrush(Color.FromArgb(46, 43, 108, 176)) });   // blue underlay, peeks
-        var dot = new Ellipse { Width = 11, Height = 11, Fill = new SolidColorBrush(Color.FromRgb(43, 108, 176)) };  // sheet under the lid
+        mark.Children.Add(new Ellipse { Fill = Palette.Brush(Palette.Info, 46) });   // blue underlay, peeks
+        var dot = new Ellipse { Width = 11, Height = 11, Fill = new SolidColorBrush(Palette.Info) };  // sheet under the lid
         mark.Children.Add(dot);
         // Kept so the Frame handler can toggle the dot's visibility.
         _dot = dot;
         var titleRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 2) };
         titleRow.Children.Add(mark);
         titleRow.Children.Add(new TextBlock { Text = L10n.T("dup.title"), FontSize = 19, FontWeight = FontWeights.Bold,
-            Foreground = new SolidColorBrush(Deep), VerticalAlignment = VerticalAlignment.Center });
+            Foreground = new SolidColorBrush(Palette.Deep), VerticalAlignment = VerticalAlignment.Center });
 
         var stage = new Controls.DuplexStage();
         var bg = new LinearGradientBrush { StartPoint = new Point(0, 0), EndPoint = new Point(0, 1) };
@@ -88,9 +86,9 @@ internal sealed class DuplexWindow : Window
         _goText = new TextBlock { Text = L10n.T("dup.go"), FontSize = 15, FontWeight = FontWeights.SemiBold,
             Foreground = Brushes.White, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
         _go = new Border { Height = 44, CornerRadius = new CornerRadius(12),
-            Background = new SolidColorBrush(Purple), Cursor = Cursors.Hand, Child = _goText };
+            Background = new SolidColorBrush(Palette.Purple), Cursor = Cursors.Hand, Child = _goText };
         _go.MouseEnter += (_, _) => { if (!_sent) _go.Background = new SolidColorBrush(PurpleHover); };
-        _go.MouseLeave += (_, _) => { if (!_sent) _go.Background = new SolidColorBrush(Purple); };
+        _go.MouseLeave += (_, _) => { if (!_sent) _go.Background = new SolidColorBrush(Palette.Purple); };
         // Go ignores repeat calls, so extra clicks after sending do nothing.
         _go.MouseLeftButtonUp += (_, e) => { e.Handled = true; Go(); };
 
@@ -105,10 +103,10 @@ internal sealed class DuplexWindow : Window
             Foreground = new SolidColorBrush(Color.FromRgb(59, 51, 64)), Margin = new Thickness(2, 6, 2, 14), TextWrapping = TextWrapping.Wrap });
         content.Children.Add(_goRing);
         content.Children.Add(new TextBlock { Text = L10n.T("dup.alt"), FontSize = 12.5, TextAlignment = TextAlignment.Center,
-            Foreground = new SolidColorBrush(Color.FromRgb(107, 97, 112)), Margin = new Thickness(0, 8, 0, 0), TextWrapping = TextWrapping.Wrap });
+            Foreground = new SolidColorBrush(Palette.Muted), Margin = new Thickness(0, 8, 0, 0), TextWrapping = TextWrapping.Wrap });
 
         var card = new Border { Width = 430, Background = Brushes.White, CornerRadius = new CornerRadius(18),
-            Padding = new Thickness(18, 18, 18, 16), BorderBrush = new SolidColorBrush(Color.FromArgb(31, 147, 39, 143)), BorderThickness = new Thickness(1),
+            Padding = new Thickness(18, 18, 18, 16), BorderBrush = Palette.Brush(Palette.Purple, 31), BorderThickness = new Thickness(1),
             Child = content };
         // The shadow lives on an opaque sibling behind the card, not on the card itself:
         // a ClearType drop shadow tints the panel's anti-aliased rendering.
@@ -147,7 +145,7 @@ internal sealed class DuplexWindow : Window
             // A new brush is made each frame; the ring is lit only while Pressing(t) holds and
             // nothing has been sent yet.
             _goRing.Background = !_sent && DuplexStage.Pressing(t)
-                ? new SolidColorBrush(Color.FromArgb(46, 147, 39, 143))
+                ? Palette.Brush(Palette.Purple, 46)
                 : Brushes.Transparent;
         };
     }
