@@ -163,6 +163,6 @@ internal sealed class DuplexWindow : Window
         // BeginInvoke queues the close, so it runs after the current input handler returns instead
         // of inside it.
         if (!_app.Service.ContinueDuplex(JobId))
-            Dispatcher.BeginInvoke(new Action(Dismiss));   // expired between prompt and click — just leave
+            Dispatcher.BeginInvoke(Dismiss);   // expired between prompt and click — just leave
     }
 }
