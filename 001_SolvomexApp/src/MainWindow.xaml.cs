@@ -485,12 +485,12 @@ public partial class MainWindow : Window
         var cv = new Canvas { Width = 22, Height = 14, ClipToBounds = true, FlowDirection = FlowDirection.LeftToRight };
         if (code == "vi")
         {
-            Rect(0, 0, 22, 14, Gl(0xda, 0x25, 0x1d));
-            Star(11, 7, 5, Gl(0xff, 0xd7, 0x00));
+            Rect(0, 0, 22, 14, Rgb(0xda, 0x25, 0x1d));
+            Star(11, 7, 5, Rgb(0xff, 0xd7, 0x00));
         }
         else if (code == "zh")
         {
-            Rect(0, 0, 22, 14, Gl(0xee, 0x1c, 0x25));
+            Rect(0, 0, 22, 14, Rgb(0xee, 0x1c, 0x25));
             Star(4.5, 4.5, 3.2, Brushes.Yellow);
             Star(9.5, 1.7, 1.1, Brushes.Yellow);
             Star(11, 4, 1.1, Brushes.Yellow);
@@ -499,35 +499,35 @@ public partial class MainWindow : Window
         }
         else if (code == "my")
         {
-            Rect(0, 0, 22, 5, Gl(0xfe, 0xcb, 0x00));
-            Rect(0, 4.66, 22, 4.67, Gl(0x34, 0xb2, 0x33));
-            Rect(0, 9.33, 22, 4.67, Gl(0xea, 0x28, 0x39));
+            Rect(0, 0, 22, 5, Rgb(0xfe, 0xcb, 0x00));
+            Rect(0, 4.66, 22, 4.67, Rgb(0x34, 0xb2, 0x33));
+            Rect(0, 9.33, 22, 4.67, Rgb(0xea, 0x28, 0x39));
             Star(11, 7, 5, Brushes.White);
         }
         else if (code == "ar")
         {
-            Rect(0, 0, 22, 5, Gl(0xce, 0x11, 0x26));
+            Rect(0, 0, 22, 5, Rgb(0xce, 0x11, 0x26));
             Rect(0, 4.66, 22, 4.67, Brushes.White);
             Rect(0, 9.33, 22, 4.67, Brushes.Black);
-            Rect(6.5, 6.2, 9, 1.8, Gl(0x00, 0x7a, 0x3d));
+            Rect(6.5, 6.2, 9, 1.8, Rgb(0x00, 0x7a, 0x3d));
         }
         else if (code == "th")
         {
-            Rect(0, 0, 22, 14, Gl(0xa5, 0x19, 0x31));           // red
-            Rect(0, 2.33, 22, 9.34, Gl(0xf4, 0xf5, 0xf8));      // white
-            Rect(0, 4.66, 22, 4.68, Gl(0x2d, 0x2a, 0x4a));      // navy
+            Rect(0, 0, 22, 14, Rgb(0xa5, 0x19, 0x31));           // red
+            Rect(0, 2.33, 22, 9.34, Rgb(0xf4, 0xf5, 0xf8));      // white
+            Rect(0, 4.66, 22, 4.68, Rgb(0x2d, 0x2a, 0x4a));      // navy
         }
         else if (code == "lo")
         {
-            Rect(0, 0, 22, 14, Gl(0xce, 0x11, 0x26));
-            Rect(0, 3.5, 22, 7, Gl(0x00, 0x28, 0x68));
+            Rect(0, 0, 22, 14, Rgb(0xce, 0x11, 0x26));
+            Rect(0, 3.5, 22, 7, Rgb(0x00, 0x28, 0x68));
             var disc = new Ellipse { Width = 5.6, Height = 5.6, Fill = Brushes.White, Margin = new Thickness(8.2, 4.2, 0, 0) };
             cv.Children.Add(disc);
         }
         else if (code == "km")
         {
-            Rect(0, 0, 22, 14, Gl(0x03, 0x2e, 0xa1));
-            Rect(0, 3.5, 22, 7, Gl(0xe0, 0x00, 0x25));
+            Rect(0, 0, 22, 14, Rgb(0x03, 0x2e, 0xa1));
+            Rect(0, 3.5, 22, 7, Rgb(0xe0, 0x00, 0x25));
             Rect(6.5, 7.5, 9, 1.8, Brushes.White);   // the body of Angkor Wat
             Rect(10, 4.4, 2, 3.2, Brushes.White);    // the three towers
             Rect(7.4, 5.6, 1.6, 2, Brushes.White);
@@ -535,11 +535,11 @@ public partial class MainWindow : Window
         }
         else if (code == "hi")
         {
-            Rect(0, 0, 22, 5, Gl(0xff, 0x99, 0x33));
+            Rect(0, 0, 22, 5, Rgb(0xff, 0x99, 0x33));
             Rect(0, 4.66, 22, 4.67, Brushes.White);
-            Rect(0, 9.33, 22, 4.67, Gl(0x13, 0x88, 0x08));
+            Rect(0, 9.33, 22, 4.67, Rgb(0x13, 0x88, 0x08));
             // The wheel in the middle of the white band: a ring with a cross in it.
-            var navy = Gl(0x00, 0x00, 0x80);
+            var navy = Rgb(0x00, 0x00, 0x80);
             var disc = new Ellipse { Width = 4, Height = 4, Stroke = navy, StrokeThickness = 1, Margin = new Thickness(9, 5, 0, 0) };
             cv.Children.Add(disc);
             var spoke = new System.Windows.Shapes.Line { X1 = 11, Y1 = 5.4, X2 = 11, Y2 = 8.6, Stroke = navy, StrokeThickness = 1 };
@@ -562,7 +562,7 @@ public partial class MainWindow : Window
         }
         return cv;
 
-        static SolidColorBrush Gl(byte r, byte g, byte b) => new(Color.FromRgb(r, g, b));
+        static SolidColorBrush Rgb(byte r, byte g, byte b) => new(Color.FromRgb(r, g, b));
         void Rect(double x, double y, double w, double h, System.Windows.Media.Brush fill)
         {
             var r = new System.Windows.Shapes.Rectangle { Width = w, Height = h, Fill = fill };
