@@ -290,8 +290,7 @@ public partial class MainWindow : Window
             if (n.State == NoticeState.Open && n.Kind != NoticeKind.Printed)
             {
                 BellPopup.IsOpen = false;
-                var serial = n.Serial;
-                Dispatcher.BeginInvoke(() => OpenJobs(serial),
+                Dispatcher.BeginInvoke(() => OpenJobs(n.Serial),
                     System.Windows.Threading.DispatcherPriority.Input);
             }
         };
@@ -521,8 +520,7 @@ public partial class MainWindow : Window
         {
             Rect(0, 0, 22, 14, Rgb(0xce, 0x11, 0x26));
             Rect(0, 3.5, 22, 7, Rgb(0x00, 0x28, 0x68));
-            var disc = new Ellipse { Width = 5.6, Height = 5.6, Fill = Brushes.White, Margin = new Thickness(8.2, 4.2, 0, 0) };
-            cv.Children.Add(disc);
+            cv.Children.Add(new Ellipse { Width = 5.6, Height = 5.6, Fill = Brushes.White, Margin = new Thickness(8.2, 4.2, 0, 0) });
         }
         else if (code == "km")
         {
@@ -540,12 +538,9 @@ public partial class MainWindow : Window
             Rect(0, 9.33, 22, 4.67, Rgb(0x13, 0x88, 0x08));
             // The wheel in the middle of the white band: a ring with a cross in it.
             var navy = Rgb(0x00, 0x00, 0x80);
-            var disc = new Ellipse { Width = 4, Height = 4, Stroke = navy, StrokeThickness = 1, Margin = new Thickness(9, 5, 0, 0) };
-            cv.Children.Add(disc);
-            var spoke = new System.Windows.Shapes.Line { X1 = 11, Y1 = 5.4, X2 = 11, Y2 = 8.6, Stroke = navy, StrokeThickness = 1 };
-            cv.Children.Add(spoke);
-            var hub = new System.Windows.Shapes.Line { X1 = 9.4, Y1 = 7, X2 = 12.6, Y2 = 7, Stroke = navy, StrokeThickness = 1 };
-            cv.Children.Add(hub);
+            cv.Children.Add(new Ellipse { Width = 4, Height = 4, Stroke = navy, StrokeThickness = 1, Margin = new Thickness(9, 5, 0, 0) });
+            cv.Children.Add(new System.Windows.Shapes.Line { X1 = 11, Y1 = 5.4, X2 = 11, Y2 = 8.6, Stroke = navy, StrokeThickness = 1 });
+            cv.Children.Add(new System.Windows.Shapes.Line { X1 = 9.4, Y1 = 7, X2 = 12.6, Y2 = 7, Stroke = navy, StrokeThickness = 1 });
         }
         else
         {
@@ -579,8 +574,7 @@ public partial class MainWindow : Window
                 var rr = i % 2 == 0 ? r : r * inner;
                 pts.Add(new System.Windows.Point(cx + rr * Math.Cos(a), cy + rr * Math.Sin(a)));
             }
-            var poly = new System.Windows.Shapes.Polygon { Points = pts, Fill = fill };
-            cv.Children.Add(poly);
+            cv.Children.Add(new System.Windows.Shapes.Polygon { Points = pts, Fill = fill });
         }
     }
 }
