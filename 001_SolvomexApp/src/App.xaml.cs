@@ -180,7 +180,7 @@ public partial class App : System.Windows.Application
         bool active = _service.Store.All().Any(j => !j.IsTerminal);
         var over = _window is not null && _window.IsMouseOver && PointerOver();
         Apply(_winPolicy.Tick(now, Place(), active, _window?.OnStatusTab ?? false, over));
-        _window?.ShowAutoHide(Place() == WindowPlace.Shown ? _winPolicy.SecondsLeft(now) : (int?)null);
+        _window?.ShowAutoHide(Place() == WindowPlace.Shown ? _winPolicy.SecondsLeft(now) : null);
     }
 
     /// <summary>True while the window is under the pointer because the pointer moved onto it; false when the window appeared under a pointer that stayed still.</summary>
