@@ -110,7 +110,7 @@ public sealed class ShareWindow : Window
         try
         {
             var (ok, refused) = await _app.Service.RemoteOfficeAsync(_board.Serial, (c, ct) => c.RmInviteAsync(_dur, ct), _board, _cts.Token);
-            if (ok is null) { text = PrinterPage.RmText(refused?.Code ?? 1); return; }
+            if (ok is null) { text = PrinterPage.RmText(refused?.Code ?? NplSpec.RmcBad); return; }
             var invite = new RemoteWire.Invite(ok.Id, ok.Key, ok.Code);
             _app.Remote.Made(ok.Code);
             _choose.Visibility = Visibility.Collapsed;
