@@ -58,7 +58,7 @@ public sealed class PrintFileWindow : Window
     private int _page, _layouts;
     /// <summary>The turn the Office file's PDF was laid out with.</summary>
     private PageTurn _laid;
-    private bool _laying => _layouts > 0;
+    private bool Laying => _layouts > 0;
 
     public PrintFileWindow(App app, FilePick pick, string? serial, JobPrintOptions? options)
     {
@@ -219,7 +219,7 @@ public sealed class PrintFileWindow : Window
         bool copies = int.TryParse(_copies.Text.Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out var c) && c >= 1 && c <= max;
         _copiesNote.Text = copies ? "" : L10n.F("file.copies.max", max);
         _saveDefault.Visibility = _options.SameAs(JobPrintOptions.Of(_app.Config)) ? Visibility.Collapsed : Visibility.Visible;
-        SetBtn(_print, true, !_laying && _pdf is not null && _pages.Ready && copies && Targets().Count > 0);
+        SetBtn(_print, true, !Laying && _pdf is not null && _pages.Ready && copies && Targets().Count > 0);
     }
 
     /// <summary>A new paper or turn: pictures are built again and an Office file is laid out again;
@@ -285,7 +285,7 @@ public sealed class PrintFileWindow : Window
         var cts = _cts = new CancellationTokenSource();
         ShowPage();
         var doc = _doc;
-        if (doc is null || _laying) return;
+        if (doc is null || Laying) return;
         var cfg = _app.Config;
         var (o, page, white, placement, aa) = (_options, _page, cfg.WhitePoint, cfg.Placement, cfg.TextAntialias);
         // Pictures are already on their paper; an Office file is already turned.
