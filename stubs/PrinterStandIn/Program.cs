@@ -4,6 +4,7 @@
 // Listens on 127.0.0.1 only; port 0 picks a free one. Runs until Ctrl+C (or SIGTERM).
 using System.Globalization;
 using System.Runtime.InteropServices;
+using Solvomex.Core.Npl;
 
 namespace PrinterStandIn;
 
@@ -21,7 +22,7 @@ public static class Program
         int Int(string k, int d) => o.TryGetValue(k, out var v) ? int.Parse(v, CultureInfo.InvariantCulture) : d;
 
         using var p = new StandInPrinter(Path.GetFullPath(o.GetValueOrDefault("out", "pages")),
-            Int("npl-port", 9120), Int("http-port", 8080), o.GetValueOrDefault("serial", "5E1F00A0B001").ToUpperInvariant())
+            Int("npl-port", NplSpec.TcpPort), Int("http-port", 8080), o.GetValueOrDefault("serial", "5E1F00A0B001").ToUpperInvariant())
         {
             SheetTime = TimeSpan.FromMilliseconds(Int("sheet-ms", 500)),
             RetryMs = Int("retry-ms", 1000),

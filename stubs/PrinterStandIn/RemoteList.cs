@@ -30,7 +30,7 @@ public sealed class RemoteList
     /// <summary>The id the relay knows this printer by: 16 characters of [a-z2-7], from the serial.</summary>
     public string PrinterId { get; }
     /// <summary>The printer's static key for the relayed channel; an invite hands out its public half.</summary>
-    public byte[] PrivateKey { get; } = RandomNumberGenerator.GetBytes(32);
+    public byte[] PrivateKey { get; } = RandomNumberGenerator.GetBytes(Noise.KeyLength);
     /// <summary>How far the printer's clock is ahead of this machine's (a grant runs out when it passes).</summary>
     public TimeSpan ClockAhead { get; set; }
     public RmInviteOk? Invite { get { lock (_gate) return _invite; } }
@@ -107,7 +107,7 @@ public sealed class RemoteList
             if (!On) return Done(NplSpec.RmInvite, NplSpec.RmcOff, "remote printing is off");
             if (dur > NplSpec.DurForever) return Done(NplSpec.RmInvite, NplSpec.RmcBad, $"no such duration {dur}");
             if (_devices.Count >= MaxDevices) return Done(NplSpec.RmInvite, NplSpec.RmcFull, "the device list is full");
-            _invite = new RmInviteOk(Id, Noise.PublicKey(PrivateKey), RandomNumberGenerator.GetBytes(16), 600);
+            _invite = new RmInviteOk(Id, Noise.PublicKey(PrivateKey), RandomNumberGenerator.GetBytes(RemoteWire.CodeLength), 600);
             _inviteDur = dur;
             _inviteEnd = DateTime.UtcNow.AddSeconds(_invite.LifeS);
             return new NplWriter(NplSpec.RmInviteOk).Str(_invite.Id).Bytes(_invite.Key).Bytes(_invite.Code)

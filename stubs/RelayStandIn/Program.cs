@@ -5,6 +5,7 @@
 using System.Globalization;
 using System.Runtime.InteropServices;
 using PrinterStandIn;
+using Solvomex.Core.Npl;
 
 namespace RelayStandIn;
 
@@ -18,7 +19,7 @@ public static class Program
         int Int(string k, int d) => o.TryGetValue(k, out var v) ? int.Parse(v, CultureInfo.InvariantCulture) : d;
 
         using var printer = new StandInPrinter(Path.GetFullPath(o.GetValueOrDefault("out", "pages")),
-            Int("npl-port", 9120), Int("http-port", 8080));
+            Int("npl-port", NplSpec.TcpPort), Int("http-port", 8080));
         using var relay = new Relay(Int("port", 8443));
         relay.Attach(new StandInOnRelay(printer));
         Console.WriteLine($"printer stand-in {printer.Serial}: NPL on 127.0.0.1:{printer.NplPort}, "
