@@ -45,7 +45,7 @@ public class CoreTests
     [Fact]
     public async Task RemoteStreamTalksToANoiseResponder()
     {
-        var printerPriv = RandomNumberGenerator.GetBytes(32);
+        var printerPriv = RandomNumberGenerator.GetBytes(Noise.KeyLength);
         var printerPub = Noise.PublicKey(printerPriv);
         var me = new RemoteIdentity(RandomNumberGenerator.GetBytes(32));
         var (client, server) = await WebSocketPair();
@@ -59,7 +59,7 @@ public class CoreTests
             Assert.Equal(me.PublicKey, hs.RemoteStatic);
             Assert.Equal((byte)RemoteKind.Windows, hello[1]);
             var welcome = new byte[] { (byte)RemoteVerdict.Ok, 0, 0, 0, 0, 1, 0, 0, 0, 2, (byte)'P', (byte)'1', 1, (byte)'S' };
-            var (m2, t) = hs.Write2(RandomNumberGenerator.GetBytes(32), welcome);
+            var (m2, t) = hs.Write2(RandomNumberGenerator.GetBytes(Noise.KeyLength), welcome);
             await server.SendAsync(m2, WebSocketMessageType.Binary, true, default);
             r = await server.ReceiveAsync(buf, default);
             var asked = t.Rx.Open(buf.AsSpan(0, r.Count))!;

@@ -76,7 +76,7 @@ public sealed class PrintJobTests : IDisposable
     static double BlackAt(PageImage page, double xPt, double yPt)
     {
         var placer = new PagePlacer(new Halftone(), new AppConfig().Placement, PageGeometry.ForPage(W, H));
-        int x = (int)(xPt / 72 * 600) - placer.SourceXAtDevice0, y = (int)(yPt / 72 * 600) - placer.SourceYAtDevice0;
+        int x = (int)(xPt / 72 * DeviceGrid.Dpi) - placer.SourceXAtDevice0, y = (int)(yPt / 72 * DeviceGrid.Dpi) - placer.SourceYAtDevice0;
         return page.BlackShare(x - 30, y - 30, 60, 60);
     }
 

@@ -28,12 +28,12 @@ public class RasterTests
         var raster = new SheetRaster(Sheet(1000, 2000, 100, 100), PageGeometry.A4, new Halftone(), placement, true, 5);
         Assert.Equal((7015, 4736, 592), (raster.Rows, raster.WidthPx, raster.Stride));
         int dx = 1000 - (137 - 30), dy = 2000 - (7 + 15);
-        var bits = new byte[592];
+        var bits = new byte[DeviceGrid.Stride];
         int dots = 0;
         for (int r = 0; r < raster.Rows; r++)
         {
             raster.Row(r, bits);
-            for (int x = 0; x < 4736; x++)
+            for (int x = 0; x < DeviceGrid.WidthPx; x++)
             {
                 if (bits[x >> 3] == 0xFF || !Dot(bits, x)) continue;
                 Assert.True(x >= dx && x < dx + 100 && r >= dy && r < dy + 100, $"dot at {x},{r}");
@@ -50,7 +50,7 @@ public class RasterTests
     {
         var page = Sheet(0, 0, SheetW, SheetH);
         var zero = PlacementSettings.Default with { ShiftYMm = 0 };
-        var bits = new byte[592];
+        var bits = new byte[DeviceGrid.Stride];
 
         new SheetRaster(page, PageGeometry.A4, new Halftone(), zero, false, 5).Row(3500, bits);
         Assert.All(bits, b => Assert.Equal(0, b));
@@ -77,9 +77,9 @@ public class RasterTests
     {
         var placement = PlacementSettings.Default with { ShiftYMm = 0 };
         var raster = new SheetRaster(Sheet(2000, 1000, line, 2000), PageGeometry.A4, new Halftone(247, 0, darkness), placement, true, 5);
-        var bits = new byte[592];
+        var bits = new byte[DeviceGrid.Stride];
         for (int r = 0; r < 1500; r++) raster.Row(r, bits);
-        int dots = Enumerable.Range(0, 4736).Count(x => Dot(bits, x));
+        int dots = Enumerable.Range(0, DeviceGrid.WidthPx).Count(x => Dot(bits, x));
         Assert.Equal(expected, dots);
     }
 }

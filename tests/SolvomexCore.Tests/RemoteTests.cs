@@ -104,7 +104,7 @@ public sealed class RemoteTests : IDisposable
         var used = await Assert.ThrowsAsync<RemoteRefusedException>(() => RemoteBook.JoinAsync(inv, other, _ct));
         var fresh = RemoteWire.ParseInvite(await InviteLinkAsync(svc))!;
         var wrong = await Assert.ThrowsAsync<RemoteRefusedException>(
-            () => RemoteBook.JoinAsync(fresh with { Code = RandomNumberGenerator.GetBytes(16) }, other, _ct));
+            () => RemoteBook.JoinAsync(fresh with { Code = RandomNumberGenerator.GetBytes(RemoteWire.CodeLength) }, other, _ct));
         Assert.Equal((RemoteVerdict.BadInvite, RemoteVerdict.BadInvite), (used.Welcome.Verdict, wrong.Welcome.Verdict));
         Assert.Single(RemoteBook.All());
 
