@@ -115,7 +115,7 @@ public sealed class PrintServiceTests : IDisposable
         svc.Cancel(d.Id);
         await Until(() => d.IsTerminal, "the cancel");
         Assert.Equal(JobState.Canceled, d.State);
-        Assert.Equal((int)NplSpec.OutCanceled, _printer.Jobs.Last().Outcome);
+        Assert.Equal(NplSpec.OutCanceled, _printer.Jobs.Last().Outcome);
     }
 
     [Fact]
