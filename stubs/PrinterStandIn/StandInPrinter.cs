@@ -10,6 +10,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using Solvomex.Core.Npl;
+using Solvomex.Core.Service;
 
 namespace PrinterStandIn;
 
@@ -170,9 +171,10 @@ public sealed partial class StandInPrinter : IDisposable
                 ["sn"] = Serial, ["proto"] = (int)NplSpec.Version, ["fw"] = Firmware, ["model"] = Model,
                 ["name"] = Name, ["ip"] = "127.0.0.1", ["host"] = "np-" + Serial.ToLowerInvariant() + ".local",
                 ["ready"] = j is null && Hold == 0 && !Updating ? 1 : 0,
-                ["est"] = printing ? "4541" : "0000", ["eid"] = "0001", ["mf"] = FaultOf(Hold),
+                ["est"] = printing ? "4541" : "0000", ["eid"] = "0001", ["mf"] = (int)FaultOf(Hold),
                 ["pg"] = _sheets,
-                ["jst"] = j is null ? 0 : Hold != 0 ? 4 : gated ? 3 : printing ? 2 : 1,
+                ["jst"] = (int)(j is null ? BoardJobPhase.Idle : Hold != 0 ? BoardJobPhase.Held : gated ? BoardJobPhase.Waiting
+                    : printing ? BoardJobPhase.Printing : BoardJobPhase.Receiving),
                 ["tray"] = j is not null && TrayWaits(j) ? 1 : 0,
                 ["jid"] = j?.Id ?? 0, ["jpg"] = j?.SheetsOut ?? 0, ["jpgs"] = j?.Pages ?? 0,
                 ["jown"] = j?.Client ?? "", ["jname"] = j?.Name ?? "", ["juser"] = j?.User ?? "",
@@ -191,8 +193,12 @@ public sealed partial class StandInPrinter : IDisposable
         }
     }
 
-    // The hold codes as the board's machine fault (Service/Transport.cs MachineFault).
-    private static int FaultOf(int hold) => hold switch { 0 => 0, 2 => 6, 3 => 3, 4 => 4, 5 => 5, 1 or 6 => 8, _ => 10 };
+    // The hold codes as the board's machine fault.
+    private static MachineFault FaultOf(int hold) => hold switch
+    {
+        0 => MachineFault.None, 2 => MachineFault.Paper, 3 => MachineFault.Jam, 4 => MachineFault.Door, 5 => MachineFault.Toner,
+        1 or 6 => MachineFault.Warmup, _ => MachineFault.Unknown,
+    };
 
     /// <summary>JOB_REQ: the job goes when nothing prints and it is first in the queue; else it
     /// waits (JOB_WAIT with its ticket) or is refused.</summary>
