@@ -18,7 +18,7 @@ public sealed partial class StandInPrinter
 
     private NplSession? _installer;        // the connection an image is coming in on
     private volatile bool _restarting;
-    private int _otaStage = 1, _otap;      // status ota (1 receiving, 2 checking) and otap while Updating
+    private int _otaStage = 1, _otaPercent; // status ota (1 receiving, 2 checking) and otap while Updating
 
     /// <summary>An image in the form this stand-in takes, <paramref name="size"/> bytes long.</summary>
     public static byte[] FirmwareImage(string model, string version, int size)
@@ -39,14 +39,14 @@ public sealed partial class StandInPrinter
             if (_active is not null) return OtaCode.Busy;
             if (Updating) return OtaCode.Updating;
             if (size is < 64 or > FirmwareManifest.MaxSize) return OtaCode.Size;
-            (_installer, Updating, _otaStage, _otap) = (s, true, 1, 0);
+            (_installer, Updating, _otaStage, _otaPercent) = (s, true, 1, 0);
             return null;
         }
     }
 
     internal void InstallProgress(int percent, bool checking)
     {
-        lock (_gate) (_otap, _otaStage) = (percent, checking ? 2 : 1);
+        lock (_gate) (_otaPercent, _otaStage) = (percent, checking ? 2 : 1);
     }
 
     internal void EndInstall()

@@ -184,7 +184,7 @@ public sealed partial class StandInPrinter : IDisposable
                         { ["u"] = q.Who, ["p"] = i.Pages, ["t"] = i.Tag, ["k"] = 1, ["usb"] = i.Usb ? 1 : 0 })))
                     .ToList(),
                 ["up"] = (int)(DateTime.UtcNow - _started).TotalSeconds,
-                ["ota"] = Updating ? _otaStage : 0, ["otap"] = Updating ? _otap : 0,
+                ["ota"] = Updating ? _otaStage : 0, ["otap"] = Updating ? _otaPercent : 0,
                 ["rm"] = Remote.On ? 1 : 0, ["rml"] = (int)Remote.Link, ["rme"] = Remote.Joins, ["rid"] = Remote.Id,
             };
             o["jqn"] = ((List<object>)o["jq"]!).Count;
