@@ -1,5 +1,5 @@
 /*
- * Declares states for board jobs, group health, queued jobs, machine faults, notices, print
+ * Declares states for board jobs, queued jobs, machine faults, notices, print
  * routes, severities and window handling. Each enum's first member is zero, so an unset field
  * reads as that member.
  */
