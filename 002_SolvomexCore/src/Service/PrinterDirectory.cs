@@ -7,9 +7,9 @@ using Solvomex.Core.Usb;
 namespace Solvomex.Core.Service;
 
 /// <summary>
-/// فهرستِ یک‌جای چاپگرهای دیده‌شده — شبکه، کابل USB و ابر.
-/// کارِ پس‌زمینه: در هر جرّه (پیش‌فرض ۲ ثانیه) نشانی‌های شناخته پرسیده می‌شوند
-/// و در هر پانزدهمین جرّه یک سرکِ کاملِ زیرشبکه زده می‌شود.
+/// One list of the printers seen: network, USB cable and cloud.
+/// In the background, the known addresses are asked at each tick (2 seconds by default),
+/// and every fifteenth tick sweeps the whole subnet.
 /// </summary>
 public sealed class PrinterDirectory : System.IDisposable
 {
@@ -32,14 +32,14 @@ public sealed class PrinterDirectory : System.IDisposable
 
     public System.TimeSpan TickEvery { get; init; } = System.TimeSpan.FromSeconds(2);
 
-    /// <summary>فهرست تغییر کرد.</summary>
+    /// <summary>The list changed.</summary>
     public event System.Action Changed;
 
-    /// <summary>یک چاپگر دیده شد؛ در هر دوره رخ می‌دهد،
-    /// حتی وقتی فهرست پیشتر همان را داشت.</summary>
+    /// <summary>A printer was seen; raised on every round,
+    /// even when the list already held it.</summary>
     public event System.Action<BoardInfo> Seen;
 
-    /// <summary>probe و sweep اختیاری‌اند؛ پیش‌فرض BoardProbe و SubnetScanner است.</summary>
+    /// <summary>probe and sweep are optional; BoardProbe and SubnetScanner by default.</summary>
     public PrinterDirectory(PrintService svc,
         System.Func<string, System.TimeSpan, System.Threading.Tasks.Task<BoardInfo>> probe = null,
         System.Func<System.Action<BoardInfo>, System.Threading.CancellationToken, System.Threading.Tasks.Task<IReadOnlyList<BoardInfo>>> sweep = null)
@@ -52,11 +52,11 @@ public sealed class PrinterDirectory : System.IDisposable
         _svc.UsbChanged += _onUsb = _ => Changed?.Invoke();
     }
 
-    /// <summary>یک سرکِ کامل در جریان است.</summary>
+    /// <summary>A full sweep is running.</summary>
     public bool Sweeping => System.Threading.Volatile.Read(in _sweeping) != 0;
 
-    /// <summary>گوش‌دادن را آغاز می‌کند؛ نخستین گوش‌دهنده جرّه را راه می‌اندازد و یک سرکِ کامل می‌زند.
-    /// دسته‌ای که برمی‌گردد، با رها شدن و وقتی گوش‌دهنده‌ای نماند، جرّه را می‌ایستاند.</summary>
+    /// <summary>Starts listening; the first listener starts the ticks and a full sweep.
+    /// The handle it returns, once disposed and with no listener left, stops the ticks.</summary>
     public System.IDisposable Watch()
     {
         bool first;
@@ -80,7 +80,7 @@ public sealed class PrinterDirectory : System.IDisposable
         if (t % SweepEvery == 0) _ = SweepAsync(); else _ = AskKnownAsync();
     }
 
-    /// <summary>چاپگرِ دیده‌شده را ثبت می‌کند؛ چاپگرِ دور تنها اعلام می‌شود.</summary>
+    /// <summary>Records a printer seen; a remote printer is only announced.</summary>
     public void Found(BoardInfo b)
     {
         if (!b.LooksLikeSolvomex) return;
@@ -103,8 +103,8 @@ public sealed class PrinterDirectory : System.IDisposable
         Changed?.Invoke();
     }
 
-    /// <summary>نشانی‌های شناخته را دوباره می‌پرسد؛ چاپگری که DropAfter بار پشتِ هم
-    /// پاسخ ندهد از فهرست می‌افتد.</summary>
+    /// <summary>Asks the known addresses again; a printer that fails to answer DropAfter times in a row
+    /// drops out of the list.</summary>
     public async System.Threading.Tasks.Task AskKnownAsync()
     {
         if (Sweeping || System.Threading.Interlocked.Exchange(ref _asking, 1) != 0) return;
@@ -146,7 +146,7 @@ public sealed class PrinterDirectory : System.IDisposable
         finally { System.Threading.Volatile.Write(ref _asking, 0); }
     }
 
-    /// <summary>یک سرکِ کاملِ زیرشبکه؛ هم‌زمان تنها یکی راه می‌افتد.</summary>
+    /// <summary>A full sweep of the subnet; only one runs at a time.</summary>
     public async System.Threading.Tasks.Task SweepAsync()
     {
         if (System.Threading.Interlocked.Exchange(ref _sweeping, 1) != 0) return;
@@ -162,24 +162,24 @@ public sealed class PrinterDirectory : System.IDisposable
         }
     }
 
-    /// <summary>دفترِ ابر — در آزمون جایگزین می‌شود.</summary>
+    /// <summary>The cloud book; tests put their own in its place.</summary>
     public System.Func<IReadOnlyList<RemotePrinter>> RemoteBookOverride { get; init; }
 
     public sealed record Entry(string Serial, BoardInfo Net, bool Cable, string Name)
     {
         public RemotePrinter Remote { get; init; }
 
-        /// <summary>پاسخِ نگه‌داشته‌شدهٔ چاپگرِ دور.</summary>
+        /// <summary>The remote printer's last answer, held.</summary>
         public BoardInfo Look { get; init; }
 
-        /// <summary>تنها از راهِ ابر در دسترس است.</summary>
+        /// <summary>Reachable only through the cloud.</summary>
         public bool ViaCloud => Remote != null && Net == null && !Cable;
 
-        /// <summary>در دسترس: از شبکه یا کابل، یا چاپگرِ ابری که گم نشده و کهنه نیست.</summary>
+        /// <summary>Reachable: by network or cable, or a cloud printer that is neither lost nor expired.</summary>
         public bool Online => (Net != null || Cable) || (Remote is { Lost: false } r && !r.Expired(System.DateTimeOffset.UtcNow));
     }
 
-    /// <summary>نامِ ساده، بی نشانِ گره.</summary>
+    /// <summary>The plain name, without the node tag.</summary>
     public string PlainNameOf(string serial, BoardInfo net = null)
     {
         net ??= Net(serial);
@@ -191,14 +191,14 @@ public sealed class PrinterDirectory : System.IDisposable
         return named is { Length: > 0 } ? named : serial;
     }
 
-    /// <summary>نام، و اگر چاپگرِ دیگری همین نام را دارد، همراهِ نشانِ گره.</summary>
+    /// <summary>The name, with the node tag when another printer has the same name.</summary>
     public string NameOf(string serial, BoardInfo net = null)
     {
         string n = PlainNameOf(serial, net);
         return SameName(n, serial).Count > 0 ? $"{n} · {Tag(serial, net)}" : n;
     }
 
-    /// <summary>نشانِ کوتاهِ گره: چهار نویسهٔ پایانیِ نامِ کوتاهِ میزبان، وگرنه چهار نویسهٔ پایانیِ شماره.</summary>
+    /// <summary>The node's short tag: the last four characters of the host's short name, else of the serial.</summary>
     public string Tag(string serial, BoardInfo net = null)
     {
         net ??= Net(serial);
@@ -224,11 +224,11 @@ public sealed class PrinterDirectory : System.IDisposable
                          b.Normalize(System.Text.NormalizationForm.FormC).Trim(),
                          System.StringComparison.CurrentCultureIgnoreCase);
 
-    /// <summary>شماره‌های دیگری که نامِ ساده‌شان همین است.</summary>
+    /// <summary>The other serials whose plain name is the same.</summary>
     public IReadOnlyList<string> SameName(string name, string except)
         => KnownSerials().Where(s => !s.Equals(except, System.StringComparison.OrdinalIgnoreCase) && SameText(PlainNameOf(s), name)).ToList();
 
-    /// <summary>همهٔ چاپگرها: نخست چاپگرِ برگزیده، سپس بر پایهٔ نام.</summary>
+    /// <summary>All printers: the chosen printer first, then by name.</summary>
     public IReadOnlyList<Entry> Entries()
     {
         List<Entry> entries;
