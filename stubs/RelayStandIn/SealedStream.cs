@@ -63,8 +63,8 @@ public sealed class SealedStream(WebSocket ws, Noise.Transport t) : Stream
         _w.SetLength(0);
         for (var off = 0; off < all.Length; off += RemoteStream.Chunk)
         {
-            var sealed1 = t.Tx.Seal(all.AsSpan(off, Math.Min(RemoteStream.Chunk, all.Length - off)));
-            try { await ws.SendAsync(sealed1, WebSocketMessageType.Binary, true, ct); }
+            var sealedMessage = t.Tx.Seal(all.AsSpan(off, Math.Min(RemoteStream.Chunk, all.Length - off)));
+            try { await ws.SendAsync(sealedMessage, WebSocketMessageType.Binary, true, ct); }
             catch (WebSocketException e) { throw new IOException("the channel to the device was lost", e); }
         }
     }

@@ -195,8 +195,8 @@ public sealed class RemoteStream : Stream
             // Sealed in the order the bytes arrive: the channel refuses a message it is not next for, and
             // this is the only caller of Seal, so sealing here is what ties a message to a place in the
             // stream.
-            var sealed1 = _tx.Seal(all.AsSpan(off, n));
-            try { await _ws.SendAsync(sealed1, WebSocketMessageType.Binary, true, ct).ConfigureAwait(false); }
+            var sealedMessage = _tx.Seal(all.AsSpan(off, n));
+            try { await _ws.SendAsync(sealedMessage, WebSocketMessageType.Binary, true, ct).ConfigureAwait(false); }
             // The relay dropping the seat reads, to the program, as what a network does: a stream that
             // ended.
             catch (WebSocketException e) { throw new IOException("The channel to the printer was lost", e); }
