@@ -515,11 +515,11 @@ public partial class PrinterPage : UserControl
 
     internal static string RmText(byte code) => code switch
     {
-        2 => L10n.T("remote.err.face"),
-        3 => L10n.T("remote.err.nodevice"),
-        4 => L10n.T("remote.err.notime"),
-        5 => L10n.T("remote.err.off"),
-        6 => L10n.T("remote.full"),
+        NplSpec.RmcFace => L10n.T("remote.err.face"),
+        NplSpec.RmcNoDevice => L10n.T("remote.err.nodevice"),
+        NplSpec.RmcNoTime => L10n.T("remote.err.notime"),
+        NplSpec.RmcOff => L10n.T("remote.err.off"),
+        NplSpec.RmcFull => L10n.T("remote.full"),
         _ => L10n.T("remote.err.bad"),
     };
 
