@@ -19,8 +19,8 @@ using Solvomex.Core.Service;
 namespace Solvomex.App;
 
 /// <summary>
-/// "前端翻面" prompt shown after a manual-duplex job's first pass: the photo is
-/// unloaded; flip it, reload, and press 继续打印.
+/// The flip prompt shown after a manual-duplex job's first pass: the pages are
+/// taken out; flip them, reload, and press "Continue printing".
 /// </summary>
 internal sealed class DuplexWindow : Window
 {
@@ -92,7 +92,7 @@ internal sealed class DuplexWindow : Window
         // Go ignores repeat calls, so extra clicks after sending do nothing.
         _go.MouseLeftButtonUp += (_, e) => { e.Handled = true; Go(); };
 
-        // insistent nudge: a soft ring around 继续打印, lit in step with the stage's press
+        // insistent nudge: a soft ring around "Continue printing", lit in step with the stage's press
         _goRing = new Border { CornerRadius = new CornerRadius(16), Padding = new Thickness(4), Margin = new Thickness(-4),
             Background = Brushes.Transparent, Child = _go };
 
