@@ -562,36 +562,36 @@ public partial class JobsPage : System.Windows.Controls.UserControl
         Art.Set(mode, accent);
         // PaperOf gets the same Live as the hero text, so the art and the title agree on the job.
         Art.SetPaper(PaperOf(job, mode));
-        var b1 = _board;
-        var local1 = LocalLive();
+        var board = _board;
+        var local = LocalLive();
         // sent means the Wi-Fi side counts as up: a printer is configured and the state isn't
         // offline.
         bool sent = _app.Config.HasPrinter && st.Key != "state.offline";
-        var phase = (BoardJobPhase)(b1?.JobPhase ?? 0);
-        bool mineHere = local1 is { Route: PrintRoute.Wifi, State: JobState.Rendering or JobState.Sending };
+        var phase = (BoardJobPhase)(board?.JobPhase ?? 0);
+        bool mineHere = local is { Route: PrintRoute.Wifi, State: JobState.Rendering or JobState.Sending };
         // The pattern binds before && and || last: busy when the board prints a job that didn't
         // come over USB, or when our own Wi-Fi job is Rendering or Sending.
-        bool wifiBusy = sent && (phase is BoardJobPhase.Receiving or BoardJobPhase.Printing && b1?.JobVia != "usb" || mineHere);
-        bool usbBusy = usb.Connected && (local1 is { Route: PrintRoute.Usb } || b1 is { JobPhase: not 0, JobVia: "usb" });
+        bool wifiBusy = sent && (phase is BoardJobPhase.Receiving or BoardJobPhase.Printing && board?.JobVia != "usb" || mineHere);
+        bool usbBusy = usb.Connected && (local is { Route: PrintRoute.Usb } || board is { JobPhase: not 0, JobVia: "usb" });
         bool cloud = Cloud();
         // Through the remote service the board's phase is ignored and only our own Wi-Fi job marks
         // the link busy.
         if (cloud)
-            wifiBusy = sent && local1 is { Route: PrintRoute.Wifi, State: JobState.Rendering or JobState.Sending or JobState.Printing };
+            wifiBusy = sent && local is { Route: PrintRoute.Wifi, State: JobState.Rendering or JobState.Sending or JobState.Printing };
         // A job that reached the machine through the remote service while we talk to it locally
         // lights the remote link instead.
-        bool remoteJob = !cloud && sent && b1 is { ViaRemote: false, JobRemote: true, JobPhase: not 0 };
+        bool remoteJob = !cloud && sent && board is { ViaRemote: false, JobRemote: true, JobPhase: not 0 };
         if (remoteJob)
             wifiBusy = phase is BoardJobPhase.Receiving or BoardJobPhase.Printing;
         // The Wi-Fi tooltip shows route, SSID, signal and IP only when there is a board; the third
         // tooltip exists only for a remote job.
         Art.SetLinks(sent, wifiBusy, usb.Connected, usbBusy, cloud, remoteJob);
         Art.SetLinkTips(
-            sent && b1 is not null
-                ? b1.ViaRemote ? L10n.T("spec.link.remote")! : b1.ViaDirectAp ? L10n.T("spec.link.direct")! + " · " + b1.Ip : $"Wi-Fi · {b1.Ssid} · {b1.Rssi} dBm · {b1.Ip}"
+            sent && board is not null
+                ? board.ViaRemote ? L10n.T("spec.link.remote")! : board.ViaDirectAp ? L10n.T("spec.link.direct")! + " · " + board.Ip : $"Wi-Fi · {board.Ssid} · {board.Rssi} dBm · {board.Ip}"
                 : "Wi-Fi · " + L10n.T(_app.Config.HasPrinter ? "wifi.notconnected" : "job.noprinter")!,
             usb.Connected ? $"USB · {(usb.Name.Length > 0 ? usb.Name : usb.Serial)} · {Short(L10n.T(usb.Key)!)}" : usb.OtherPrinter ? $"USB · {L10n.F("spec.usb.other", OtherLabel(usb))}" : "USB · " + L10n.T("usb.notconnected"),
-            remoteJob ? L10n.F("queue.remote", Who(b1!.JobUser, b1.JobOwner)) + " · LANTEBEX Cloud" : null);
+            remoteJob ? L10n.F("queue.remote", Who(board!.JobUser, board.JobOwner)) + " · LANTEBEX Cloud" : null);
 
         // Wash uses the state colour at low alpha — same hue family, never a flat colour that could clash.
         Hero.Background = new System.Windows.Media.LinearGradientBrush(
